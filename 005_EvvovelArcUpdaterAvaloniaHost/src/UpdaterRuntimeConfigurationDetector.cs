@@ -1,0 +1,27 @@
+namespace Evvovel.Arc.Updater.AvaloniaHost;
+
+using System.Text.Json;
+
+/// <summary>
+/// Picks local fixture data or the playtesting service from the settings file's schema string.
+/// </summary>
+public static class UpdaterRuntimeConfigurationDetector
+{
+    public static UpdaterRuntimeConfigurationKind Detect(string path)
+    {
+        using var document = JsonDocument.Parse(File.ReadAllText(Path.GetFullPath(path)));
+        // A missing or non-string schema becomes empty and falls to the error arm; unknown
+        // versions are rejected rather than guessed.
+        var schema = document.RootElement.TryGetProperty("schema", out var schemaValue)
+            && schemaValue.ValueKind == JsonValueKind.String
+                ? schemaValue.GetString() ?? ""
+                : "";
+
+        return schema switch
+        {
+            "evvovel.arc.updater-runtime/1" => UpdaterRuntimeConfigurationKind.LocalFixture,
+            "evvovel.playtesting.updater-runtime/1" => UpdaterRuntimeConfigurationKind.Playtesting,
+            _ => throw new InvalidDataException("ARC_ERR_UPDATER_CONFIG_SCHEMA")
+        };
+    }
+}
