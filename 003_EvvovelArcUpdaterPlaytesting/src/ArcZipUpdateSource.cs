@@ -275,7 +275,7 @@ public sealed class ArcZipUpdateSource : IArcUpdateSource, IDisposable
                 "Das ZIP enthält einen unsicheren Dateipfad.");
         }
         string trimmed = value.TrimEnd('/');
-        string normalized = ArcUpdatePaths.NormalizeRelative(trimmed, allowEmpty: false);
+        string normalized = ArcUpdatePaths.NormalizeRelative(trimmed, allowCurrentDirectory: false);
         if (!normalized.Equals(trimmed, StringComparison.Ordinal))
         {
             throw new ArcUpdateException(

@@ -60,6 +60,19 @@ public sealed record ArcLicenseContainer(
 {
 }
 
+/// <summary>
+/// A signed manifest (update manifest or public key bundle) has the same envelope as a licence:
+/// the same short JSON keys, Payload and Sig kept as raw base64url strings.
+/// </summary>
+public sealed record ArcManifestContainer(
+    [property: JsonPropertyName("schema")] string Schema,
+    [property: JsonPropertyName("alg")] string Alg,
+    [property: JsonPropertyName("kid")] string Kid,
+    [property: JsonPropertyName("payload")] string Payload,
+    [property: JsonPropertyName("sig")] string Sig)
+{
+}
+
 public sealed record ArcMachineBinding(
     string MachineFingerprintSha256,
     string InstallIdSha256)

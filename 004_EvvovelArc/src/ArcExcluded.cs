@@ -283,4 +283,13 @@ public sealed class ArcContentKeyStore
         var chars = value.Select(c => char.IsLetterOrDigit(c) || c is '-' or '.' or '_' ? c : '-').ToArray();
         return new string(chars) is { Length: > 0 } safe ? safe : "content";
     }
+
+    /// <summary>A single package key file (schema evvovel.arc.package-key/1).</summary>
+    private sealed record PackageKeyFile(
+        [property: System.Text.Json.Serialization.JsonPropertyName("schema")] string Schema,
+        [property: System.Text.Json.Serialization.JsonPropertyName("package_id")] string PackageId,
+        [property: System.Text.Json.Serialization.JsonPropertyName("content_id")] string ContentId,
+        [property: System.Text.Json.Serialization.JsonPropertyName("key_id")] string KeyId,
+        [property: System.Text.Json.Serialization.JsonPropertyName("alg")] string Alg,
+        [property: System.Text.Json.Serialization.JsonPropertyName("key_b64")] string KeyB64);
 }

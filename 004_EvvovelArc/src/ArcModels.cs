@@ -3,7 +3,7 @@ using System.Text.Json.Serialization;
 namespace Evvovel.Arc;
 
 /// <summary>Envelope for the result of an Arc API call.</summary>
-public sealed record ArcResult<T>(T? Value, ArcError? Error, string RequestId = "", int? HttpStatus = null)
+public sealed record ArcResult<T>(T? Value, ArcError? Error = null, string RequestId = "", int? HttpStatus = null)
 {
     /// <summary>
     /// Success depends only on Error being null. Value may still be null and HttpStatus is never

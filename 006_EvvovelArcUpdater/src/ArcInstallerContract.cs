@@ -107,6 +107,27 @@ public static class ArcUpdatePaths
 {
 	private static readonly string[] ReservedRoots = [".arc-staging", ".arc-backup"];
 
+	/// <summary>
+	/// Paths that differ only in case name one file on Windows and macOS, so they collide on every
+	/// platform; NormalizeRelative already folds Unicode spellings to NFC.
+	/// </summary>
+	public static readonly StringComparer CollisionComparer = StringComparer.OrdinalIgnoreCase;
+
+	/// <summary>
+	/// Records the spelling of the path and of each folder above it in spellings (which compares
+	/// with CollisionComparer). The same spelling again is fine; another spelling throws errorCode.
+	/// </summary>
+	public static void RegisterPathSpelling(Dictionary<string, string> spellings, string path, string errorCode)
+	{
+		string[] segments = path.Split('/');
+		for (int count = 1; count <= segments.Length; count++)
+		{
+			string spelling = string.Join('/', segments.Take(count));
+			if (!spellings.TryAdd(spelling, spelling) && !string.Equals(spellings[spelling], spelling, StringComparison.Ordinal))
+				throw new ArcUpdateException(errorCode, $"Kollidierende Schreibweisen: {spellings[spelling]} und {spelling}");
+		}
+	}
+
 	public static string NormalizeRelative(string value, bool allowCurrentDirectory = false)
 	{
 		// NFC gives precomposed and decomposed spellings of a name the same string.
