@@ -33,7 +33,7 @@ public sealed class App : Application
                     desktop.MainWindow = new PlaytestingUninstallWindow(uninstallManager, app, new UpdaterTextCatalog(language));
                 }
                 else if (!options.UseEmbeddedPlaytestingDefault && UpdaterRuntimeConfigurationDetector.Detect(options.ConfigPath) ==
-                         UpdaterRuntimeMode.Local)
+                         UpdaterRuntimeConfigurationKind.LocalFixture)
                 {
                     var coordinator = new ArcLocalUpdaterCoordinator(ArcUpdaterRuntimeConfiguration.Load(options.ConfigPath));
                     desktop.MainWindow = new UpdaterWindow(new UpdaterViewModel(coordinator), true);
@@ -68,10 +68,10 @@ public sealed class App : Application
                         client,
                         sessions,
                         resolver,
-                        isolatedStatus: true,
+                        initializeOnOpen: true,
                         language,
                         allowLocalLibrary: allowLocalLibrary,
-                        selfUpdateController: options.UseEmbeddedPlaytestingDefault
+                        appUpdateController: options.UseEmbeddedPlaytestingDefault
                             ? new PlaytestingAppUpdateController(
                                 configuration,
                                 () => desktop.Shutdown(0),

@@ -66,10 +66,10 @@ public sealed class ArcLocalUpdaterCoordinator : IArcUpdaterCoordinator
             context.Manifest,
             context.State,
             context.Slot,
-            new ArcUpdatePlanOptions(ResetCustomizations: true));
+            new ArcUpdatePlanOptions(RestoreCustomizations: true));
         // Removals and unchanged items are not counted, so a reset that only keeps or deletes
         // files reports zero and applies nothing.
-        int restoredFiles = plan.Items.Count(item => item.Action is ArcUpdateAction.Download or ArcUpdateAction.ReplaceFile or ArcUpdateAction.CreateDirectory);
+        int restoredFiles = plan.Items.Count(item => item.Action is ArcUpdateAction.Install or ArcUpdateAction.Update);
         if (restoredFiles == 0)
             return new ArcUpdaterCustomizationResetOutcome(Snapshot(context), 0);
         ArcUpdateResult result = await new ArcUpdateEngine().ApplyAsync(
@@ -142,7 +142,7 @@ public sealed class ArcLocalUpdaterCoordinator : IArcUpdaterCoordinator
     }
     private static ArcUpdaterSlotSnapshot Snapshot(CoordinatorContext context)
     {
-        bool needsChange = context.Plan.PathRenames.Count > 0 || context.Plan.Items.Any(item => item.Action is ArcUpdateAction.Download or ArcUpdateAction.ReplaceFile or ArcUpdateAction.CreateDirectory);
+        bool needsChange = context.Plan.PathRenames.Count > 0 || context.Plan.Items.Any(item => item.Action is ArcUpdateAction.Install or ArcUpdateAction.Update);
         bool targetChanged = context.State.Build != context.Manifest.Build || !string.Equals(context.State.Version, context.Manifest.Version, StringComparison.Ordinal);
         string entry = context.State.EntryPoint.Length == 0 ? "" : ArcUpdatePaths.Resolve(context.Slot.InstallDirectory, context.State.EntryPoint);
         string workingDirectory = context.Manifest.Launcher.WorkingDirectory == "."
@@ -179,7 +179,7 @@ public sealed class ArcLocalUpdaterCoordinator : IArcUpdaterCoordinator
             needsChange && !context.Plan.HasBlockingConflicts,
             verified,
             context.Plan.DownloadBytes,
-            context.Plan.Items.Where(item => item.Action != ArcUpdateAction.Unchanged)
+            context.Plan.Items.Where(item => item.Action != ArcUpdateAction.Keep)
                 .Select(item => new ArcUpdaterPlanLine(item.Path, item.Action, item.Reason)).ToArray(),
             new[] { new ArcUpdaterVersionChoice(context.Manifest.Build, context.Manifest.Version, context.Manifest.Build, true, false, DateTimeOffset.MinValue) },
             context.Manifest.Build,

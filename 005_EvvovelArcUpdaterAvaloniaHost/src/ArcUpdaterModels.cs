@@ -1,5 +1,4 @@
 using Evvovel.Arc.Updater;
-using Evvovel.Arc.Updater.Contracts;
 
 namespace Evvovel.Arc.Updater.AvaloniaHost;
 

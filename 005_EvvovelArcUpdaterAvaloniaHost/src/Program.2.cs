@@ -40,7 +40,7 @@ internal static class Program
                     _ = PlaytestingUpdaterConfiguration.ProductionDefault();
                 }
                 else if (UpdaterRuntimeConfigurationDetector.Detect(options.ConfigPath) ==
-                    UpdaterRuntimeConfigurationKind.SelfUpdate)
+                    UpdaterRuntimeConfigurationKind.LocalFixture)
                 {
                     _ = new ArcLocalUpdaterCoordinator(
                         ArcUpdaterRuntimeConfiguration.Load(options.ConfigPath));

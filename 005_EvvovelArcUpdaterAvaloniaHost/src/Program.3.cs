@@ -1,7 +1,6 @@
 using System.Diagnostics;
 using System.Text.RegularExpressions;
 using Evvovel.Arc.Activation;
-using Evvovel.Arc.Activation.Host;
 using Evvovel.Arc.Updater.Playtesting;
 using Avalonia;
 using Avalonia.Automation;
@@ -107,7 +106,7 @@ public sealed class UpdaterTrailerPlayerApplication : Application
         try
         {
             Trace("browser-initialize");
-            var adapter = WebViewAdapterInfo.GetAdapterInfo(OperatingSystem.IsWindows() ? WebViewAdapterType.Windows : OperatingSystem.IsMacOS() ? WebViewAdapterType.MacOS : WebViewAdapterType.Linux);
+            var adapter = WebViewAdapterInfo.GetAdapterInfo(OperatingSystem.IsWindows() ? WebViewAdapterType.WebView2 : OperatingSystem.IsMacOS() ? WebViewAdapterType.WkWebView : WebViewAdapterType.WebKitGtk);
             if (!adapter.IsInstalled || !adapter.IsSupported) throw new InvalidOperationException("Trailer runtime unavailable.");
             var document = UpdaterTrailerDocument.Create(new Uri(request.Origin), request.Trailers, texts, request.Index);
             view = new NativeWebView { Background = new SolidColorBrush(Color.Parse("#0E1A27")), HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Stretch, VerticalAlignment = Avalonia.Layout.VerticalAlignment.Stretch };
