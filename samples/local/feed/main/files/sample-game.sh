@@ -1,0 +1,2 @@
+#!/bin/sh
+echo "Sample Game 1.2.0"
