@@ -13,6 +13,7 @@ public sealed class UpdaterViewModel : INotifyPropertyChanged, IArcUpdateObserve
     private readonly Dictionary<string, ArcUpdaterSlotSnapshot> snapshots = new(StringComparer.OrdinalIgnoreCase);
     private readonly HashSet<string> failedInspections = new(StringComparer.OrdinalIgnoreCase);
     private string selectedId = "";
+    private bool inspectionFailed;
 
     public UpdaterViewModel(IArcUpdaterCoordinator coordinator)
         : this(coordinator, new UpdaterTextCatalog(CultureInfo.CurrentUICulture.Name))
@@ -264,6 +265,7 @@ public sealed class UpdaterViewModel : INotifyPropertyChanged, IArcUpdateObserve
             // offered; the list marks it as failed.
             snapshots.Remove(slot);
             failedInspections.Add(slot);
+            inspectionFailed = true;
             throw;
         }
     }
@@ -283,6 +285,7 @@ public sealed class UpdaterViewModel : INotifyPropertyChanged, IArcUpdateObserve
     {
         if (IsBusy) return;
         IsBusy = true;
+        inspectionFailed = false;
         ClearError();
         Activity = T(activityKey);
         Notify();
@@ -296,8 +299,9 @@ public sealed class UpdaterViewModel : INotifyPropertyChanged, IArcUpdateObserve
         catch (Exception exception)
         {
             ErrorCode = ErrorCodeOf(exception);
-            ErrorTitleKey = failedTitleKey;
-            ErrorMessage = T(MessageKey(failedTitleKey, ErrorCode));
+            // Whatever step ran, a slot that could not be inspected is reported as such.
+            ErrorTitleKey = inspectionFailed ? "status.inspection_failed.title" : failedTitleKey;
+            ErrorMessage = T(MessageKey(ErrorTitleKey, ErrorCode));
             Activity = "";
         }
         finally

@@ -199,15 +199,8 @@ public sealed class UpdaterWindow : UpdaterWindowBase
         });
         var accountPanel = new StackPanel { Spacing = 4, VerticalAlignment = VerticalAlignment.Top, Children = { account, accountDetail } };
         AutomationProperties.SetName(account, T("account.accessibility"));
-        var accountSnapshot = viewModel.Coordinator.Account;
-        // The local mode signs nobody in, so it names itself instead of an account.
-        account.Text = accountSnapshot is null ? T("account.local")
-            : accountSnapshot.DisplayName.Length > 0 ? accountSnapshot.DisplayName : accountSnapshot.Username;
-        accountDetail.Text = accountSnapshot is null ? T("account.local_access")
-            : accountSnapshot.AuthType == "arc" ? T("account.arc_access") : accountSnapshot.Username;
         ConfigureButton(LogoutButton, T("action.logout"), false);
         LogoutButton.HorizontalAlignment = HorizontalAlignment.Right;
-        LogoutButton.IsVisible = viewModel.Coordinator.CanLogout;
         LogoutButton.Click += async (_, _) => await viewModel.LogoutAsync(lifetime.Token);
         accountPanel.Children.Add(LogoutButton);
         Grid.SetColumn(accountPanel, 1);
@@ -475,6 +468,7 @@ public sealed class UpdaterWindow : UpdaterWindowBase
             RefreshSlots();
             var selected = viewModel.Selected;
             var busy = viewModel.IsBusy;
+            RefreshAccount();
             slotTitle.Text = selected?.DisplayName ?? "";
             var accessKey = "access." + (selected?.AccessKind ?? "");
             access.IsVisible = selected is { AccessKind.Length: > 0 } && UpdaterTextCatalog.Keys.Contains(accessKey, StringComparer.Ordinal);
@@ -484,6 +478,9 @@ public sealed class UpdaterWindow : UpdaterWindowBase
             statusTitle.Text = T(titleKey);
             statusMessage.Text = messageKey.Length == 0 ? "" : T(messageKey);
             statusMessage.IsVisible = messageKey.Length > 0;
+            // A slot that could not be inspected has no phase to tell; the error card explains it.
+            statusTitle.IsVisible = !(selected is not null && viewModel.InspectionFailed(selected.Id));
+            statusMessage.IsVisible &= statusTitle.IsVisible;
             installedVersion.Text = T("version.installed") + ": " +
                 (selected is { InstalledVersion.Length: > 0 } ? selected.InstalledVersion : T("installation.not_installed"));
             availableVersion.Text = T("version.available") + ": " + (selected?.AvailableVersion ?? "");
@@ -540,6 +537,19 @@ public sealed class UpdaterWindow : UpdaterWindowBase
         {
             refreshing = false;
         }
+    }
+
+    /// <summary>The account can change with PrepareAsync and LogoutAsync, so it is read on each refresh.</summary>
+    private void RefreshAccount()
+    {
+        var accountSnapshot = viewModel.Coordinator.Account;
+        // The local mode signs nobody in, so it names itself instead of an account.
+        account.Text = accountSnapshot is null ? T("account.local")
+            : accountSnapshot.DisplayName.Length > 0 ? accountSnapshot.DisplayName : accountSnapshot.Username;
+        accountDetail.Text = accountSnapshot is null ? T("account.local_access")
+            : accountSnapshot.AuthType == "arc" ? T("account.arc_access") : accountSnapshot.Username;
+        account.IsVisible = accountDetail.IsVisible = accountSnapshot is not null || !viewModel.Coordinator.CanLogout;
+        LogoutButton.IsVisible = viewModel.Coordinator.CanLogout;
     }
 
     private void RefreshSlots()
