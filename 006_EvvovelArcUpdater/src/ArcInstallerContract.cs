@@ -13,6 +13,11 @@ public sealed record ArcUpdatePlan(
 {
 	public IReadOnlyList<ArcUpdateCustomization> Customizations { get; init; } = [];
 	/// <summary>
+	/// Case-only renames of installed files and folders to the manifest's spelling, parents before
+	/// children; the engine applies them before it writes any file.
+	/// </summary>
+	public IReadOnlyList<ArcUpdatePathRename> PathRenames { get; init; } = [];
+	/// <summary>
 	/// FreezeSubtree only counts as a conflict when no earlier build is recorded (Build &lt;= 0).
 	/// </summary>
 	public bool HasConflicts => Items.Any(item => item.Action == ArcUpdateAction.PreserveModified)

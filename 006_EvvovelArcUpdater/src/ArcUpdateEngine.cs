@@ -28,6 +28,7 @@ public sealed class ArcUpdateEngine
         // in case-insensitive order.
         var mutations = plan.Items.Where(item => item.Action is ArcUpdateAction.Update or ArcUpdateAction.Install or ArcUpdateAction.Delete).OrderBy(item => item.TargetFile?.Executable == true ? 1 : 0).ThenBy(item => item.Path, StringComparer.OrdinalIgnoreCase).ToArray();
         var applied = new List<AppliedMutation>();
+        var renamed = new List<ArcUpdatePathRename>();
         var backupCreated = false;
         try
         {
@@ -52,6 +53,15 @@ public sealed class ArcUpdateEngine
                 // Size is compared before hashing, so a wrong-length download skips the hash.
                 if (fileInfo.Length != file.Size || !Sha256File(stagingPath).Equals(file.Sha256, StringComparison.OrdinalIgnoreCase))
                     throw new ArcUpdateException("ARC_ERR_FILE_HASH_MISMATCH", "Hash oder Größe stimmt nicht: " + file.Path);
+            }
+            // Case-only renames run after every download verified and before any file is written,
+            // so the mutations below land on the manifest's spelling. The temporary name lies in
+            // this run's staging folder, which is removed at the end.
+            foreach (var rename in plan.PathRenames)
+            {
+                cancellationToken.ThrowIfCancellationRequested();
+                ArcUpdatePathRepairs.Move(plan.InstallDirectory, rename, Path.Combine(stagingDirectory, Guid.NewGuid().ToString("N") + ".rename"));
+                renamed.Add(rename);
             }
             for (var index = 0; index < mutations.Length; index++)
             {
@@ -100,6 +110,12 @@ public sealed class ArcUpdateEngine
             // Cancellation lands here too and is wrapped as ARC_ERR_UPDATE_APPLY_FAILED after
             // rollback.
             var rollbackErrors = Rollback(applied);
+            // Renames are undone after the files were restored, children before their folders.
+            foreach (var rename in Enumerable.Reverse(renamed))
+            {
+                try { ArcUpdatePathRepairs.Move(plan.InstallDirectory, rename, Path.Combine(stagingDirectory, Guid.NewGuid().ToString("N") + ".rename"), reverse: true); }
+                catch (Exception undo) { rollbackErrors.Add(rename.Target + ": " + undo.Message); }
+            }
             if (rollbackErrors.Count > 0)
                 throw new ArcUpdateException("ARC_ERR_UPDATE_ROLLBACK_FAILED", "Das Update schlug fehl und mindestens eine Datei konnte nicht automatisch wiederhergestellt werden: " + string.Join("; ", rollbackErrors), error);
             // Keeps the original code, such as a hash mismatch, instead of the generic apply

@@ -25,6 +25,17 @@ public sealed class ArcUpdatePlanner
         // Local case collisions are refused up front, because the case-insensitive dictionaries
         // below would otherwise merge two distinct files into one entry.
         ValidateLocalCaseCollisions(installDirectory, manifest);
+        // An installed file or folder whose spelling differs from the manifest's only in case is
+        // renamed rather than written a second time; until then it is hashed where it lies.
+        var pathRenames = new Dictionary<string, ArcUpdatePathRename>(ArcUpdatePaths.CollisionComparer);
+        var localPaths = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+        foreach (var file in manifest.Files.Where(file => manifest.Launcher.Policy.IsManaged(file.Path)))
+        {
+            var existing = ExistingSpelling(installDirectory, file.Path);
+            if (file.Path.StartsWith(existing, StringComparison.Ordinal)) continue;
+            ArcUpdatePathRepairs.Add(pathRenames, existing, file.Path);
+            if (existing.Length == file.Path.Length) localPaths[file.Path] = existing;
+        }
 
         // ToDictionary throws on manifest paths that differ only in case.
         var manifestByPath = manifest.Files.ToDictionary(static file => file.Path, StringComparer.OrdinalIgnoreCase);
@@ -74,7 +85,7 @@ public sealed class ArcUpdatePlanner
                 continue;
             }
 
-            var target = ArcUpdatePaths.Resolve(installDirectory, file.Path);
+            var target = ArcUpdatePaths.Resolve(installDirectory, localPaths.GetValueOrDefault(file.Path, file.Path));
             // A directory standing where a file must go cannot be replaced, so planning stops here
             // instead of failing halfway through applying.
             if (Directory.Exists(target))
@@ -251,7 +262,10 @@ public sealed class ArcUpdatePlanner
             .GroupBy(static item => item.Path, StringComparer.OrdinalIgnoreCase)
             .Select(static group => group.First())
             .OrderBy(static item => item.Path, StringComparer.OrdinalIgnoreCase)
-            .ToArray()
+            .ToArray(),
+            // Fewer separators first, so a folder is renamed before the entries planned under its
+            // new spelling.
+            PathRenames = pathRenames.Values.OrderBy(static rename => rename.Target.Count(static c => c == '/')).ToArray()
         };
     }
 
@@ -418,15 +432,26 @@ public sealed class ArcUpdatePlanner
 
             observed[normalized] = normalized;
         }
+    }
 
-        foreach (var file in manifest.Files)
+    /// <summary>
+    /// The installed spelling of the longest existing prefix of path, found through the directory
+    /// listing so that a case-sensitive file system finds it too; "" when nothing exists.
+    /// </summary>
+    private static string ExistingSpelling(string installDirectory, string path)
+    {
+        var current = installDirectory;
+        var found = new List<string>();
+        foreach (var segment in path.Split('/'))
         {
-            // Only managed manifest paths are checked, because unmanaged ones are never written.
-            if (manifest.Launcher.Policy.IsManaged(file.Path) && observed.TryGetValue(file.Path, out var existing) && !existing.Equals(file.Path, StringComparison.Ordinal))
-            {
-                throw new ArcUpdateException("ARC_ERR_LOCAL_CASE_COLLISION", "Lokaler Pfad kollidiert mit dem Manifest: " + existing + ", " + file.Path);
-            }
+            var match = Directory.Exists(current)
+                ? Directory.EnumerateFileSystemEntries(current).Select(Path.GetFileName).FirstOrDefault(name => ArcUpdatePaths.CollisionComparer.Equals(name, segment))
+                : null;
+            if (match is null) break;
+            found.Add(match);
+            current = Path.Combine(current, match);
         }
+        return string.Join('/', found);
     }
 
     private static IEnumerable<string> EnumerateFilesSafely(string installDirectory, string directory, ArcUpdatePolicy policy)
