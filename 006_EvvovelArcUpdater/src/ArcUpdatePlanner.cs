@@ -33,7 +33,9 @@ public sealed class ArcUpdatePlanner
         {
             var existing = ExistingSpelling(installDirectory, file.Path);
             if (file.Path.StartsWith(existing, StringComparison.Ordinal)) continue;
-            ArcUpdatePathRepairs.Add(pathRenames, existing, file.Path);
+            // The part not yet installed keeps the manifest's spelling, so Add sees a whole path
+            // and marks every renamed segment above the file as a folder.
+            ArcUpdatePathRepairs.Add(pathRenames, existing + file.Path[existing.Length..], file.Path);
             if (existing.Length == file.Path.Length) localPaths[file.Path] = existing;
         }
 
