@@ -51,7 +51,7 @@ public sealed class ArcContentPackTests : IDisposable
             // The last byte belongs to the chunk's authentication tag.
             case "chunk": bytes[^1] ^= 1; break;
             // The header's ids are bound into the associated data of the index.
-            case "header": bytes = Encoding.UTF8.GetBytes(Encoding.UTF8.GetString(bytes).Replace("\"k1\"", "\"k2\"")); break;
+            case "header": bytes[bytes.AsSpan().IndexOf("\"k1\""u8) + 2] = (byte)'2'; break;
             case "magic": bytes[0] = (byte)'X'; break;
         }
         File.WriteAllBytes(path, bytes);
