@@ -188,12 +188,12 @@ public sealed class PlaytestingLauncherSessionManager
                 configuration.EffectiveProductId,
                 PlaytestingUpdaterConfiguration.DefaultChannel,
                 cancellationToken);
-            refreshed = await client.RefreshArcAsync(current.Session, credential.Token, cancellationToken);
+            refreshed = await client.RefreshArcAsync(current.Session, credential.License, credential.Machine, cancellationToken);
         }
 
         // Product and channel carry over from the stored session, since the refreshed session does
         // not contain them.
-        var next = new PlaytestingStoredSession(refreshed, current.Product, current.Channel);
+        var next = new PlaytestingStoredSession(refreshed, current.ArcProduct, current.ArcChannel);
         await store.SaveAsync(next, cancellationToken);
         current = next;
         return current.Session;
