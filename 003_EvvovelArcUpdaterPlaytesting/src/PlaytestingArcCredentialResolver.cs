@@ -45,7 +45,10 @@ public sealed class PlaytestingArcCredentialResolver(PlaytestingUpdaterConfigura
         return null;
     }
 
-    /// <summary>The binding ARC activates against; the same install id the activation window uses.</summary>
+    /// <summary>
+    /// The binding ARC activates against and FindAsync checks: this machine's id, and an install id
+    /// kept with the product's licences in the updater's state.
+    /// </summary>
     public ArcMachineBinding Machine(PlaytestingArcProfile profile) => Machine(profile.Product);
 
     public string LicenseDirectory(PlaytestingArcProfile profile) => LicenseDirectory(profile.Product);
@@ -53,7 +56,8 @@ public sealed class PlaytestingArcCredentialResolver(PlaytestingUpdaterConfigura
     public string ContentKeyDirectory(PlaytestingArcProfile profile) =>
         Path.Combine(ProductDirectory(profile.Product), "content-keys");
 
-    private static ArcMachineBinding Machine(string product) => ArcMachine.CurrentBinding(product);
+    private ArcMachineBinding Machine(string product) =>
+        ArcMachine.CurrentBinding(product, Path.Combine(ProductDirectory(product), "install.id"));
 
     private string LicenseDirectory(string product) => Path.Combine(ProductDirectory(product), "licenses");
 
