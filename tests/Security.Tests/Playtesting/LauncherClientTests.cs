@@ -30,7 +30,7 @@ internal sealed class LauncherStandIn : IAsyncDisposable
         var root = Directory.CreateTempSubdirectory("launcher-").FullName;
         var server = await LauncherServer.StartAsync([
             "--urls", "http://127.0.0.1:0", "--account", Account, "--password", Password,
-            "--data", Path.Combine(root, "data"), .. extra]);
+            "--data", Path.Combine(root, "data"), "--Logging:LogLevel:Default", "Warning", .. extra]);
         var configPath = Path.Combine(root, "playtesting_updater_runtime.json");
         await File.WriteAllTextAsync(configPath, JsonSerializer.Serialize(new Dictionary<string, object>
         {
@@ -120,7 +120,7 @@ public sealed class LauncherClientTests
 
         var waiting = client.WaitForDeviceAuthorizationAsync(device, polling => progress.Add(polling.Kind), Ct);
         // The first poll finds it pending; then the user confirms the code on the page.
-        while (progress.Count == 0) await Task.Delay(50, Ct);
+        while (progress.Count == 0 && !waiting.IsCompleted) await Task.Delay(50, Ct);
         await Decide(page, device.UserCode, "approve");
         var session = await waiting;
 

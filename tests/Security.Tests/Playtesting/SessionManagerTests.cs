@@ -17,6 +17,9 @@ public sealed class SessionManagerTests
         var signedIn = await client.SignInAsync(LauncherStandIn.Account, LauncherStandIn.Password,
             configuration.EffectiveDeviceName, configuration.Platform, configuration.ClientVersion, Ct);
         await sessions.UseAccountSessionAsync(signedIn, Ct);
+        // No per-user protection on Linux: the file is kept plain, readable by its owner only.
+        if (!OperatingSystem.IsWindows())
+            Assert.Equal(UnixFileMode.UserRead | UnixFileMode.UserWrite, File.GetUnixFileMode(configuration.SessionPath));
 
         var (client2, restarted) = standIn.Start();
         using var _client2 = client2;
