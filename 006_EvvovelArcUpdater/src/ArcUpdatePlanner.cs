@@ -29,9 +29,10 @@ public sealed class ArcUpdatePlanner
         // renamed rather than written a second time; until then it is hashed where it lies.
         var pathRenames = new Dictionary<string, ArcUpdatePathRename>(ArcUpdatePaths.CollisionComparer);
         var localPaths = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+        var listings = new Dictionary<string, Dictionary<string, string>>(StringComparer.Ordinal);
         foreach (var file in manifest.Files.Where(file => manifest.Launcher.Policy.IsManaged(file.Path)))
         {
-            var existing = ExistingSpelling(installDirectory, file.Path);
+            var existing = ExistingSpelling(installDirectory, file.Path, listings);
             if (file.Path.StartsWith(existing, StringComparison.Ordinal)) continue;
             // The part not yet installed keeps the manifest's spelling, so Add sees a whole path
             // and marks every renamed segment above the file as a folder.
@@ -438,18 +439,23 @@ public sealed class ArcUpdatePlanner
 
     /// <summary>
     /// The installed spelling of the longest existing prefix of path, found through the directory
-    /// listing so that a case-sensitive file system finds it too; "" when nothing exists.
+    /// listing so that a case-sensitive file system finds it too; "" when nothing exists. Each
+    /// folder is listed once per plan, since many manifest files share a folder.
     /// </summary>
-    private static string ExistingSpelling(string installDirectory, string path)
+    private static string ExistingSpelling(string installDirectory, string path, Dictionary<string, Dictionary<string, string>> listings)
     {
         var current = installDirectory;
         var found = new List<string>();
         foreach (var segment in path.Split('/'))
         {
-            var match = Directory.Exists(current)
-                ? Directory.EnumerateFileSystemEntries(current).Select(Path.GetFileName).FirstOrDefault(name => ArcUpdatePaths.CollisionComparer.Equals(name, segment))
-                : null;
-            if (match is null) break;
+            if (!listings.TryGetValue(current, out var names))
+            {
+                names = new Dictionary<string, string>(ArcUpdatePaths.CollisionComparer);
+                if (Directory.Exists(current))
+                    foreach (var entry in Directory.EnumerateFileSystemEntries(current)) names.TryAdd(Path.GetFileName(entry), Path.GetFileName(entry));
+                listings[current] = names;
+            }
+            if (!names.TryGetValue(segment, out var match)) break;
             found.Add(match);
             current = Path.Combine(current, match);
         }
