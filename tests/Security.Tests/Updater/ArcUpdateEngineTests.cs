@@ -83,17 +83,20 @@ public sealed class ArcUpdateEngineTests : IDisposable
         Assert.Equal(3, state.BaselineSha256.Count);
     }
 
-    [Fact]
-    public async Task RepairsADeletedFile()
+    [Theory]
+    [InlineData(ArcUpdatePolicyMode.ReplaceIfUnmodified, ArcUpdateAction.Install, "missing", true)]
+    // A preserved file the user deleted stays deleted.
+    [InlineData(ArcUpdatePolicyMode.Preserve, ArcUpdateAction.Preserve, "preserve_missing", false)]
+    public async Task RepairsADeletedFileUnlessItIsPreserved(ArcUpdatePolicyMode mode, ArcUpdateAction action, string reason, bool restored)
     {
-        var manifest = slot.Build(1, files: [("data/a.txt", "a")]);
+        var manifest = slot.Build(1, Rule("data/**", mode), files: [("data/a.txt", "a")]);
         await slot.Deploy(manifest);
         File.Delete(Path.Combine(slot.Install, "data/a.txt"));
 
         var plan = slot.Plan(manifest);
-        Assert.Contains(plan.Items, item => item is { Path: "data/a.txt", Action: ArcUpdateAction.Install, Reason: "missing" });
+        Assert.Equal((action, reason), plan.Items.Where(item => item.Path == "data/a.txt").Select(item => (item.Action, item.Reason)).Single());
         await slot.Apply(plan);
-        Assert.Equal("a", slot.Read("data/a.txt"));
+        Assert.Equal(restored, File.Exists(Path.Combine(slot.Install, "data/a.txt")));
     }
 
     [Theory]
