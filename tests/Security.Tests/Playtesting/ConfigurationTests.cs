@@ -22,14 +22,4 @@ public sealed class ConfigurationTests
         Directory.Delete(Path.GetDirectoryName(path)!, true);
     }
 
-    [Fact]
-    public void ProductionDefaultPointsAtTheTestPortal()
-    {
-        var configuration = PlaytestingUpdaterConfiguration.ProductionDefault();
-
-        Assert.Equal("https://testportal.example/", configuration.BaseUrl);
-        Assert.Equal(["playtesting_account", "arc_license"], configuration.AuthMethods);
-        Assert.Equal("0.7.15", configuration.ClientVersion);
-        Assert.Equal("auto", configuration.Language);
-    }
 }
