@@ -21,5 +21,4 @@ public sealed class ConfigurationTests
         Assert.StartsWith(code, error.Message);
         Directory.Delete(Path.GetDirectoryName(path)!, true);
     }
-
 }
