@@ -168,7 +168,18 @@ public sealed class UpdaterViewModel : INotifyPropertyChanged, IArcUpdateObserve
         var slot = selectedId;
         return RunAsync("status.folder_failed.title", "activity.path_checking", async () =>
         {
-            Store(await Coordinator.ChangeInstallDirectoryAsync(slot, directory, cancellationToken));
+            try
+            {
+                Store(await Coordinator.ChangeInstallDirectoryAsync(slot, directory, cancellationToken));
+            }
+            catch (Exception) when (!cancellationToken.IsCancellationRequested &&
+                string.Equals(Coordinator.DescribeSlot(slot).InstallDirectory, Path.GetFullPath(directory), StringComparison.Ordinal))
+            {
+                // The coordinator took the folder and then failed inspecting the slot there, so
+                // the failure is the inspection's, not the folder change's.
+                MarkInspectionFailed(slot);
+                throw;
+            }
             Activity = T("activity.path_saved");
         });
     }
@@ -261,13 +272,20 @@ public sealed class UpdaterViewModel : INotifyPropertyChanged, IArcUpdateObserve
         }
         catch (Exception) when (!cancellationToken.IsCancellationRequested)
         {
-            // A slot that cannot be inspected loses its old snapshot, so no stale action stays
-            // offered; the list marks it as failed.
-            snapshots.Remove(slot);
-            failedInspections.Add(slot);
-            inspectionFailed = true;
+            MarkInspectionFailed(slot);
             throw;
         }
+    }
+
+    /// <summary>
+    /// A slot that cannot be inspected loses its old snapshot, so no stale action stays offered;
+    /// the list marks it as failed.
+    /// </summary>
+    private void MarkInspectionFailed(string slot)
+    {
+        snapshots.Remove(slot);
+        failedInspections.Add(slot);
+        inspectionFailed = true;
     }
 
     private void Store(ArcUpdaterSlotSnapshot snapshot)

@@ -77,6 +77,8 @@ public sealed class UpdaterWindowTests : IDisposable
 
         Assert.Equal(chosen, ArcSlotLayout.Load(sample.LayoutPath).RequireSlot("main").InstallDirectory);
         Assert.Equal(chosen, window.InstallDirectoryBlock.Text);
+        // The sample's manifest still refuses, and that is the inspection's failure, not the folder's.
+        Assert.Equal("status.inspection_failed.title", window.ViewModel.ErrorTitleKey);
     }
 
     [AvaloniaFact]
