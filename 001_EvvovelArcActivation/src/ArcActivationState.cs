@@ -17,3 +17,42 @@ public sealed record ArcActivationEntitlementState(
     string ReasonCode = "",
     string? RequestId = "",
     DateTimeOffset? ChangedAt = null);
+
+/// <summary>
+/// Where the activation flow stands. The busy states are Verifying, Submitting and
+/// ConflictChecking; LicenseReady and Refreshing count as ready.
+/// </summary>
+public enum ArcActivationState
+{
+    Initializing,
+    CodeEntry,
+    ExistingLicenseDetected,
+    ConflictChecking,
+    Submitting,
+    Verifying,
+    Succeeded,
+    Continued,
+    LicenseReady,
+    Refreshing,
+    Invalid,
+    Denied,
+    Conflict,
+    Revoked,
+    Offline,
+    TimedOut,
+    ServiceUnavailable,
+    StatusCheckFailed,
+    Failed,
+    Cancelled
+}
+
+/// <summary>
+/// What the server last said about the entitlement, apart from whether a licence is stored.
+/// </summary>
+public enum ArcActivationEntitlementDisposition
+{
+    Unknown,
+    Active,
+    Denied,
+    Revoked
+}

@@ -8,7 +8,7 @@ namespace Evvovel.Arc.Activation;
 
 public sealed record ArcConsumerConfiguration(
     [property: JsonPropertyName("schema")]
-    string Schema = ExpectedSchema,
+    string Schema = ArcConsumerConfiguration.ExpectedSchema,
     [property: JsonPropertyName("default_display_name")]
     string DefaultDisplayName = "Product",
     [property: JsonPropertyName("display_names")]

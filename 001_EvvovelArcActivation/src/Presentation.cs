@@ -1,6 +1,3 @@
-using Evvovel.Arc.Application;
-using Evvovel.Arc.Contracting;
-
 namespace Evvovel.Arc.Activation;
 
 public sealed record ArcActivationCodeInput(
