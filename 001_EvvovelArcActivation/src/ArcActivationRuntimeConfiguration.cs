@@ -31,8 +31,9 @@ public sealed record ArcActivationRuntimeConfiguration(
         JsonDocument document;
         try
         {
+            // ConfigureAwait(false): the host waits for this task on its UI thread during start.
             await using var stream = File.OpenRead(path);
-            document = await JsonDocument.ParseAsync(stream, new JsonDocumentOptions { MaxDepth = 16 }, cancellationToken);
+            document = await JsonDocument.ParseAsync(stream, new JsonDocumentOptions { MaxDepth = 16 }, cancellationToken).ConfigureAwait(false);
         }
         catch (JsonException)
         {
