@@ -2,6 +2,7 @@ namespace Evvovel.Arc.Updater.AvaloniaHost;
 
 using System.ComponentModel;
 using System.Globalization;
+using Evvovel.Arc.Updater.Playtesting;
 
 /// <summary>
 /// State behind UpdaterWindow: the coordinator's slots, the selected slot's latest snapshot, what
@@ -333,22 +334,28 @@ public sealed class UpdaterViewModel : INotifyPropertyChanged, IArcUpdateObserve
     }
 
     /// <summary>
-    /// The code a failed step shows: the update engine's own code, else the ARC_ERR_ code before
-    /// the first colon of the message; anything else becomes the generic start-failure code, so
-    /// no path or detail reaches the window.
+    /// The code a failed step shows: the launcher's snake_case code or the update engine's own
+    /// code, reduced as the login window reduces it; else the ARC_ERR_ code before the first colon
+    /// of the message; anything else becomes the generic start-failure code, so no path or detail
+    /// reaches the window.
     /// </summary>
     private static string ErrorCodeOf(Exception exception)
     {
-        var code = exception is ArcUpdateException arc
-            ? arc.Code
-            : (exception.Message ?? "").Split(':', StringSplitOptions.TrimEntries)[0];
+        if (((exception as PlaytestingLauncherException)?.Code ?? (exception as ArcUpdateException)?.Code) is { } known)
+            return new string(known.Where(character => char.IsAsciiLetterOrDigit(character) || character is '-' or '.' or '_').Take(80).ToArray());
+        var code = (exception.Message ?? "").Split(':', StringSplitOptions.TrimEntries)[0];
         return code.StartsWith("ARC_ERR_", StringComparison.Ordinal)
             ? new string(code.Where(character => char.IsAsciiLetterOrDigit(character) || character == '_').ToArray())
             : "ARC_ERR_UPDATER_START_FAILED";
     }
 
-    private static string MessageKey(string failedTitleKey, string code) => code switch
+    private static string MessageKey(string failedTitleKey, string code) => code.ToUpperInvariant() switch
     {
+        // Network and sign-in failures are told apart by their codes, as the login window does.
+        var upper when upper.Contains("NETWORK", StringComparison.Ordinal) || upper.Contains("HTTP", StringComparison.Ordinal)
+            || upper.Contains("TIMEOUT", StringComparison.Ordinal) => "error.network",
+        var upper when !upper.StartsWith("ARC_ERR_", StringComparison.Ordinal)
+            && (upper.Contains("SESSION", StringComparison.Ordinal) || upper.Contains("AUTH", StringComparison.Ordinal)) => "error.session",
         "ARC_ERR_SLOT_PATH_UNSAFE" or "ARC_ERR_SLOT_OVERLAP" => "error.path",
         "ARC_ERR_FILE_HASH_MISMATCH" or "ARC_ERR_POST_APPLY_VERIFICATION" => "error.integrity",
         _ => failedTitleKey switch
