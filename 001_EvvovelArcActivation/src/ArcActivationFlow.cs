@@ -73,7 +73,10 @@ public sealed class ArcActivationFlow : IDisposable
     /// </summary>
     public void UpdateCodeInput(string value)
     {
-        if (!AcceptsCode) return;
+        // The window writes the formatted code back into its box and may hear that write again;
+        // the echo is no new input and must not replace the status of what was typed (an invalid
+        // character, say, which formatting drops).
+        if (!AcceptsCode || string.Equals(value ?? "", input.Display, StringComparison.Ordinal)) return;
         input = ArcActivationCode.ParseInput(options.Product, value);
         ShowCodeEntry();
     }
