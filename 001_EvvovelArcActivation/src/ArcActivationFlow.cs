@@ -76,7 +76,7 @@ public sealed class ArcActivationFlow : IDisposable
         // The window writes the formatted code back into its box and may hear that write again;
         // the echo is no new input and must not replace the status of what was typed (an invalid
         // character, say, which formatting drops).
-        if (!AcceptsCode || string.Equals(value ?? "", input.Display, StringComparison.Ordinal)) return;
+        if (!AcceptsCode || string.Equals(value, input.Display, StringComparison.Ordinal)) return;
         input = ArcActivationCode.ParseInput(options.Product, value);
         ShowCodeEntry();
     }
