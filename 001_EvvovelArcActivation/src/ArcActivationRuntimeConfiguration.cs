@@ -68,7 +68,7 @@ public sealed record ArcActivationRuntimeConfiguration(
                 baseUrl,
                 Strings(root, "required_any_identifiers"),
                 !root.TryGetProperty("require_machine_binding", out var binding) || binding.ValueKind != JsonValueKind.False,
-                root.TryGetProperty("request_timeout_seconds", out var timeout) && timeout.TryGetInt32(out var seconds) ? TimeSpan.FromSeconds(seconds) : null,
+                Timeout(root),
                 Optional(root, "default_locale") ?? consumer?.DefaultLocale ?? "en-US",
                 root.TryGetProperty("allow_language_selection", out var languages) && languages.ValueKind == JsonValueKind.True,
                 consumer);
@@ -94,6 +94,14 @@ public sealed record ArcActivationRuntimeConfiguration(
     /// </summary>
     public ArcActivationTextCatalog CreateTextCatalog() =>
         new(AllowLanguageSelection || ConsumerConfiguration?.Locales is { Count: > 1 });
+
+    private static TimeSpan? Timeout(JsonElement root)
+    {
+        if (!root.TryGetProperty("request_timeout_seconds", out var value) || value.ValueKind == JsonValueKind.Null) return null;
+        return value.ValueKind == JsonValueKind.Number && value.TryGetInt32(out var seconds)
+            ? TimeSpan.FromSeconds(seconds)
+            : throw new InvalidDataException("ARC_ERR_ACTIVATION_CONFIG_INVALID");
+    }
 
     private static string Required(JsonElement root, string name) =>
         Optional(root, name) is { Length: > 0 } value && !string.IsNullOrWhiteSpace(value)

@@ -61,8 +61,6 @@ public sealed class ArcActivationTextCatalog
             : match.Value);
     }
 
-    public static IReadOnlyCollection<string> Keys => Texts[DefaultLocale].Keys.ToArray();
-
     private static IReadOnlyDictionary<string, IReadOnlyDictionary<string, string>> Parse()
     {
         var lines = Raw.Replace("\r", "").Split('\n', StringSplitOptions.RemoveEmptyEntries);

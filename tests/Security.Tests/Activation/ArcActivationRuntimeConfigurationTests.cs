@@ -43,6 +43,7 @@ public sealed class ArcActivationRuntimeConfigurationTests : IDisposable
     [InlineData("base_url", "ftp://127.0.0.1/", "ARC_ERR_ACTIVATION_CONFIG_BASE_URL_INVALID")]
     [InlineData("product", "Evvovel Sample", "ARC_ERR_ACTIVATION_FLOW_SCOPE_INVALID")]
     [InlineData("client_version", "", "ARC_ERR_ACTIVATION_CONFIG_INVALID")]
+    [InlineData("request_timeout_seconds", "15", "ARC_ERR_ACTIVATION_CONFIG_INVALID")]
     [InlineData("consumer.support_url", "http://support.example/", "ARC_ERR_ACTIVATION_CONFIG_SUPPORT_URL_INVALID")]
     [InlineData("consumer.schema", "evvovel.arc.consumer/2", "ARC_ERR_ACTIVATION_CONFIG_CONSUMER_INVALID")]
     [InlineData("consumer.locales", "de-DE", "ARC_ERR_ACTIVATION_CONFIG_LOCALES_INVALID")]
