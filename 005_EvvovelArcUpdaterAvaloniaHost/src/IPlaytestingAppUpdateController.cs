@@ -39,6 +39,9 @@ public enum PlaytestingAppUpdateState
     Downloading,
     Verifying,
     UpToDate,
+    // A newer version is offered but not prepared: its restart did not take, so it is checked
+    // again before it can be applied.
+    Available,
     Ready,
     Applying,
     Failed
