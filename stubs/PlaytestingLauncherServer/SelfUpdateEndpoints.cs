@@ -1,0 +1,57 @@
+// Stands in for the Playtesting launcher server's self-update release service: the release of
+// the updater for one platform and its archive. Both come from the data folder, one folder per
+// platform: self-update/<platform>/release.json (version, entry_point, size_bytes, sha256,
+// archive and, for macOS, signature_kind, apple_team_id, bundle_id) and the archive it names.
+// make-self-update-release.sh writes such a folder from a published updater.
+using System.Text.Json;
+using System.Text.Json.Nodes;
+using System.Text.RegularExpressions;
+
+namespace PlaytestingLauncherServer;
+
+public static class SelfUpdateEndpoints
+{
+    public static void MapSelfUpdateEndpoints(this IEndpointRouteBuilder app, string dataDirectory)
+    {
+        // GET api/v1/self-update/release?platform=linux-x64: 404 release_not_found when the folder
+        // holds no release for that platform.
+        app.MapGet("/api/v1/self-update/release", (HttpContext context, string? platform) =>
+        {
+            if (!TryReadRelease(dataDirectory, platform, out var release, out _))
+            {
+                return NotFound(context);
+            }
+            release.Remove("archive");
+            release["platform"] = platform;
+            // The archive is served by this same server, at the origin the client called.
+            release["download_url"] = $"{context.Request.Scheme}://{context.Request.Host}/api/v1/self-update/archive/{platform}";
+            return Results.Json(release);
+        });
+
+        app.MapGet("/api/v1/self-update/archive/{platform}", (HttpContext context, string platform) =>
+            TryReadRelease(dataDirectory, platform, out _, out var archive)
+                ? Results.File(archive, "application/zip")
+                : NotFound(context));
+    }
+
+    private static bool TryReadRelease(string dataDirectory, string? platform, out JsonObject release, out string archive)
+    {
+        release = new JsonObject();
+        archive = "";
+        // Only the platform tokens the updater knows name a folder, so the query cannot walk the
+        // file system.
+        if (platform is not ("windows-x64" or "macos-arm64" or "macos-x64" or "linux-x64" or "linux-arm64")) return false;
+        var folder = Path.Combine(Path.GetFullPath(dataDirectory), "self-update", platform);
+        var path = Path.Combine(folder, "release.json");
+        if (!File.Exists(path)) return false;
+        release = JsonNode.Parse(File.ReadAllText(path))?.AsObject() ?? new JsonObject();
+        var name = release["archive"]?.GetValue<string>() ?? "";
+        if (!Regex.IsMatch(name, @"^[A-Za-z0-9][A-Za-z0-9._-]*$")) return false;
+        archive = Path.Combine(folder, name);
+        return File.Exists(archive);
+    }
+
+    private static IResult NotFound(HttpContext context) => Results.Json(
+        new { error = new { code = "release_not_found", message = "No self-update release for this platform.", request_id = context.TraceIdentifier } },
+        statusCode: StatusCodes.Status404NotFound);
+}
