@@ -37,10 +37,8 @@ public sealed class PlaytestingSelfUpdateService : IDisposable
         this.disposeClient = disposeClient || client is null;
     }
 
-    private string Root => Path.Combine(
-        Path.GetDirectoryName(Path.GetFullPath(configuration.SelfUpdateHandshakeDirectory))
-            ?? throw Invalid("self_update_state_invalid"),
-        "self-update");
+    private string Root => Path.GetDirectoryName(Path.GetFullPath(configuration.SelfUpdateHandshakeDirectory))
+        ?? throw Invalid("self_update_state_invalid");
 
     private string ActivationPath => Path.Combine(Root, "activated.json");
 
@@ -222,9 +220,14 @@ public sealed class PlaytestingSelfUpdateService : IDisposable
             await using (var output = new FileStream(partial, FileMode.CreateNew, FileAccess.Write, FileShare.None, 80 * 1024, true))
             {
                 SetPrivate(partial, UnixFileMode.UserRead | UnixFileMode.UserWrite);
-                await client!.DownloadAsync(release.DownloadUrl, output, release.SizeBytes,
-                    new InlineProgress(completed => progress?.Report(
-                        new(PlaytestingSelfUpdateProgressKind.Downloading, completed, release.SizeBytes))),
+                await client!.DownloadAsync(new Uri(release.DownloadUrl, UriKind.RelativeOrAbsolute), output,
+                    new InlineProgress(completed =>
+                    {
+                        // A download that runs past the announced size is cut off at once rather
+                        // than written to the end and refused afterwards.
+                        if (completed > release.SizeBytes) throw Invalid("self_update_package_invalid");
+                        progress?.Report(new(PlaytestingSelfUpdateProgressKind.Downloading, completed, release.SizeBytes));
+                    }),
                     cancellationToken);
             }
             // Size first, then SHA-256: a wrong archive never takes the archive's place.

@@ -1,9 +1,8 @@
-// Stands in for the Playtesting launcher server's self-update release service: the release of
-// the updater for one platform and its archive. Both come from the data folder, one folder per
-// platform: self-update/<platform>/release.json (version, entry_point, size_bytes, sha256,
+// Part of the Playtesting launcher stand-in (see Program.cs). Stands in for the launcher server's
+// self-update release service: the release of the updater for one platform and its archive.
+// Both come from the data folder, one folder per platform: self-update/<platform>/release.json (version, entry_point, size_bytes, sha256,
 // archive and, for macOS, signature_kind, apple_team_id, bundle_id) and the archive it names.
 // make-self-update-release.sh writes such a folder from a published updater.
-using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
 
@@ -11,27 +10,27 @@ namespace PlaytestingLauncherServer;
 
 public static class SelfUpdateEndpoints
 {
-    public static void MapSelfUpdateEndpoints(this IEndpointRouteBuilder app, string dataDirectory)
+    public static void MapSelfUpdate(this WebApplication app)
     {
-        // GET api/v1/self-update/release?platform=linux-x64: 404 release_not_found when the folder
-        // holds no release for that platform.
-        app.MapGet("/api/v1/self-update/release", (HttpContext context, string? platform) =>
+        // GET api/launcher/v1/self-update/release?platform=linux-x64: 404 release_not_found when
+        // the data folder holds no release for that platform.
+        app.MapGet("/api/launcher/v1/self-update/release", (HttpContext context, LauncherServerOptions options, string? platform) =>
         {
-            if (!TryReadRelease(dataDirectory, platform, out var release, out _))
+            if (!TryReadRelease(options.DataDirectory, platform, out var release, out _))
             {
-                return NotFound(context);
+                return LauncherResults.Error(context, 404, "release_not_found", "No self-update release for this platform.");
             }
             release.Remove("archive");
             release["platform"] = platform;
-            // The archive is served by this same server, at the origin the client called.
-            release["download_url"] = $"{context.Request.Scheme}://{context.Request.Host}/api/v1/self-update/archive/{platform}";
+            // Relative, so the client fetches it from the same server it asked.
+            release["download_url"] = "api/launcher/v1/self-update/archive/" + platform;
             return Results.Json(release);
         });
 
-        app.MapGet("/api/v1/self-update/archive/{platform}", (HttpContext context, string platform) =>
-            TryReadRelease(dataDirectory, platform, out _, out var archive)
+        app.MapGet("/api/launcher/v1/self-update/archive/{platform}", (HttpContext context, LauncherServerOptions options, string platform) =>
+            TryReadRelease(options.DataDirectory, platform, out _, out var archive)
                 ? Results.File(archive, "application/zip")
-                : NotFound(context));
+                : LauncherResults.Error(context, 404, "release_not_found", "No self-update release for this platform."));
     }
 
     private static bool TryReadRelease(string dataDirectory, string? platform, out JsonObject release, out string archive)
@@ -50,8 +49,4 @@ public static class SelfUpdateEndpoints
         archive = Path.Combine(folder, name);
         return File.Exists(archive);
     }
-
-    private static IResult NotFound(HttpContext context) => Results.Json(
-        new { error = new { code = "release_not_found", message = "No self-update release for this platform.", request_id = context.TraceIdentifier } },
-        statusCode: StatusCodes.Status404NotFound);
 }
