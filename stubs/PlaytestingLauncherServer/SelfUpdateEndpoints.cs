@@ -1,7 +1,8 @@
 // Part of the Playtesting launcher stand-in (see Program.cs). Stands in for the launcher server's
 // self-update release service: the release of the updater for one platform and its archive.
-// Both come from the data folder, one folder per platform: self-update/<platform>/release.json (version, entry_point, size_bytes, sha256,
-// archive and, for macOS, signature_kind, apple_team_id, bundle_id) and the archive it names.
+// Both come from the data folder, one folder per platform: self-update/<platform>/release.json
+// (version, entry_point, size_bytes, sha256, archive and, for macOS, signature_kind,
+// apple_team_id, bundle_id) and the archive it names.
 // make-self-update-release.sh writes such a folder from a published updater.
 using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
