@@ -599,7 +599,8 @@ public sealed class UpdaterWindow : UpdaterWindowBase
         };
         updateStatus.Text = T("app_update.version", appUpdate.CurrentVersion) + " · " + T(key, appUpdate.AvailableVersion);
         UpdateButton.Content = T(appUpdate.State == PlaytestingAppUpdateState.Ready ? "app_update.apply" : "app_update.check");
-        UpdateButton.IsEnabled = appUpdate.State is PlaytestingAppUpdateState.Idle or PlaytestingAppUpdateState.UpToDate
+        // As in the login window, no second check or apply starts while one is in progress.
+        UpdateButton.IsEnabled = appUpdate.State is PlaytestingAppUpdateState.Idle or PlaytestingAppUpdateState.Available
             or PlaytestingAppUpdateState.Ready or PlaytestingAppUpdateState.Failed;
     }
 
