@@ -67,6 +67,8 @@ public sealed class UpdaterWindow : UpdaterWindowBase
     private readonly TextBlock offerStatus = new() { Foreground = Error, FontSize = 12, TextWrapping = TextWrapping.Wrap };
     private readonly StackPanel advanced = new() { Spacing = 8 };
     private readonly TextBlock updateStatus = new() { Foreground = Muted, FontSize = 12, TextWrapping = TextWrapping.Wrap };
+    private readonly StackPanel versionRow = new() { Orientation = Orientation.Horizontal, Spacing = 28 };
+    private Control pathSection = null!;
     private bool refreshing;
 
     public UpdaterWindow(UpdaterViewModel viewModel, bool initializeOnOpen)
@@ -276,7 +278,9 @@ public sealed class UpdaterWindow : UpdaterWindowBase
         var stack = new StackPanel { Spacing = 14 };
         stack.Children.Add(new StackPanel { Spacing = 4, Children = { slotTitle, access } });
         stack.Children.Add(new StackPanel { Spacing = 4, Children = { statusTitle, statusMessage } });
-        stack.Children.Add(new StackPanel { Orientation = Orientation.Horizontal, Spacing = 28, Children = { installedVersion, availableVersion } });
+        versionRow.Children.Add(installedVersion);
+        versionRow.Children.Add(availableVersion);
+        stack.Children.Add(versionRow);
         plan.Background = Raised;
         stack.Children.Add(plan);
         stack.Children.Add(new StackPanel { Spacing = 4, Children = { progress, progressText } });
@@ -310,7 +314,7 @@ public sealed class UpdaterWindow : UpdaterWindowBase
             pathStatus.Text = viewModel.Selected is { } selected && Directory.Exists(selected.InstallDirectory) && OpenExternal(selected.InstallDirectory)
                 ? "" : T("path.open_failed");
         };
-        stack.Children.Add(Section(T("path.heading"),
+        stack.Children.Add(pathSection = Section(T("path.heading"),
             installDirectory,
             new StackPanel { Orientation = Orientation.Horizontal, Spacing = 10, Children = { ChooseFolderButton, OpenFolderButton } },
             pathStatus));
@@ -479,7 +483,7 @@ public sealed class UpdaterWindow : UpdaterWindowBase
             statusMessage.Text = messageKey.Length == 0 ? "" : T(messageKey);
             statusMessage.IsVisible = messageKey.Length > 0;
             // A slot that could not be inspected has no phase to tell; the error card explains it.
-            statusTitle.IsVisible = !(selected is not null && viewModel.InspectionFailed(selected.Id));
+            statusTitle.IsVisible = selected is null ? busy : !viewModel.InspectionFailed(selected.Id);
             statusMessage.IsVisible &= statusTitle.IsVisible;
             installedVersion.Text = T("version.installed") + ": " +
                 (selected is { InstalledVersion.Length: > 0 } ? selected.InstalledVersion : T("installation.not_installed"));
@@ -502,6 +506,9 @@ public sealed class UpdaterWindow : UpdaterWindowBase
             errorMessage.Text = viewModel.ErrorMessage;
             errorCode.Text = errorCard.IsVisible ? T("error.details.reference", viewModel.ErrorCode) : "";
 
+            // Without a slot (none listed, or the library could not load) only the status, Check
+            // again and the error stay.
+            versionRow.IsVisible = pathSection.IsVisible = selected is not null;
             installDirectory.Text = selected?.InstallDirectory ?? "";
             var choices = selected?.AvailableVersions ?? Array.Empty<ArcUpdaterVersionChoice>();
             if (!ReferenceEquals(versions.ItemsSource, choices)) versions.ItemsSource = choices;
