@@ -42,7 +42,8 @@ public sealed class PlaytestingManagedAppManager(string recordDirectory)
         if (!File.Exists(path)) return null;
         try
         {
-            var bytes = await File.ReadAllBytesAsync(path, cancellationToken);
+            // ConfigureAwait(false): the updater's App waits for FindAsync on its UI thread during start.
+            var bytes = await File.ReadAllBytesAsync(path, cancellationToken).ConfigureAwait(false);
             if (bytes.Length > 64 * 1024) throw new InvalidDataException();
             var stored = JsonSerializer.Deserialize<StoredManagedApp>(bytes, JsonOptions);
             // A record must name its own slot and an absolute folder; anything else is not trusted

@@ -102,7 +102,8 @@ public sealed class PlaytestingUpdaterConfiguration
         {
             if (new FileInfo(fullPath).Length > MaxFileBytes) throw Invalid("ARC_ERR_UPDATER_CONFIG_INVALID");
             await using var input = File.OpenRead(fullPath);
-            stored = await JsonSerializer.DeserializeAsync<StoredConfiguration>(input, JsonOptions, cancellationToken);
+            // ConfigureAwait(false): the updater's App waits for this task on its UI thread during start.
+            stored = await JsonSerializer.DeserializeAsync<StoredConfiguration>(input, JsonOptions, cancellationToken).ConfigureAwait(false);
         }
         catch (Exception error) when (error is JsonException or IOException or UnauthorizedAccessException)
         {
