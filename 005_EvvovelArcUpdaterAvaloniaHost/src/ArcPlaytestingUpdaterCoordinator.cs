@@ -45,6 +45,8 @@ public sealed class ArcPlaytestingUpdaterCoordinator : IArcUpdaterCoordinator
     public IReadOnlyList<string> SlotIds => slots.Select(slot => slot.Id).ToArray();
     public bool CanLogout => true;
     public bool CanUninstall => true;
+    /// <summary>The account of the session the catalog was last read with.</summary>
+    public ArcUpdaterAccountSnapshot? Account { get; private set; }
 
     public ArcUpdaterSlotSnapshot DescribeSlot(string slotId)
     {
@@ -65,6 +67,7 @@ public sealed class ArcPlaytestingUpdaterCoordinator : IArcUpdaterCoordinator
         if (prepared && !forceRefresh) return;
         PlaytestingLauncherSession session = await sessions.RequireFreshAsync(cancellationToken);
         PlaytestingLauncherCatalog catalog = await client.CatalogAsync(session, configuration.Platform, language.CurrentCode, cancellationToken);
+        Account = new ArcUpdaterAccountSnapshot(session.AuthType, session.DisplayName, session.Username);
         await installations.LoadAsync(cancellationToken);
         var loaded = new List<PlaytestingCatalogSlot>();
         var loadedEntries = new Dictionary<string, PlaytestingLauncherCatalogEntry>(StringComparer.OrdinalIgnoreCase);
@@ -172,6 +175,7 @@ public sealed class ArcPlaytestingUpdaterCoordinator : IArcUpdaterCoordinator
         await sessions.LogoutAsync(true, cancellationToken);
         slots = [];
         entries = new(StringComparer.OrdinalIgnoreCase);
+        Account = null;
         prepared = false;
     }
 
@@ -179,8 +183,10 @@ public sealed class ArcPlaytestingUpdaterCoordinator : IArcUpdaterCoordinator
     {
         await PrepareAsync(false, cancellationToken);
         PlaytestingCatalogSlot slot = RequireSlot(slotId);
-        var result = await PlaytestingManagedAppManager.CreatePlatformDefault(configuration.StateDirectory).UninstallAsync(slot.Id, cancellationToken);
-        return new ArcUpdaterUninstallOutcome(Snapshot(slot), result.RemovedFiles, result.InstallDirectoryRemains);
+        string directory = installations.Resolve(slot.Id, slot.DefaultInstallDirectory);
+        PlaytestingManagedAppUninstallResult result = await PlaytestingManagedAppManager
+            .CreatePlatformDefault(configuration.StateDirectory).UninstallAsync(slot.Id, cancellationToken);
+        return new ArcUpdaterUninstallOutcome(result.RemovedFiles, result.InstallDirectoryRemains, directory);
     }
 
     /// <summary>
@@ -258,7 +264,7 @@ public sealed class ArcPlaytestingUpdaterCoordinator : IArcUpdaterCoordinator
             ArcUpdatePlanner.Sha256File(entryPoint).Equals(knownHash, StringComparison.OrdinalIgnoreCase);
         bool selectedIsArchived = build.ArtifactId != slot.CurrentBuild.ArtifactId;
         string phase = state.Build == 0 ? "not_installed" :
-            state.Build != build.Build ? selectedIsArchived ? "archive_available" : "update_available" :
+            state.Build != build.Build ? "update_available" :
             !verified ? "repair_available" :
             "current";
         bool offer = entry.StoreOffer is not null;
@@ -319,8 +325,14 @@ public sealed class ArcPlaytestingUpdaterCoordinator : IArcUpdaterCoordinator
         string archivePath = Path.Combine(downloads, build.ArtifactId + ".zip");
         try
         {
-            await client.DownloadAsync(session, build.ArchiveUrl, archivePath,
-                new Progress<long>(bytes => observer.DownloadingAsync(bytes, build.SizeBytes, cancellationToken)), cancellationToken);
+            // The catalog gives no archive for a build this account cannot download.
+            if (build.ArchiveUrl.Length == 0)
+                throw new ArcUpdateException("ARC_ERR_BUILD_NOT_FOUND", "Der gewählte Build ist für diesen Installationsslot nicht verfügbar.");
+            await using (var output = new FileStream(archivePath, FileMode.Create, FileAccess.Write, FileShare.None))
+            {
+                await client.DownloadAsync(new Uri(build.ArchiveUrl, UriKind.RelativeOrAbsolute), session, output,
+                    new Progress<long>(bytes => _ = observer.DownloadingAsync(bytes, build.SizeBytes, cancellationToken)), cancellationToken);
+            }
             ArcManifestContainer container = await client.BuildManifestAsync(session, build.ArtifactId, cancellationToken);
             ArcUpdateManifest manifest = ArcSignedUpdateManifest.Parse(container);
             var installSlot = new ArcInstallationSlot(slot.Id, slot.DisplayName, installations.Resolve(slot.Id, slot.DefaultInstallDirectory));
@@ -340,7 +352,7 @@ public sealed class ArcPlaytestingUpdaterCoordinator : IArcUpdaterCoordinator
     private async Task RegisterAsync(PlaytestingCatalogSlot slot, string installDirectory, CancellationToken cancellationToken)
     {
         await PlaytestingManagedAppManager.CreatePlatformDefault(configuration.StateDirectory)
-            .RegisterAsync(slot.Id, slot.WindowsDisplayName, installDirectory, cancellationToken);
+            .RegisterAsync(new PlaytestingManagedAppRecord(slot.Id, slot.DisplayName, installDirectory), cancellationToken);
     }
 
     private sealed record BuildContext(
