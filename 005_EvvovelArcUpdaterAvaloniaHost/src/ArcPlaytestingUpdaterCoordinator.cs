@@ -304,7 +304,8 @@ public sealed class ArcPlaytestingUpdaterCoordinator : IArcUpdaterCoordinator
             MediaOrigin = mediaOrigin,
             HomepageUrl = slot.HomepageUrl,
             AccessKind = entry.AccessKind,
-            ReleaseNotes = entry.ReleaseNotes,
+            // The catalog's notes are the current build's, so an older build shows none.
+            ReleaseNotes = selectedIsArchived ? "" : entry.ReleaseNotes,
             // Whether files differ is known only from the manifest, so an existing installation
             // may always be reset.
             CanResetCustomizations = !offer && state.Build > 0,
