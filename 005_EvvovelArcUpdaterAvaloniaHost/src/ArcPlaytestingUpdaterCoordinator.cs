@@ -169,12 +169,13 @@ public sealed class ArcPlaytestingUpdaterCoordinator : IArcUpdaterCoordinator
         if (process is null) throw new ArcUpdateException("ARC_ERR_START_FAILED", "Das Hauptprogramm konnte nicht gestartet werden.");
     }
 
-    /// <summary>Ends the session on the server and here; the catalog is forgotten with it.</summary>
+    /// <summary>
+    /// Ends the session on the server and here. The slots read so far stay describable, since the
+    /// window still refreshes once before App replaces it; the next PrepareAsync needs a new sign-in.
+    /// </summary>
     public async Task LogoutAsync(CancellationToken cancellationToken = default)
     {
         await sessions.LogoutAsync(true, cancellationToken);
-        slots = [];
-        entries = new(StringComparer.OrdinalIgnoreCase);
         Account = null;
         prepared = false;
     }

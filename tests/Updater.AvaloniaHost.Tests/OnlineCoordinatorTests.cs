@@ -133,7 +133,7 @@ public sealed class OnlineCoordinatorTests
         Assert.Equal("managed_app_not_found", notInstalled.Code);
         await coordinator.LogoutAsync(Ct);
 
-        Assert.Empty(coordinator.SlotIds);
+        Assert.Equal("loading", coordinator.DescribeSlot(Nightfall).Status);
         Assert.False(File.Exists(standIn.Configuration.SessionPath));
         var signedOut = await Assert.ThrowsAsync<PlaytestingLauncherException>(() => coordinator.PrepareAsync(true, Ct));
         Assert.Equal("launcher_authentication_required", signedOut.Code);
