@@ -1,0 +1,118 @@
+using System.Net.Http;
+using Avalonia.Controls;
+using Avalonia.Headless.XUnit;
+using Avalonia.Interactivity;
+using Avalonia.Threading;
+using Avalonia.VisualTree;
+using Evvovel.Arc.Updater.AvaloniaHost;
+using Evvovel.Arc.Updater.Playtesting;
+
+namespace Updater.AvaloniaHost.Tests;
+
+/// <summary>PlaytestingLoginWindow's sign-in jobs against the launcher stand-in, wired as App wires it.</summary>
+public sealed class LoginWindowTests
+{
+    private sealed record Opened(PlaytestingLoginWindow Window, Func<bool> Authenticated, List<Uri> Browser);
+
+    private static Opened Open(OnlineStandIn standIn)
+    {
+        var (client, sessions, resolver) = standIn.Start();
+        var browser = new List<Uri>();
+        var window = new PlaytestingLoginWindow(standIn.Configuration, client, sessions, resolver, true,
+            new PlaytestingUpdaterLanguageManager(standIn.Configuration), true, null, uri => { browser.Add(uri); return true; });
+        var authenticated = false;
+        window.Authenticated += () => authenticated = true;
+        window.Show();
+        return new Opened(window, () => authenticated, browser);
+    }
+
+    /// <summary>Runs the UI jobs until the condition holds, the stand-in answering on its own threads.</summary>
+    private static async Task Until(Func<bool> condition)
+    {
+        for (var round = 0; round < 500 && !condition(); round++)
+        {
+            Dispatcher.UIThread.RunJobs();
+            await Task.Delay(10);
+        }
+        Dispatcher.UIThread.RunJobs();
+        Assert.True(condition());
+    }
+
+    private static void Click(Button button) => button.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+
+    private static Button[] ArcButtons(Window window) =>
+        window.GetVisualDescendants().OfType<Button>().Where(button => button.Tag as string == "arc").ToArray();
+
+    [AvaloniaTheory]
+    [InlineData(new[] { "playtesting_account", "arc_license" }, true)]
+    [InlineData(new[] { "playtesting_account" }, false)]
+    public async Task Offers_the_methods_both_the_server_and_the_config_allow(string[] configured, bool arcOffered)
+    {
+        await using var standIn = await OnlineStandIn.StartAsync(configured);
+        var opened = Open(standIn);
+
+        await Until(() => !opened.Window.IsAuthenticating && opened.Window.AccountButton.IsEffectivelyEnabled);
+
+        Assert.True(opened.Window.AccountButton.IsVisible);
+        Assert.True(opened.Window.BrowserAccountButton.IsVisible);
+        Assert.Equal(arcOffered, ArcButtons(opened.Window).Single().IsVisible);
+        opened.Window.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task Account_sign_in_refuses_a_wrong_password_and_signs_in_the_stand_in_account()
+    {
+        await using var standIn = await OnlineStandIn.StartAsync();
+        var opened = Open(standIn);
+        await Until(() => !opened.Window.IsAuthenticating && opened.Window.AccountButton.IsEffectivelyEnabled);
+
+        opened.Window.UsernameInput.Text = OnlineStandIn.Account;
+        opened.Window.PasswordInput.Text = "wrong";
+        Click(opened.Window.AccountButton);
+        await Until(() => opened.Window.LastErrorCode == "account_login_invalid" && !opened.Window.IsAuthenticating);
+        Assert.Equal("", opened.Window.PasswordInput.Text);
+
+        opened.Window.PasswordInput.Text = OnlineStandIn.Password;
+        Click(opened.Window.AccountButton);
+        await Until(opened.Authenticated);
+        Assert.True(File.Exists(standIn.Configuration.SessionPath));
+        opened.Window.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task Browser_sign_in_shows_the_code_and_completes_once_the_page_approves_it()
+    {
+        await using var standIn = await OnlineStandIn.StartAsync();
+        var opened = Open(standIn);
+        await Until(() => !opened.Window.IsAuthenticating && opened.Window.BrowserAccountButton.IsEffectivelyEnabled);
+
+        Click(opened.Window.BrowserAccountButton);
+        await Until(() => opened.Browser.Count == 1 && !string.IsNullOrEmpty(opened.Window.DeviceCodeBlock.Text));
+        Assert.Contains(Uri.EscapeDataString(opened.Window.DeviceCodeBlock.Text!), opened.Browser[0].Query);
+        using (var http = new HttpClient())
+        {
+            var approve = await http.PostAsync(opened.Browser[0].GetLeftPart(UriPartial.Path), new FormUrlEncodedContent(new Dictionary<string, string>
+            {
+                ["user_code"] = opened.Window.DeviceCodeBlock.Text!,
+                ["action"] = "approve",
+            }));
+            approve.EnsureSuccessStatusCode();
+        }
+
+        await Until(opened.Authenticated);
+        opened.Window.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task A_stored_session_signs_in_at_the_next_start_without_asking()
+    {
+        await using var standIn = await OnlineStandIn.StartAsync();
+        // The coordinator's sign-in stores the session the way the login window does.
+        await standIn.SignedInCoordinatorAsync(TestContext.Current.CancellationToken);
+
+        var opened = Open(standIn);
+
+        await Until(opened.Authenticated);
+        opened.Window.Close();
+    }
+}
