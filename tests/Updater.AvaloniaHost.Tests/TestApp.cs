@@ -1,19 +1,14 @@
 using Avalonia;
 using Avalonia.Headless;
-using Avalonia.Themes.Fluent;
+using Evvovel.Arc.Updater.AvaloniaHost;
 
 [assembly: AvaloniaTestApplication(typeof(Updater.AvaloniaHost.Tests.TestAppBuilder))]
 
 namespace Updater.AvaloniaHost.Tests;
 
-/// <summary>Headless Avalonia for the window tests: the Fluent theme the updater's App uses.</summary>
-public sealed class TestApp : Application
-{
-    public override void Initialize() => Styles.Add(new FluentTheme());
-}
-
+/// <summary>The updater's own App on the headless platform; it opens nothing until a test hands it a lifetime.</summary>
 public static class TestAppBuilder
 {
     public static AppBuilder BuildAvaloniaApp() =>
-        AppBuilder.Configure<TestApp>().UseHeadless(new AvaloniaHeadlessPlatformOptions());
+        AppBuilder.Configure<App>().UseHeadless(new AvaloniaHeadlessPlatformOptions());
 }
