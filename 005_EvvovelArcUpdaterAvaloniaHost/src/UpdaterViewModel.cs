@@ -76,6 +76,8 @@ public sealed class UpdaterViewModel : INotifyPropertyChanged, IArcUpdateObserve
     /// <summary>The status title and message keys for a snapshot's phase.</summary>
     public static (string Title, string Message) StatusKeys(ArcUpdaterSlotSnapshot snapshot) => snapshot switch
     {
+        // A store offer is never installable; its panel carries the offer's own message.
+        { IsStoreOffer: true } => ("offer.title", ""),
         { SelectedIsArchived: true, CanUpdate: true } => ("status.archive.title", "status.archive.message"),
         { Status: "not_installed" } => ("status.not_installed.title", "status.not_installed.message"),
         { Status: "update_available" } => ("status.update.title",
