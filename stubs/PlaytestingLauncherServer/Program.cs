@@ -37,6 +37,7 @@ public static class LauncherServer
         // One line per part of the launcher; each lives in its own file.
         app.MapLauncherAuth();
         app.MapLauncherCatalog();
+        app.UseLauncherMedia();
 
         await app.StartAsync();
         var address = app.Services.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>()?.Addresses.FirstOrDefault()
