@@ -101,8 +101,9 @@ public sealed class PlaytestingUpdaterConfiguration
         try
         {
             if (new FileInfo(fullPath).Length > MaxFileBytes) throw Invalid("ARC_ERR_UPDATER_CONFIG_INVALID");
+            // ConfigureAwait(false): the updater's App waits for this task on its UI thread during start.
             await using var input = File.OpenRead(fullPath);
-            stored = await JsonSerializer.DeserializeAsync<StoredConfiguration>(input, JsonOptions, cancellationToken);
+            stored = await JsonSerializer.DeserializeAsync<StoredConfiguration>(input, JsonOptions, cancellationToken).ConfigureAwait(false);
         }
         catch (Exception error) when (error is JsonException or IOException or UnauthorizedAccessException)
         {
