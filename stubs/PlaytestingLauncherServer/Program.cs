@@ -38,6 +38,7 @@ public static class LauncherServer
         app.MapLauncherAuth();
         app.MapLauncherCatalog();
         app.UseLauncherMedia();
+        app.MapSelfUpdate();
 
         await app.StartAsync();
         var address = app.Services.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>()?.Addresses.FirstOrDefault()
