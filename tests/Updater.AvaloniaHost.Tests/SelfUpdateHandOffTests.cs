@@ -4,6 +4,14 @@ using Evvovel.Arc.Updater.Playtesting;
 
 namespace Updater.AvaloniaHost.Tests;
 
+/// <summary>
+/// Runs alone: the started updater inherits this process's environment, so the test sets
+/// XDG_DATA_HOME (and DISPLAY) process-wide, which no other test may see meanwhile.
+/// </summary>
+[CollectionDefinition(nameof(SelfUpdateHandOffTests), DisableParallelization = true)]
+public sealed class SelfUpdateHandOffCollection;
+
+[Collection(nameof(SelfUpdateHandOffTests))]
 public sealed class SelfUpdateHandOffTests
 {
     private static CancellationToken Ct => TestContext.Current.CancellationToken;
