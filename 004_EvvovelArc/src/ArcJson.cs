@@ -11,7 +11,8 @@ public static class ArcJson
 /// <summary>Options for the key files this SDK writes and reads back.</summary>
 public static class ArcJsonStore
 {
-    public static readonly JsonSerializerOptions Options = new() { PropertyNameCaseInsensitive = true };
+    // Key files name every JSON key too, so they read with the same options as the signed formats.
+    public static readonly JsonSerializerOptions Options = ArcJson.Options;
     public static readonly JsonSerializerOptions Indented = new() { PropertyNameCaseInsensitive = true, WriteIndented = true };
 }
 
