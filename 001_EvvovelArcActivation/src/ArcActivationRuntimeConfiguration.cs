@@ -57,7 +57,7 @@ public sealed record ArcActivationRuntimeConfiguration(
             }
 
             var baseUrl = Required(root, "base_url");
-            if (!Uri.TryCreate(baseUrl, UriKind.Absolute, out var baseUri) || (baseUri.Scheme != Uri.UriSchemeHttps && baseUri.Scheme != Uri.UriSchemeHttp))
+            if (!Uri.TryCreate(baseUrl, UriKind.Absolute, out var baseUri) || (baseUri.Scheme != Uri.UriSchemeHttps && !(baseUri.Scheme == Uri.UriSchemeHttp && baseUri.IsLoopback)))
                 throw new InvalidDataException("ARC_ERR_ACTIVATION_CONFIG_BASE_URL_INVALID");
             var configuration = new ArcActivationRuntimeConfiguration(
                 Required(root, "product"),

@@ -41,6 +41,7 @@ public sealed class ArcActivationRuntimeConfigurationTests : IDisposable
     [InlineData("", "{", "ARC_ERR_ACTIVATION_CONFIG_JSON_INVALID")]
     [InlineData("schema", "evvovel.arc.activation-runtime/2", "ARC_ERR_ACTIVATION_CONFIG_SCHEMA_UNSUPPORTED")]
     [InlineData("base_url", "ftp://127.0.0.1/", "ARC_ERR_ACTIVATION_CONFIG_BASE_URL_INVALID")]
+    [InlineData("base_url", "http://example.com/", "ARC_ERR_ACTIVATION_CONFIG_BASE_URL_INVALID")]
     [InlineData("product", "Evvovel Sample", "ARC_ERR_ACTIVATION_FLOW_SCOPE_INVALID")]
     [InlineData("client_version", "", "ARC_ERR_ACTIVATION_CONFIG_INVALID")]
     [InlineData("request_timeout_seconds", "15", "ARC_ERR_ACTIVATION_CONFIG_INVALID")]
