@@ -56,8 +56,8 @@ public sealed class App : Application
             {
                 var safeCode = SafeErrorCode(exception.Message);
                 Trace.TraceError("ARC activation startup failed: {0}", safeCode);
-                // Its Close button exits with 64, the same code Program returns for startup
-                // failures.
+                // Its Close button, or closing the window, exits with 64, the same code Program
+                // returns for startup failures.
                 var failureWindow = new Window
                 {
                     Title = "Product activation",
@@ -96,6 +96,7 @@ public sealed class App : Application
                         },
                     },
                 };
+                failureWindow.Closed += (_, _) => desktop.Shutdown(64);
                 desktop.MainWindow = failureWindow;
             }
         }

@@ -150,8 +150,10 @@ public sealed class ActivationHostTests : IAsyncDisposable
         Assert.DoesNotContain(Texts(window), text => text.Contains("Produktschlüssel") || text.Contains("Abbrechen"));
     }
 
-    [AvaloniaFact]
-    public void BrokenConfigShowsTheStartupFailureWhoseCloseExits64()
+    [AvaloniaTheory]
+    [InlineData(false)]
+    [InlineData(true)]
+    public void BrokenConfigShowsTheStartupFailureWhoseCloseExits64(bool closedByTitleBar)
     {
         ActivationHostBootstrap.LaunchOptions = ActivationHostLaunchOptions.Parse(["--config", Write("broken.json", "{")]);
         Start();
@@ -159,7 +161,8 @@ public sealed class ActivationHostTests : IAsyncDisposable
         window.Show();
         Assert.IsNotType<ActivationWindow>(window);
         Assert.Contains("Product activation could not start.", Texts(window));
-        Click(window, "Close");
+        if (closedByTitleBar) window.Close();
+        else Click(window, "Close");
         Assert.Equal(64, exitCode);
     }
 
