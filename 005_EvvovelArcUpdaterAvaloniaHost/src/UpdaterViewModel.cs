@@ -64,8 +64,8 @@ public sealed class UpdaterViewModel : INotifyPropertyChanged, IArcUpdateObserve
     public string MainActionKey => Selected switch
     {
         null => "",
-        { CanUpdate: true, Status: "not_installed" } => "action.install",
         { CanUpdate: true, SelectedIsArchived: true } => "action.switch",
+        { CanUpdate: true, Status: "not_installed" } => "action.install",
         { CanUpdate: true, Status: "repair_available" } => "action.repair",
         { CanUpdate: true, InstalledBuild: 0 } => "action.install",
         { CanUpdate: true } => "action.update",

@@ -75,8 +75,13 @@ public sealed class OnlineCoordinatorTests
         var offer = await Assert.ThrowsAsync<ArcUpdateException>(() => coordinator.UpdateAsync(Emberline, new Observer(), Ct));
         Assert.Equal("ARC_ERR_STORE_OFFER_NOT_INSTALLABLE", offer.Code);
 
-        var older = await coordinator.SelectBuildAsync(Nightfall, 2031, Ct);
+        // An older build of a slot that is not installed: the button says Switch, as its status text does.
+        var model = new UpdaterViewModel(coordinator, new UpdaterTextCatalog("en"));
+        await model.InitializeAsync(Ct);
+        await model.SelectBuildAsync(2031, Ct);
+        var older = model.Selected!;
         Assert.Equal(("1.3.2", 2031L, true, true), (older.AvailableVersion, older.SelectedArtifactId, older.SelectedIsArchived, older.CanUpdate));
+        Assert.Equal(("not_installed", "action.switch", "status.archive.message"), (older.Status, model.MainActionKey, UpdaterViewModel.StatusKeys(older).Message));
         var unknown = await Assert.ThrowsAsync<ArcUpdateException>(() => coordinator.SelectBuildAsync(Nightfall, 3007, Ct));
         Assert.Equal("ARC_ERR_BUILD_NOT_FOUND", unknown.Code);
     }
