@@ -14,7 +14,7 @@
 set -eu
 anchor=/usr/local/share/ca-certificates/testportal-example.crt
 if [ "${1:-}" = "--remove" ]; then
-    sed -i '/[[:space:]]testportal\.example$/d' /etc/hosts
+    sed -i '/^127\.0\.0\.1 testportal\.example$/d' /etc/hosts
     rm -f "$anchor"
     update-ca-certificates --fresh >/dev/null
     exit 0
