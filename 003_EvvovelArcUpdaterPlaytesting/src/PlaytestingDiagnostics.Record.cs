@@ -4,9 +4,6 @@ namespace Evvovel.Arc.Updater.Playtesting;
 
 public static partial class PlaytestingDiagnostics
 {
-    /// <summary>Past this size the log starts over, keeping one previous file.</summary>
-    private const long MaxLogBytes = 1024 * 1024;
-
     /// <summary>
     /// Appends one line "time step code reference" to diagnostics.log in the state folder. Every
     /// field passes SafeToken, so no message, path or user data is written; logging never throws.
@@ -23,10 +20,6 @@ public static partial class PlaytestingDiagnostics
             lock (Gate)
             {
                 Directory.CreateDirectory(configuration.StateDirectory);
-                if (File.Exists(path) && new FileInfo(path).Length > MaxLogBytes)
-                {
-                    File.Move(path, path + ".1", overwrite: true);
-                }
                 File.AppendAllText(path, line);
             }
         }

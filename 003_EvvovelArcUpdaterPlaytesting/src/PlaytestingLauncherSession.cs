@@ -62,9 +62,6 @@ public sealed record PlaytestingLauncherCapabilities
 {
     [JsonPropertyName("auth_methods")]
     public IReadOnlyList<string> AuthMethods { get; init; } = [];
-
-    [JsonPropertyName("server_version")]
-    public string ServerVersion { get; init; } = "";
 }
 
 /// <summary>A started device-code sign-in: the code to show and the page where the user confirms it.</summary>
@@ -75,9 +72,6 @@ public sealed record PlaytestingDeviceAuthorization
 
     [JsonPropertyName("user_code")]
     public string UserCode { get; init; } = "";
-
-    [JsonPropertyName("verification_uri")]
-    public string VerificationUri { get; init; } = "";
 
     [JsonPropertyName("verification_uri_complete")]
     public string VerificationUriComplete { get; init; } = "";
@@ -94,8 +88,6 @@ public enum PlaytestingDeviceAuthorizationProgressKind
 {
     /// <summary>The server has not seen the confirmation yet; the next poll follows.</summary>
     Pending,
-    /// <summary>The server asked to poll more slowly.</summary>
-    SlowDown,
     /// <summary>A poll failed on the network; it is tried again after NextAttemptIn.</summary>
     NetworkRetryScheduled,
 }

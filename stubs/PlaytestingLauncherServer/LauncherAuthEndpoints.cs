@@ -16,7 +16,6 @@ public static class LauncherAuthEndpoints
         api.MapGet("/capabilities", () => LauncherResults.Ok(new
         {
             auth_methods = new[] { "playtesting_account", "arc_license" },
-            server_version = "stand-in",
         }));
 
         api.MapPost("/auth/sign-in", async (HttpContext context, LauncherState state) =>

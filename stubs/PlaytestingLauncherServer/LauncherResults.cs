@@ -9,11 +9,10 @@ public static class LauncherResults
     public static readonly JsonSerializerOptions Json = new() { PropertyNamingPolicy = JsonNamingPolicy.SnakeCaseLower };
 
     /// <summary>{"error":{"code","message","request_id"}} with the same id in X-Request-ID.</summary>
-    public static IResult Error(HttpContext context, int status, string code, string message, int retryAfterSeconds = 0)
+    public static IResult Error(HttpContext context, int status, string code, string message)
     {
         var requestId = "LRQ-" + Convert.ToHexString(System.Security.Cryptography.RandomNumberGenerator.GetBytes(6));
         context.Response.Headers["X-Request-ID"] = requestId;
-        if (retryAfterSeconds > 0) context.Response.Headers.RetryAfter = retryAfterSeconds.ToString(System.Globalization.CultureInfo.InvariantCulture);
         return Results.Json(new { error = new { code, message, request_id = requestId } }, Json, statusCode: status);
     }
 
