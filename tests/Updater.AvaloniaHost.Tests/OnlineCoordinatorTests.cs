@@ -27,14 +27,14 @@ public sealed class OnlineCoordinatorTests
     [Fact]
     public async Task Slots_carry_what_the_catalog_gives()
     {
-        await using var standIn = await OnlineStandIn.StartAsync();
+        await using var standIn = await LauncherStandIn.StartAsync();
         var coordinator = await standIn.SignedInCoordinatorAsync(Ct);
 
         await coordinator.PrepareAsync(false, Ct);
         var slot = await coordinator.InspectAsync(Nightfall, Ct);
 
         Assert.Equal([Nightfall, Emberline], coordinator.SlotIds);
-        Assert.Equal(OnlineStandIn.Account, coordinator.Account!.Username);
+        Assert.Equal(LauncherStandIn.Account, coordinator.Account!.Username);
         Assert.Equal(("not_installed", "1.4.0", true), (slot.Status, slot.AvailableVersion, slot.CanUpdate));
         Assert.Equal(Path.Combine(coordinator.DefaultInstallDirectory, "Nightfall Standard"), slot.InstallDirectory);
         Assert.Equal([("1.4.0", true, false), ("1.3.2", false, true)],
@@ -50,7 +50,7 @@ public sealed class OnlineCoordinatorTests
     [Fact]
     public async Task Install_downloads_the_archive_and_stops_at_the_manifest_check()
     {
-        await using var standIn = await OnlineStandIn.StartAsync();
+        await using var standIn = await LauncherStandIn.StartAsync();
         var coordinator = await standIn.SignedInCoordinatorAsync(Ct);
         var slot = await coordinator.InspectAsync(Nightfall, Ct);
         var observer = new Observer();
@@ -69,7 +69,7 @@ public sealed class OnlineCoordinatorTests
     [Fact]
     public async Task A_store_offer_cannot_be_installed_and_only_listed_builds_can_be_selected()
     {
-        await using var standIn = await OnlineStandIn.StartAsync();
+        await using var standIn = await LauncherStandIn.StartAsync();
         var coordinator = await standIn.SignedInCoordinatorAsync(Ct);
 
         var offer = await Assert.ThrowsAsync<ArcUpdateException>(() => coordinator.UpdateAsync(Emberline, new Observer(), Ct));
@@ -84,7 +84,7 @@ public sealed class OnlineCoordinatorTests
     [Fact]
     public async Task Folders_are_bound_once_kept_across_a_restart_and_a_legacy_installation_wins()
     {
-        await using var standIn = await OnlineStandIn.StartAsync();
+        await using var standIn = await LauncherStandIn.StartAsync();
         var coordinator = await standIn.SignedInCoordinatorAsync(Ct);
         // An earlier updater's folder that holds an installation is bound instead of the edition folder.
         var legacy = Path.Combine(coordinator.DefaultInstallDirectory, "Nightfall");
@@ -107,9 +107,9 @@ public sealed class OnlineCoordinatorTests
     public async Task The_catalog_is_read_with_a_session_refreshed_when_due()
     {
         // Tokens live 30 seconds, inside the client's one-minute margin: each is due at once.
-        await using var standIn = await OnlineStandIn.StartAsync(null, "--access-lifetime", "30");
+        await using var standIn = await LauncherStandIn.StartAsync(extra: ["--access-lifetime", "30"]);
         var (client, sessions, _) = standIn.Start();
-        var session = await client.SignInAsync(OnlineStandIn.Account, OnlineStandIn.Password, "test", standIn.Configuration.Platform, "0.7.15", Ct);
+        var session = await client.SignInAsync(LauncherStandIn.Account, LauncherStandIn.Password, "test", standIn.Configuration.Platform, "0.7.15", Ct);
         await sessions.UseAccountSessionAsync(session, Ct);
         var coordinator = standIn.Coordinator(client, sessions);
 
@@ -122,7 +122,7 @@ public sealed class OnlineCoordinatorTests
     [Fact]
     public async Task Sign_out_ends_the_session_and_the_local_restore_finds_no_accepted_licence()
     {
-        await using var standIn = await OnlineStandIn.StartAsync();
+        await using var standIn = await LauncherStandIn.StartAsync();
         var coordinator = await standIn.SignedInCoordinatorAsync(Ct);
         await coordinator.PrepareAsync(false, Ct);
 

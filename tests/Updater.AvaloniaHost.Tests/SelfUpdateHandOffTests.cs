@@ -30,12 +30,12 @@ public sealed class SelfUpdateHandOffTests
         using var display = Display.Ensure();
         try
         {
-            await using var setup = await SelfUpdateSetup.StartAsync(PlaytestingUpdaterConfiguration.ProductionDefault().StateDirectory);
+            await using var setup = await LauncherStandIn.StartAsync(stateDirectory: PlaytestingUpdaterConfiguration.ProductionDefault().StateDirectory);
             var built = AppContext.BaseDirectory;
-            var folder = SelfUpdateSetup.EntryPoint.Split('/')[0];
+            var folder = LauncherStandIn.EntryPoint.Split('/')[0];
             var native = Path.Combine(built, "runtimes", PlaytestingDesktopPlatform.Current);
             await setup.PublishAsync("0.7.15", Directory.EnumerateFiles(built)
-                .Select(file => (Path.GetFileName(file) == "Evvovel.Arc.Updater.AvaloniaHost" ? SelfUpdateSetup.EntryPoint
+                .Select(file => (Path.GetFileName(file) == "Evvovel.Arc.Updater.AvaloniaHost" ? LauncherStandIn.EntryPoint
                     : folder + "/" + Path.GetFileName(file), file))
                 .Concat(Directory.EnumerateFiles(native, "*", SearchOption.AllDirectories)
                     .Select(file => (folder + "/" + Path.GetRelativePath(built, file).Replace('\\', '/'), file))));

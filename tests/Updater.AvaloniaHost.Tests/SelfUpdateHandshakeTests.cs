@@ -13,7 +13,7 @@ public sealed class SelfUpdateHandshakeTests
     [InlineData("settings.json", false)]
     public async Task AcknowledgesOnlyAFreshReadyFileDirectlyInTheHandshakeFolder(string name, bool written)
     {
-        await using var setup = await SelfUpdateSetup.StartAsync();
+        await using var setup = await LauncherStandIn.StartAsync();
         var path = Path.Combine(setup.Configuration.SelfUpdateHandshakeDirectory, name);
 
         Assert.Equal(written, PlaytestingSelfUpdateHandshake.TryAcknowledge(setup.Configuration, path, "0.7.15"));

@@ -13,7 +13,7 @@ public sealed class TrailerCardTests
     [AvaloniaFact]
     public async Task The_window_shows_the_card_for_the_slot_with_trailers_only()
     {
-        await using var standIn = await OnlineStandIn.StartAsync();
+        await using var standIn = await LauncherStandIn.StartAsync();
         var coordinator = await standIn.SignedInCoordinatorAsync(TestContext.Current.CancellationToken);
         var window = new UpdaterWindow(new UpdaterViewModel(coordinator, new UpdaterTextCatalog("en")), true);
         window.Show();

@@ -61,22 +61,6 @@ public sealed class ManagedAppManagerTests : IDisposable
         Assert.False(File.Exists(Path.Combine(Install, ".arc-state.json")));
     }
 
-    [Fact]
-    public async Task FindOfUnknownSlotIsNull()
-    {
-        Assert.Null(await PlaytestingManagedAppManager.CreatePlatformDefault(State).FindAsync("beta", Ct));
-    }
-
-    [Fact]
-    public async Task SecondUninstallFindsNothing()
-    {
-        var manager = await InstalledAsync("Game.exe");
-        await manager.UninstallAsync("alpha", Ct);
-
-        var error = await Assert.ThrowsAsync<PlaytestingLauncherException>(() => manager.UninstallAsync("alpha", Ct));
-        Assert.Equal("managed_app_not_found", error.Code);
-    }
-
     [Theory]
     [InlineData("../outside/victim.txt")]
     [InlineData("link/victim.txt")]

@@ -7,7 +7,7 @@ namespace Security.Tests.Playtesting;
 public sealed class SelfUpdatePackageTests : IDisposable
 {
     private const int Link = 0xA1FF;
-    private static readonly string Folder = SelfUpdateRelease.EntryPoint.Split('/')[0];
+    private static readonly string Folder = LauncherStandIn.EntryPoint.Split('/')[0];
     private readonly string root = Directory.CreateTempSubdirectory("self-update-package-").FullName;
     private static CancellationToken Ct => TestContext.Current.CancellationToken;
 
@@ -24,7 +24,7 @@ public sealed class SelfUpdatePackageTests : IDisposable
         var entries = new List<(string, int, string)> { (Folder + "/lib/app.dll", SelfUpdateRelease.Plain, "library") };
         // An empty extra leaves the entry point out of the archive.
         entries.Add(extra.Length == 0 ? (Folder + "/other", SelfUpdateRelease.Plain, "x") : (string.Format(extra, Folder), mode, "x"));
-        if (extra.Length > 0) entries.Add((SelfUpdateRelease.EntryPoint, SelfUpdateRelease.Executable, "#!/bin/sh\n"));
+        if (extra.Length > 0) entries.Add((LauncherStandIn.EntryPoint, SelfUpdateRelease.Executable, "#!/bin/sh\n"));
         var (release, archive) = await WriteAsync(SelfUpdateRelease.Archive([.. entries]));
 
         var refused = await Assert.ThrowsAsync<PlaytestingLauncherException>(() =>
@@ -38,7 +38,7 @@ public sealed class SelfUpdatePackageTests : IDisposable
     public async Task UnpackedFilesGetExactModesAndTheTreeMustKeepThem()
     {
         var (release, archive) = await WriteAsync(SelfUpdateRelease.Archive(
-            (SelfUpdateRelease.EntryPoint, SelfUpdateRelease.Plain, "#!/bin/sh\n"),
+            (LauncherStandIn.EntryPoint, SelfUpdateRelease.Plain, "#!/bin/sh\n"),
             (Folder + "/tool", 0x81C0, "tool"),
             (Folder + "/app.dll", 0x81FF, "library")));
         var payload = Path.Combine(root, "payload");
@@ -49,7 +49,7 @@ public sealed class SelfUpdatePackageTests : IDisposable
         const UnixFileMode execute = read | UnixFileMode.UserExecute | UnixFileMode.GroupExecute | UnixFileMode.OtherExecute;
         // The entry point is executable whatever the archive says; any execute bit gives 0755;
         // everything else 0644, never the archive's write bits for others.
-        Assert.Equal(execute, File.GetUnixFileMode(Path.Combine(payload, SelfUpdateRelease.EntryPoint)));
+        Assert.Equal(execute, File.GetUnixFileMode(Path.Combine(payload, LauncherStandIn.EntryPoint)));
         Assert.Equal(execute, File.GetUnixFileMode(Path.Combine(payload, Folder, "tool")));
         Assert.Equal(execute, File.GetUnixFileMode(Path.Combine(payload, Folder, "app.dll")));
         File.SetUnixFileMode(Path.Combine(payload, Folder, "tool"), read);
@@ -74,7 +74,7 @@ public sealed class SelfUpdatePackageTests : IDisposable
             Platform = PlaytestingDesktopPlatform.Current,
             SizeBytes = bytes.Length,
             Sha256 = Convert.ToHexStringLower(SHA256.HashData(bytes)),
-            EntryPoint = SelfUpdateRelease.EntryPoint,
+            EntryPoint = LauncherStandIn.EntryPoint,
         }, archive);
     }
 }

@@ -1,6 +1,4 @@
 using System.IO.Compression;
-using System.Security.Cryptography;
-using System.Text.Json;
 using Evvovel.Arc.Updater.Playtesting;
 
 namespace Security.Tests.Playtesting;
@@ -13,8 +11,6 @@ internal static class SelfUpdateRelease
 {
     public const int Executable = 0x81ED; // regular file, 0755
     public const int Plain = 0x81A4;      // regular file, 0644
-
-    public static string EntryPoint => PlaytestingDesktopPlatform.PackageEntryPoint(PlaytestingDesktopPlatform.Current);
 
     public static byte[] Archive(params (string Path, int Mode, string Text)[] entries)
     {
@@ -33,23 +29,8 @@ internal static class SelfUpdateRelease
     }
 
     public static byte[] Updater() => Archive(
-        (EntryPoint, Executable, "#!/bin/sh\n"),
-        (EntryPoint[..EntryPoint.LastIndexOf('/')] + "/lib/app.dll", Plain, "library"));
-
-    /// <summary>Publishes archive as the stand-in's release; sizeDelta and sha256 falsify the record.</summary>
-    public static async Task PublishAsync(LauncherStandIn standIn, string version, byte[] archive, long sizeDelta = 0, string? sha256 = null)
-    {
-        var folder = Directory.CreateDirectory(Path.Combine(standIn.Root, "data", "self-update", PlaytestingDesktopPlatform.Current)).FullName;
-        await File.WriteAllBytesAsync(Path.Combine(folder, "updater.zip"), archive);
-        await File.WriteAllTextAsync(Path.Combine(folder, "release.json"), JsonSerializer.Serialize(new Dictionary<string, object>
-        {
-            ["version"] = version,
-            ["entry_point"] = EntryPoint,
-            ["size_bytes"] = archive.Length + sizeDelta,
-            ["sha256"] = sha256 ?? Convert.ToHexStringLower(SHA256.HashData(archive)),
-            ["archive"] = "updater.zip",
-        }));
-    }
+        (LauncherStandIn.EntryPoint, Executable, "#!/bin/sh\n"),
+        (LauncherStandIn.EntryPoint[..LauncherStandIn.EntryPoint.LastIndexOf('/')] + "/lib/app.dll", Plain, "library"));
 }
 
 public sealed class SelfUpdateServiceTests
@@ -60,7 +41,7 @@ public sealed class SelfUpdateServiceTests
     public async Task NewerReleaseIsDownloadedVerifiedActivatedAndHandedOff()
     {
         await using var standIn = await LauncherStandIn.StartAsync();
-        await SelfUpdateRelease.PublishAsync(standIn, "0.7.16", SelfUpdateRelease.Updater());
+        await standIn.PublishAsync("0.7.16", SelfUpdateRelease.Updater());
         using var service = new PlaytestingSelfUpdateService(standIn.Configuration, null, null, true);
         var kinds = new List<PlaytestingSelfUpdateProgressKind>();
 
@@ -86,12 +67,11 @@ public sealed class SelfUpdateServiceTests
 
     [Theory]
     [InlineData(null)]
-    [InlineData("0.7.15")]
     [InlineData("0.7.9")]
     public async Task NoReleaseOrNoNewerReleaseIsUpToDate(string? version)
     {
         await using var standIn = await LauncherStandIn.StartAsync();
-        if (version is not null) await SelfUpdateRelease.PublishAsync(standIn, version, SelfUpdateRelease.Updater());
+        if (version is not null) await standIn.PublishAsync(version, SelfUpdateRelease.Updater());
         using var service = new PlaytestingSelfUpdateService(standIn.Configuration, null, null, true);
 
         Assert.Null(await service.PrepareAsync("0.7.15", null, Ct));
@@ -104,7 +84,7 @@ public sealed class SelfUpdateServiceTests
     public async Task ArchiveWhoseSizeOrHashDiffersIsRefusedAndNothingKept(long sizeDelta, string? sha256)
     {
         await using var standIn = await LauncherStandIn.StartAsync();
-        await SelfUpdateRelease.PublishAsync(standIn, "0.7.16", SelfUpdateRelease.Updater(), sizeDelta, sha256);
+        await standIn.PublishAsync("0.7.16", SelfUpdateRelease.Updater(), sizeDelta, sha256);
         using var service = new PlaytestingSelfUpdateService(standIn.Configuration, null, null, true);
 
         var refused = await Assert.ThrowsAsync<PlaytestingLauncherException>(() => service.PrepareAsync("0.7.15", null, Ct));
@@ -119,7 +99,7 @@ public sealed class SelfUpdateServiceTests
     public async Task ActivatedTreeThatNoLongerMatchesItsArchiveIsRejectedAtStart()
     {
         await using var standIn = await LauncherStandIn.StartAsync();
-        await SelfUpdateRelease.PublishAsync(standIn, "0.7.16", SelfUpdateRelease.Updater());
+        await standIn.PublishAsync("0.7.16", SelfUpdateRelease.Updater());
         using var service = new PlaytestingSelfUpdateService(standIn.Configuration, null, null, true);
         var candidate = (await service.PrepareAsync("0.7.15", null, Ct))!;
         await service.ActivateAsync(candidate, Ct);

@@ -1,20 +1,22 @@
+using System.IO.Compression;
+using System.Security.Cryptography;
 using System.Text.Json;
-using Evvovel.Arc.Updater.AvaloniaHost;
 using Evvovel.Arc.Updater.Playtesting;
 using PlaytestingLauncherServer;
 
-namespace Updater.AvaloniaHost.Tests;
+namespace Security.Tests.Playtesting;
 
 /// <summary>
 /// The launcher stand-in in-process on port 0 over a copy of samples/launcher-data, a config file
-/// pointing at it with a state folder of its own, and the parts wired as the updater's App wires them.
+/// pointing at it with a state folder of its own (or the one given), and the parts wired as the
+/// updater's App wires them. Updater.AvaloniaHost.Tests compiles this same file.
 /// </summary>
-internal sealed class OnlineStandIn : IAsyncDisposable
+internal sealed class LauncherStandIn : IAsyncDisposable
 {
     public const string Account = "tester";
     public const string Password = "secret";
 
-    private OnlineStandIn(string root, StartedLauncherServer server, PlaytestingUpdaterConfiguration configuration)
+    private LauncherStandIn(string root, StartedLauncherServer server, PlaytestingUpdaterConfiguration configuration)
     {
         Root = root;
         Server = server;
@@ -24,10 +26,11 @@ internal sealed class OnlineStandIn : IAsyncDisposable
     public string Root { get; }
     public StartedLauncherServer Server { get; }
     public PlaytestingUpdaterConfiguration Configuration { get; }
+    public static string EntryPoint => PlaytestingDesktopPlatform.PackageEntryPoint(PlaytestingDesktopPlatform.Current);
 
-    public static async Task<OnlineStandIn> StartAsync(string[]? authMethods = null, params string[] extra)
+    public static async Task<LauncherStandIn> StartAsync(string[]? authMethods = null, string? stateDirectory = null, params string[] extra)
     {
-        var root = Directory.CreateTempSubdirectory("online-").FullName;
+        var root = Directory.CreateTempSubdirectory("launcher-").FullName;
         var directory = new DirectoryInfo(AppContext.BaseDirectory);
         while (!Directory.Exists(Path.Combine(directory.FullName, "samples", "launcher-data"))) directory = directory.Parent!;
         var sample = Path.Combine(directory.FullName, "samples", "launcher-data");
@@ -39,13 +42,13 @@ internal sealed class OnlineStandIn : IAsyncDisposable
         }
         var server = await LauncherServer.StartAsync([
             "--urls", "http://127.0.0.1:0", "--account", Account, "--password", Password,
-            "--data", Path.Combine(root, "data"), "--device-interval", "1", .. extra]);
+            "--data", Path.Combine(root, "data"), "--device-interval", "1", "--Logging:LogLevel:Default", "Warning", .. extra]);
         var configPath = Path.Combine(root, "playtesting_updater_runtime.json");
         await File.WriteAllTextAsync(configPath, JsonSerializer.Serialize(new Dictionary<string, object>
         {
             ["schema"] = "evvovel.playtesting.updater-runtime/1",
             ["base_url"] = server.Address.AbsoluteUri,
-            ["state_directory"] = "state",
+            ["state_directory"] = stateDirectory ?? "state",
             ["language"] = "en",
             ["auth_methods"] = authMethods ?? ["playtesting_account", "arc_license"],
             ["arc_profiles"] = new[]
@@ -58,7 +61,7 @@ internal sealed class OnlineStandIn : IAsyncDisposable
                 },
             },
         }));
-        return new OnlineStandIn(root, server, await PlaytestingUpdaterConfiguration.LoadAsync(configPath));
+        return new LauncherStandIn(root, server, await PlaytestingUpdaterConfiguration.LoadAsync(configPath));
     }
 
     /// <summary>Client, sessions and resolver over this state, as the updater builds them at start.</summary>
@@ -70,17 +73,34 @@ internal sealed class OnlineStandIn : IAsyncDisposable
         return (client, new PlaytestingLauncherSessionManager(client, store, Configuration, resolver.FindAsync!), resolver);
     }
 
-    /// <summary>A coordinator over a signed-in session, as App builds it once the login window is done.</summary>
-    public async Task<ArcPlaytestingUpdaterCoordinator> SignedInCoordinatorAsync(CancellationToken cancellationToken)
+    /// <summary>Publishes archive as the stand-in's self-update release; sizeDelta and sha256 falsify the record.</summary>
+    public async Task PublishAsync(string version, byte[] archive, long sizeDelta = 0, string? sha256 = null)
     {
-        var (client, sessions, _) = Start();
-        var session = await client.SignInAsync(Account, Password, "test", Configuration.Platform, "0.7.15", cancellationToken);
-        await sessions.UseAccountSessionAsync(session, cancellationToken);
-        return Coordinator(client, sessions);
+        var folder = Directory.CreateDirectory(Path.Combine(Root, "data", "self-update", PlaytestingDesktopPlatform.Current)).FullName;
+        await File.WriteAllBytesAsync(Path.Combine(folder, "updater.zip"), archive);
+        await File.WriteAllTextAsync(Path.Combine(folder, "release.json"), JsonSerializer.Serialize(new Dictionary<string, object>
+        {
+            ["version"] = version,
+            ["entry_point"] = EntryPoint,
+            ["size_bytes"] = archive.Length + sizeDelta,
+            ["sha256"] = sha256 ?? Convert.ToHexStringLower(SHA256.HashData(archive)),
+            ["archive"] = "updater.zip",
+        }));
     }
 
-    public ArcPlaytestingUpdaterCoordinator Coordinator(PlaytestingLauncherClient client, PlaytestingLauncherSessionManager sessions) =>
-        new(Configuration, client, sessions, new PlaytestingUpdaterLanguageManager(Configuration));
+    /// <summary>Packs files (archive path, source file) and publishes them as the release of version.</summary>
+    public async Task PublishAsync(string version, IEnumerable<(string Path, string Source)> files)
+    {
+        using var archive = new MemoryStream();
+        using (var zip = new ZipArchive(archive, ZipArchiveMode.Create, true))
+        {
+            foreach (var (path, source) in files)
+            {
+                zip.CreateEntryFromFile(source, path, CompressionLevel.Fastest);
+            }
+        }
+        await PublishAsync(version, archive.ToArray());
+    }
 
     public async ValueTask DisposeAsync()
     {
