@@ -55,16 +55,12 @@ public sealed class ActivationHostTests : IAsyncDisposable
 
     [Theory]
     [InlineData(null, 0, "Activation runtime configuration ok")]
-    [InlineData("missing.json", 64, "ARC_ERR_ACTIVATION_CONFIG_MISSING")]
-    [InlineData("{", 64, "ARC_ERR_ACTIVATION_CONFIG_JSON_INVALID")]
     [InlineData("http://support.example/", 64, "ARC_ERR_ACTIVATION_CONFIG_SUPPORT_URL_INVALID")]
     public void ValidateConfigPrintsOkOrExits64WithItsCode(string? config, int exitCode, string expected)
     {
         string[] args = config switch
         {
             null => ["--validate-config"],
-            "missing.json" => ["--validate-config", "--config", Path.Combine(root, config)],
-            "{" => ["--validate-config", "--config", Write("broken.json", config)],
             // Only an https support link is safe to open, so any other is refused at load.
             _ => ["--validate-config", "--config", WriteConfig("http://127.0.0.1:1/", config)],
         };

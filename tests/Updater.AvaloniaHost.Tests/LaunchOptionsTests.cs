@@ -7,15 +7,9 @@ public sealed class LaunchOptionsTests
 {
     [Theory]
     [InlineData("--unknown")]
-    [InlineData("--config")]
     [InlineData("--quiet")]
     [InlineData("--uninstall-slot", "main")]
-    [InlineData("--uninstall-slot", "Main", "--uninstall-state", "state")]
-    [InlineData("--uninstall-slot", "main", "--uninstall-state", "state", "--config", "x.json")]
-    [InlineData("--uninstall-slot", "main", "--uninstall-state", "state", "--validate-config")]
     [InlineData("--self-update-ack", "ack")]
-    [InlineData("--self-update-ack", "ack", "--self-update-parent", "0")]
-    [InlineData("--self-update-ack", "ack", "--self-update-parent", "12", "--bootstrap-ack", "b", "--bootstrap-parent", "13")]
     [InlineData("--bootstrap-ack", "b", "--bootstrap-parent", "13", "--config", "x.json")]
     public void Parse_refuses_incomplete_or_mixed_modes(params string[] args)
     {

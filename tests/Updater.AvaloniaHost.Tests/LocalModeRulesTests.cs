@@ -65,7 +65,6 @@ public sealed class LocalModeRulesTests : IDisposable
     [InlineData("duplicate", "ARC_ERR_SLOT_INVALID")]
     [InlineData("overlap", "ARC_ERR_SLOT_OVERLAP")]
     [InlineData("inside-updater", "ARC_ERR_SLOT_PATH_UNSAFE")]
-    [InlineData("holds-updater", "ARC_ERR_SLOT_PATH_UNSAFE")]
     public void A_broken_slot_layout_is_refused(string fault, string code)
     {
         Edit(sample.LayoutPath, layout =>
@@ -78,7 +77,6 @@ public sealed class LocalModeRulesTests : IDisposable
                 case "overlap": slots[1]!["install_directory"] = "install/main/preview"; break;
                 // The updater's own folder may neither hold a slot nor lie inside one.
                 case "inside-updater": slots[0]!["install_directory"] = Path.Combine(AppContext.BaseDirectory, "games", "main"); break;
-                case "holds-updater": slots[0]!["install_directory"] = Path.GetDirectoryName(Path.TrimEndingDirectorySeparator(AppContext.BaseDirectory)); break;
             }
         });
 

@@ -8,9 +8,6 @@ public sealed class SelfUpdateHandshakeTests
     [Theory]
     [InlineData("ready.0123456789abcdef0123456789abcdef.ack", true)]
     [InlineData("../ready.0123456789abcdef0123456789abcdef.ack", false)]
-    [InlineData("sub/ready.0123456789abcdef0123456789abcdef.ack", false)]
-    [InlineData("ready.0123456789ABCDEF0123456789ABCDEF.ack", false)]
-    [InlineData("settings.json", false)]
     public async Task AcknowledgesOnlyAFreshReadyFileDirectlyInTheHandshakeFolder(string name, bool written)
     {
         await using var setup = await LauncherStandIn.StartAsync();

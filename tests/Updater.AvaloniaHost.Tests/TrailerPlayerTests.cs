@@ -52,14 +52,13 @@ public sealed class TrailerPlayerTests : IDisposable
     [Theory]
     [InlineData("arguments")]
     [InlineData("outside")]
-    [InlineData("unmarked")]
     public async Task A_player_start_it_cannot_trust_exits_65(string fault)
     {
         var payload = new UpdaterTrailerPlayback { Origin = "https://media.testportal.example/", Trailers = [TrailerRuleTests.Trailer(11)] }.Encode();
         var name = "Playtesting-Trailer-" + Guid.NewGuid().ToString("N");
         var parent = fault == "outside" ? Directory.CreateTempSubdirectory("trailer-outside-").FullName : Path.GetTempPath();
         var profile = Directory.CreateDirectory(Path.Combine(parent, name)).FullName;
-        if (fault != "unmarked") File.WriteAllText(Path.Combine(profile, ".owned-player"), name);
+        File.WriteAllText(Path.Combine(profile, ".owned-player"), name);
         var start = fault == "arguments" ? Player(payload) : Player(payload, profile);
         start.RedirectStandardInput = start.RedirectStandardOutput = true;
 

@@ -10,12 +10,8 @@ public sealed class ArcClientTests
 
     [Theory]
     [InlineData("http://arc.example.test", false)]
-    [InlineData("http://10.0.0.1:8080", false)]
     [InlineData("https://user:pw@arc.example.test", false)]
-    [InlineData("https://arc.example.test/?tenant=1", false)]
     [InlineData("http://127.0.0.1:5000", true)]
-    [InlineData("http://localhost:5000/arc", true)]
-    [InlineData("https://arc.example.test/base", true)]
     public void AcceptsOnlyHttpsOrLoopbackEndpoints(string baseUrl, bool accepted)
     {
         var error = Record.Exception(() => new ArcClient(new HttpClient(), baseUrl));

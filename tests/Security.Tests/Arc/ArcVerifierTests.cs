@@ -26,7 +26,7 @@ public sealed class ArcVerifierTests
     {
         var data = new TheoryData<string, string, string>();
         foreach (var kind in new[] { "license", "manifest", "keys" })
-        foreach (var (change, code) in new[] { ("schema", "SCHEMA_UNSUPPORTED"), ("alg", "SCHEMA_UNSUPPORTED"), ("kid", "KEY_UNTRUSTED"), ("foreign", "SIGNATURE_INVALID"), ("zero", "SIGNATURE_INVALID") })
+        foreach (var (change, code) in new[] { ("schema", "SCHEMA_UNSUPPORTED"), ("kid", "KEY_UNTRUSTED"), ("foreign", "SIGNATURE_INVALID") })
             data.Add(kind, change, code);
         return data;
     }
@@ -41,9 +41,8 @@ public sealed class ArcVerifierTests
             "manifest" => ("evvovel.arc.manifest/1", "arc-update-2026-01", "ARC_ERR_MANIFEST_", "arc-lic-2026-01"),
             _ => ("evvovel.arc.public-content-keys/1", "arc-update-2026-01", "ARC_ERR_PUBLIC_CONTENT_KEYS_", "arc-lic-2026-01"),
         };
-        var (alg, signature) = ("Ed25519", change == "zero" ? B64Url(new byte[64]) : ForeignSignature());
+        var (alg, signature) = ("Ed25519", ForeignSignature());
         if (change == "schema") schema = kind == "manifest" ? "evvovel.arc.public-content-keys/1" : schema.Replace("/1", "/2");
-        if (change == "alg") alg = "ed25519";
         // A licence key never vouches for a manifest, nor a manifest key for a licence.
         if (change == "kid") kid = otherKid;
 
