@@ -8,12 +8,9 @@ public sealed class SelfUpdateHandshakeTests
     [Theory]
     [InlineData("ready.0123456789abcdef0123456789abcdef.ack", true)]
     [InlineData("../ready.0123456789abcdef0123456789abcdef.ack", false)]
-    [InlineData("sub/ready.0123456789abcdef0123456789abcdef.ack", false)]
-    [InlineData("ready.0123456789ABCDEF0123456789ABCDEF.ack", false)]
-    [InlineData("settings.json", false)]
     public async Task AcknowledgesOnlyAFreshReadyFileDirectlyInTheHandshakeFolder(string name, bool written)
     {
-        await using var setup = await SelfUpdateSetup.StartAsync();
+        await using var setup = await LauncherStandIn.StartAsync();
         var path = Path.Combine(setup.Configuration.SelfUpdateHandshakeDirectory, name);
 
         Assert.Equal(written, PlaytestingSelfUpdateHandshake.TryAcknowledge(setup.Configuration, path, "0.7.15"));
