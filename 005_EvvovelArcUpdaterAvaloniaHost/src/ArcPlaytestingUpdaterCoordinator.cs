@@ -52,7 +52,7 @@ public sealed class ArcPlaytestingUpdaterCoordinator : IArcUpdaterCoordinator
     {
         PlaytestingCatalogSlot slot = RequireSlot(slotId);
         // Placeholder shown before the install folder is read, with no actions allowed.
-        return new ArcUpdaterSlotSnapshot(slot.Id, slot.DisplayName, slot.ChannelName, slot.DefaultInstallDirectory, "", "", 0,
+        return new ArcUpdaterSlotSnapshot(slot.Id, slot.DisplayName, slot.ChannelName, installations.Resolve(slot.Id, slot.DefaultInstallDirectory), "", "", 0,
             slot.CurrentBuild.Version, (int)slot.CurrentBuild.Build, "loading", false, false, 0,
             Array.Empty<ArcUpdaterPlanLine>(), Array.Empty<ArcUpdaterVersionChoice>(), slot.CurrentBuild.ArtifactId, false);
     }

@@ -100,6 +100,8 @@ public sealed class OnlineCoordinatorTests
 
         Assert.Equal(legacy, (await coordinator.InspectAsync(Nightfall, Ct)).InstallDirectory);
         await coordinator.ChangeInstallDirectoryAsync(Emberline, chosen, Ct);
+        // The placeholder names the bound folder too: the window compares it after a failed inspection.
+        Assert.Equal(chosen, coordinator.DescribeSlot(Emberline).InstallDirectory);
 
         var (client, sessions, _) = standIn.Start();
         var restarted = standIn.Coordinator(client, sessions);
