@@ -70,6 +70,7 @@ public sealed class UpdaterWindow : UpdaterWindowBase
     private readonly StackPanel versionRow = new() { Orientation = Orientation.Horizontal, Spacing = 28 };
     private Control pathSection = null!;
     private bool refreshing;
+    private int refreshPosted;
 
     public UpdaterWindow(UpdaterViewModel viewModel, bool initializeOnOpen)
         : this(viewModel, initializeOnOpen, null, null)
@@ -111,8 +112,13 @@ public sealed class UpdaterWindow : UpdaterWindowBase
         };
         TrailerCard = new UpdaterTrailerCard(texts);
         Content = BuildContent();
-        // The view model changes from observer callbacks too, which may run off the UI thread.
-        viewModel.PropertyChanged += (_, _) => Dispatcher.UIThread.Post(Refresh);
+        // The view model changes from observer callbacks too, which may run off the UI thread. One
+        // refresh is queued at a time: it reads the current state, so the progress reports that
+        // come before it runs need none of their own.
+        viewModel.PropertyChanged += (_, _) =>
+        {
+            if (Interlocked.Exchange(ref refreshPosted, 1) == 0) Dispatcher.UIThread.Post(Refresh);
+        };
         if (initializeOnOpen)
         {
             Opened += async (_, _) => await viewModel.InitializeAsync(lifetime.Token);
@@ -466,6 +472,7 @@ public sealed class UpdaterWindow : UpdaterWindowBase
     /// <summary>Rebuilds every control's state from the view model.</summary>
     private void Refresh()
     {
+        Interlocked.Exchange(ref refreshPosted, 0);
         refreshing = true;
         try
         {
