@@ -41,7 +41,7 @@ public sealed class PlaytestingAppUpdateController : IPlaytestingAppUpdateContro
 
     public PlaytestingAppUpdateState State { get; private set; }
 
-    public string CurrentVersion => "0.7.15";
+    public string CurrentVersion => configuration.ClientVersion;
 
     public string AvailableVersion { get; private set; } = "";
 
