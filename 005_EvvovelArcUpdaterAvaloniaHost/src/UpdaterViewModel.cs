@@ -121,8 +121,6 @@ public sealed class UpdaterViewModel : INotifyPropertyChanged, IArcUpdateObserve
     {
         if (IsBusy || string.Equals(slotId, selectedId, StringComparison.OrdinalIgnoreCase)) return Task.CompletedTask;
         selectedId = slotId;
-        ClearError();
-        Notify();
         return RunAsync("status.inspection_failed.title", "activity.checking", async () =>
         {
             await InspectSelectedAsync(cancellationToken);
