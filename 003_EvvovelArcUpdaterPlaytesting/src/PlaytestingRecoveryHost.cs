@@ -1,5 +1,4 @@
 using System.Text;
-using System.Text.RegularExpressions;
 
 namespace Evvovel.Arc.Updater.Playtesting;
 
@@ -20,7 +19,7 @@ public static class PlaytestingRecoveryHost
             if (!File.Exists(configuration.ManagedHostExecutablePath) || !File.Exists(path)) return "";
             var version = File.ReadAllText(path).Trim();
             // An unreadable or odd version file counts as no host, so the dispatch stops with 69.
-            return Regex.IsMatch(version, @"^[0-9]{1,9}(\.[0-9]{1,9}){1,3}$", RegexOptions.CultureInvariant) ? version : "";
+            return PlaytestingSelfUpdateService.IsReleaseVersion(version) ? version : "";
         }
         catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
         {

@@ -37,8 +37,8 @@ public sealed class PlaytestingSelfUpdateService : IDisposable
         this.disposeClient = disposeClient || client is null;
     }
 
-    private string Root => Path.GetDirectoryName(Path.GetFullPath(configuration.SelfUpdateHandshakeDirectory))
-        ?? throw Invalid("self_update_state_invalid");
+    /// <summary>The folder that holds the handshake folder: STATE/self-update.</summary>
+    private string Root => Path.Combine(configuration.StateDirectory, "self-update");
 
     private string ActivationPath => Path.Combine(Root, "activated.json");
 
@@ -185,6 +185,10 @@ public sealed class PlaytestingSelfUpdateService : IDisposable
         Version.TryParse(current, out var running) &&
         offered > running;
 
+    /// <summary>Two to four numbers of at most nine digits each, as a release names its version.</summary>
+    internal static bool IsReleaseVersion(string version) =>
+        Regex.IsMatch(version, @"^[0-9]{1,9}(\.[0-9]{1,9}){1,3}$", RegexOptions.CultureInvariant);
+
     /// <summary>
     /// Paths come from the release's own version and platform, so the release must name this
     /// platform and its package entry point before any of them is built.
@@ -192,7 +196,7 @@ public sealed class PlaytestingSelfUpdateService : IDisposable
     private PlaytestingSelfUpdateCandidate Locate(PlaytestingSelfUpdateRelease release)
     {
         if (release.Platform != configuration.Platform ||
-            !Regex.IsMatch(release.Version ?? "", @"^[0-9]{1,9}(\.[0-9]{1,9}){1,3}$", RegexOptions.CultureInvariant) ||
+            !IsReleaseVersion(release.Version ?? "") ||
             !PlaytestingDesktopPlatform.IsArchive(release.Platform) ||
             release.EntryPoint != PlaytestingDesktopPlatform.PackageEntryPoint(release.Platform))
         {
