@@ -49,8 +49,7 @@ public sealed class ArcActivationFlow : IDisposable
     {
         foreach (var license in await store.LoadLicensesAsync(cancellationToken))
         {
-            var accepted = ArcLicenseContext.FromLicense(license, options.Product, options.Channel, options.MachineBinding,
-                options.RequireMachineBinding, options.ProductVersion, options.RequiredAnyIdentifiers);
+            var accepted = Verify(license);
             if (accepted is { Success: true, Value: { } context })
             {
                 // The first licence that passes is kept; later ones are released at once.
@@ -94,9 +93,8 @@ public sealed class ArcActivationFlow : IDisposable
             ArcActivationActions.Cancel, ArcActivationFocusTarget.None, busy: true);
         var request = new ArcActivationRequest(options.Product, input.Normalized, "", options.Platform, options.ClientVersion,
             options.ProductVersion, Channel: options.Channel).BindTo(options.MachineBinding);
-        var answer = await WithTimeoutAsync(token => transport.ActivateAsync(request, token), cancellationToken);
-        if (answer is null) return;
-        var result = answer;
+        var result = await WithTimeoutAsync(token => transport.ActivateAsync(request, token), cancellationToken);
+        if (result is null) return;
         online = result.HttpStatus is not null;
         if (!result.Success || result.Value is null)
         {
@@ -108,8 +106,7 @@ public sealed class ArcActivationFlow : IDisposable
             ArcActivationActions.None, ArcActivationFocusTarget.None, busy: true);
         var requestId = result.Value.RequestId.Length > 0 ? result.Value.RequestId : result.RequestId;
         // A returned licence is checked exactly like a stored one before anything is written.
-        var verified = ArcLicenseContext.FromLicense(result.Value.License, options.Product, options.Channel, options.MachineBinding,
-            options.RequireMachineBinding, options.ProductVersion, options.RequiredAnyIdentifiers);
+        var verified = Verify(result.Value.License);
         if (verified is not { Success: true, Value: { } context })
         {
             Show(ArcActivationState.Invalid, "activation.license_invalid", ArcActivationPresentationKind.Error, FailureActions,
@@ -228,6 +225,11 @@ public sealed class ArcActivationFlow : IDisposable
             throw;
         }
     }
+
+    /// <summary>The one check a stored or a returned licence passes before it is trusted.</summary>
+    private ArcResult<ArcLicenseContext> Verify(ArcLicenseContainer license) =>
+        ArcLicenseContext.FromLicense(license, options.Product, options.Channel, options.MachineBinding,
+            options.RequireMachineBinding, options.ProductVersion, options.RequiredAnyIdentifiers);
 
     private void ShowCodeEntry() =>
         Show(ArcActivationState.CodeEntry, "activation.code_required", ArcActivationPresentationKind.CodeEntry,
