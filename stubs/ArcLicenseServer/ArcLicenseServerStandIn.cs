@@ -14,22 +14,22 @@ public static class ArcLicenseServerStandIn
         var builder = WebApplication.CreateSlimBuilder(args);
         var app = builder.Build();
         // Each endpoint refuses in its own terms; what it says comes from the request body.
-        app.MapPost("/api/v1/activate", context => RefuseAsync(context, StatusCodes.Status403Forbidden,
+        app.MapPost("/api/v1/activate", context => RefuseAsync(context,
             "ARC_ERR_ACTIVATION_DENIED", "activation_refused",
             product => $"This licence server issues no licences, so {product} cannot be activated here."));
-        app.MapPost("/api/v1/license/refresh", context => RefuseAsync(context, StatusCodes.Status403Forbidden,
+        app.MapPost("/api/v1/license/refresh", context => RefuseAsync(context,
             "ARC_ERR_LICENSE_REFRESH_DENIED", "license_unknown",
             product => $"This licence server holds no licence for {product} to refresh."));
-        app.MapPost("/api/v1/license/status", context => RefuseAsync(context, StatusCodes.Status403Forbidden,
+        app.MapPost("/api/v1/license/status", context => RefuseAsync(context,
             "ARC_ERR_LICENSE_STATUS_DENIED", "license_unknown",
             product => $"This licence server holds no licence for {product}."));
-        app.MapPost("/api/v1/content/public-online-keys", context => RefuseAsync(context, StatusCodes.Status403Forbidden,
+        app.MapPost("/api/v1/content/public-online-keys", context => RefuseAsync(context,
             "ARC_ERR_CONTENT_KEYS_DENIED", "content_keys_unavailable",
             product => $"This licence server holds no content keys for {product}."));
         return app;
     }
 
-    private static async Task RefuseAsync(HttpContext context, int status, string code, string reason, Func<string, string> message)
+    private static async Task RefuseAsync(HttpContext context, string code, string reason, Func<string, string> message)
     {
         // ArcClient accepts only references shaped ARQ- plus 20 to 40 letters or digits.
         var requestId = "ARQ-" + RandomNumberGenerator.GetString(Alphabet, 24);
@@ -46,7 +46,7 @@ public static class ArcLicenseServerStandIn
         }
         // A request without a product is refused as malformed before the endpoint's own refusal.
         var malformed = string.IsNullOrWhiteSpace(product);
-        context.Response.StatusCode = malformed ? StatusCodes.Status400BadRequest : status;
+        context.Response.StatusCode = malformed ? StatusCodes.Status400BadRequest : StatusCodes.Status403Forbidden;
         context.Response.Headers["X-Request-ID"] = requestId;
         await context.Response.WriteAsJsonAsync(new
         {
