@@ -89,17 +89,7 @@ public sealed class PlaytestingLoginWindow : UpdaterWindowBase
         Width = 800;
         Height = 600;
         WindowStartupLocation = WindowStartupLocation.CenterScreen;
-        Background = new LinearGradientBrush
-        {
-            StartPoint = new RelativePoint(0, 0, RelativeUnit.Relative),
-            EndPoint = new RelativePoint(1, 1, RelativeUnit.Relative),
-            GradientStops =
-            {
-                new GradientStop(Color.Parse("#050C14"), 0),
-                new GradientStop(Color.Parse("#0B2236"), 0.52),
-                new GradientStop(Color.Parse("#07121D"), 1)
-            }
-        };
+        Background = ScreenBackground();
         Content = BuildContent();
         status.Text = T("login.preparing");
         if (initializeOnOpen)
@@ -741,6 +731,26 @@ public sealed class PlaytestingLoginWindow : UpdaterWindowBase
         {
             return;
         }
+        ShowAppUpdate(appUpdate, texts, updateStatus, updateAction);
+    }
+
+    /// <summary>The dark gradient behind the login window, and behind UpdaterWindow after it.</summary>
+    internal static LinearGradientBrush ScreenBackground() => new()
+    {
+        StartPoint = new RelativePoint(0, 0, RelativeUnit.Relative),
+        EndPoint = new RelativePoint(1, 1, RelativeUnit.Relative),
+        GradientStops =
+        {
+            new GradientStop(Color.Parse("#050C14"), 0),
+            new GradientStop(Color.Parse("#0B2236"), 0.52),
+            new GradientStop(Color.Parse("#07121D"), 1)
+        }
+    };
+
+    /// <summary>The app-update row's text and button for the controller's state, here and in UpdaterWindow.</summary>
+    internal static void ShowAppUpdate(IPlaytestingAppUpdateController appUpdate, UpdaterTextCatalog texts,
+        TextBlock updateStatus, Button updateAction)
+    {
         var linkKey = appUpdate.State switch
         {
             PlaytestingAppUpdateState.Checking => "app_update.checking",
@@ -752,9 +762,9 @@ public sealed class PlaytestingLoginWindow : UpdaterWindowBase
             PlaytestingAppUpdateState.UpToDate => "app_update.current",
             _ => "app_update.check"
         };
-        updateStatus.Text = T("app_update.version", appUpdate.CurrentVersion)
-            + " · " + T(linkKey, appUpdate.AvailableVersion);
-        updateAction.Content = T(appUpdate.State == PlaytestingAppUpdateState.Ready ? "app_update.apply" : "app_update.check");
+        updateStatus.Text = texts.Resolve("app_update.version", appUpdate.CurrentVersion)
+            + " · " + texts.Resolve(linkKey, appUpdate.AvailableVersion);
+        updateAction.Content = texts.Resolve(appUpdate.State == PlaytestingAppUpdateState.Ready ? "app_update.apply" : "app_update.check");
         // The button is disabled during the in-progress states so that no second check or apply
         // can start.
         updateAction.IsEnabled = appUpdate.State is PlaytestingAppUpdateState.Idle or PlaytestingAppUpdateState.Available

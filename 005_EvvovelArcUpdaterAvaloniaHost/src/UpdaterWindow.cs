@@ -99,17 +99,7 @@ public sealed class UpdaterWindow : UpdaterWindowBase
         MinWidth = 860;
         MinHeight = 560;
         WindowStartupLocation = WindowStartupLocation.CenterScreen;
-        Background = new LinearGradientBrush
-        {
-            StartPoint = new RelativePoint(0, 0, RelativeUnit.Relative),
-            EndPoint = new RelativePoint(1, 1, RelativeUnit.Relative),
-            GradientStops =
-            {
-                new GradientStop(Color.Parse("#050C14"), 0),
-                new GradientStop(Color.Parse("#0B2236"), 0.52),
-                new GradientStop(Color.Parse("#07121D"), 1)
-            }
-        };
+        Background = PlaytestingLoginWindow.ScreenBackground();
         TrailerCard = new UpdaterTrailerCard(texts);
         Content = BuildContent();
         // The view model changes from observer callbacks too, which may run off the UI thread. One
@@ -600,22 +590,7 @@ public sealed class UpdaterWindow : UpdaterWindowBase
     private void RefreshUpdate()
     {
         if (appUpdate is null) return;
-        var key = appUpdate.State switch
-        {
-            PlaytestingAppUpdateState.Checking => "app_update.checking",
-            PlaytestingAppUpdateState.Downloading => "app_update.downloading",
-            PlaytestingAppUpdateState.Verifying => "app_update.verifying",
-            PlaytestingAppUpdateState.Ready => "app_update.ready",
-            PlaytestingAppUpdateState.Applying => "app_update.applying",
-            PlaytestingAppUpdateState.Failed => "app_update.failed",
-            PlaytestingAppUpdateState.UpToDate => "app_update.current",
-            _ => "app_update.check"
-        };
-        updateStatus.Text = T("app_update.version", appUpdate.CurrentVersion) + " · " + T(key, appUpdate.AvailableVersion);
-        UpdateButton.Content = T(appUpdate.State == PlaytestingAppUpdateState.Ready ? "app_update.apply" : "app_update.check");
-        // As in the login window, no second check or apply starts while one is in progress.
-        UpdateButton.IsEnabled = appUpdate.State is PlaytestingAppUpdateState.Idle or PlaytestingAppUpdateState.Available
-            or PlaytestingAppUpdateState.Ready or PlaytestingAppUpdateState.Failed;
+        PlaytestingLoginWindow.ShowAppUpdate(appUpdate, texts, updateStatus, UpdateButton);
     }
 
     private static void ConfigureButton(Button button, string label, bool primary)
