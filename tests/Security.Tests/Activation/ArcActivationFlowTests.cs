@@ -17,8 +17,8 @@ public sealed class ArcActivationFlowTests : IDisposable
 
     // Shaped like a real licence, signed by nobody.
     private static readonly ArcLicenseContainer UnsignedLicense = new("evvovel.arc.license/1", "Ed25519", "arc-lic-2026-01",
-        Convert.ToBase64String(Encoding.UTF8.GetBytes($$"""{"v":1,"product":"{{Product}}","channel":"stable"}""")).TrimEnd('=').Replace('+', '-').Replace('/', '_'),
-        Convert.ToBase64String(new byte[64]).TrimEnd('=').Replace('+', '-').Replace('/', '_'));
+        System.Buffers.Text.Base64Url.EncodeToString(Encoding.UTF8.GetBytes($$"""{"v":1,"product":"{{Product}}","channel":"stable"}""")),
+        System.Buffers.Text.Base64Url.EncodeToString(new byte[64]));
 
     private readonly string root = Directory.CreateTempSubdirectory("arc-activation-flow-").FullName;
 

@@ -3,6 +3,7 @@ using System.Text.Json;
 using Evvovel.Arc;
 using Evvovel.Arc.Updater;
 using NSec.Cryptography;
+using Base64Url = System.Buffers.Text.Base64Url;
 
 namespace Security.Tests.Arc;
 
@@ -13,13 +14,11 @@ public sealed class ArcVerifierTests
 {
     private static readonly byte[] Payload = Encoding.UTF8.GetBytes("""{"v":1,"product":"demo","channel":"stable"}""");
 
-    private static string B64Url(byte[] bytes) => System.Buffers.Text.Base64Url.EncodeToString(bytes);
-
     /// <summary>A real Ed25519 signature from a key the SDK does not pin.</summary>
     private static string ForeignSignature()
     {
         using var key = Key.Create(SignatureAlgorithm.Ed25519);
-        return B64Url(SignatureAlgorithm.Ed25519.Sign(key, Payload));
+        return Base64Url.EncodeToString(SignatureAlgorithm.Ed25519.Sign(key, Payload));
     }
 
     public static TheoryData<string, string, string> Refusals()
@@ -48,12 +47,12 @@ public sealed class ArcVerifierTests
 
         var (error, verified) = kind switch
         {
-            "license" => (ArcLicenseVerifier.CompatibilityError(new(schema, alg, kid, B64Url(Payload), signature)),
-                ArcLicenseVerifier.Verify(new(schema, alg, kid, B64Url(Payload), signature))),
-            "manifest" => (ArcManifestVerifier.CompatibilityError(new(schema, alg, kid, B64Url(Payload), signature)),
-                ArcManifestVerifier.Verify(new(schema, alg, kid, B64Url(Payload), signature))),
-            _ => (ArcManifestVerifier.PublicContentKeysCompatibilityError(new(schema, alg, kid, B64Url(Payload), signature)),
-                ArcManifestVerifier.VerifyPublicContentKeys(new(schema, alg, kid, B64Url(Payload), signature))),
+            "license" => (ArcLicenseVerifier.CompatibilityError(new(schema, alg, kid, Base64Url.EncodeToString(Payload), signature)),
+                ArcLicenseVerifier.Verify(new(schema, alg, kid, Base64Url.EncodeToString(Payload), signature))),
+            "manifest" => (ArcManifestVerifier.CompatibilityError(new(schema, alg, kid, Base64Url.EncodeToString(Payload), signature)),
+                ArcManifestVerifier.Verify(new(schema, alg, kid, Base64Url.EncodeToString(Payload), signature))),
+            _ => (ArcManifestVerifier.PublicContentKeysCompatibilityError(new(schema, alg, kid, Base64Url.EncodeToString(Payload), signature)),
+                ArcManifestVerifier.VerifyPublicContentKeys(new(schema, alg, kid, Base64Url.EncodeToString(Payload), signature))),
         };
 
         Assert.Equal(prefix + code, error?.Code);
@@ -68,10 +67,10 @@ public sealed class ArcVerifierTests
         {
             var signature = ForeignSignature();
             var manifestPath = Path.Combine(directory, "manifest.json");
-            await File.WriteAllTextAsync(manifestPath, JsonSerializer.Serialize(new ArcManifestContainer("evvovel.arc.manifest/1", "Ed25519", "arc-update-2026-01", B64Url(Payload), signature)));
+            await File.WriteAllTextAsync(manifestPath, JsonSerializer.Serialize(new ArcManifestContainer("evvovel.arc.manifest/1", "Ed25519", "arc-update-2026-01", Base64Url.EncodeToString(Payload), signature)));
             var keysPath = Path.Combine(directory, "public.arcpublickeys");
-            await File.WriteAllTextAsync(keysPath, JsonSerializer.Serialize(new ArcManifestContainer("evvovel.arc.public-content-keys/1", "Ed25519", "arc-update-2026-01", B64Url(Payload), signature)));
-            var licence = new ArcLicenseContainer("evvovel.arc.license/1", "Ed25519", "arc-lic-2026-01", B64Url(Payload), signature);
+            await File.WriteAllTextAsync(keysPath, JsonSerializer.Serialize(new ArcManifestContainer("evvovel.arc.public-content-keys/1", "Ed25519", "arc-update-2026-01", Base64Url.EncodeToString(Payload), signature)));
+            var licence = new ArcLicenseContainer("evvovel.arc.license/1", "Ed25519", "arc-lic-2026-01", Base64Url.EncodeToString(Payload), signature);
             await ArcLicenseStore.SaveToDirectoryAsync(Path.Combine(directory, "licenses"), licence);
 
             var manifest = await Assert.ThrowsAsync<ArcUpdateException>(() => ArcSignedUpdateManifest.LoadAsync(manifestPath));
