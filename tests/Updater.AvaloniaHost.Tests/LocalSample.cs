@@ -8,16 +8,8 @@ public sealed class LocalSample : IDisposable
 {
     public LocalSample()
     {
-        var repository = new DirectoryInfo(AppContext.BaseDirectory);
-        while (!File.Exists(Path.Combine(repository.FullName, "Security.slnx"))) repository = repository.Parent!;
-        var source = Path.Combine(repository.FullName, "samples", "local");
         Root = Directory.CreateTempSubdirectory("updater-local-").FullName;
-        foreach (var file in Directory.GetFiles(source, "*", SearchOption.AllDirectories))
-        {
-            var target = Path.Combine(Root, Path.GetRelativePath(source, file));
-            Directory.CreateDirectory(Path.GetDirectoryName(target)!);
-            File.Copy(file, target);
-        }
+        LauncherStandIn.CopyFolder(LauncherStandIn.FindSample("local"), Root);
     }
 
     public string Root { get; }

@@ -1,8 +1,6 @@
-using System.Net.Http;
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using Avalonia.Interactivity;
-using Avalonia.Threading;
 using Avalonia.VisualTree;
 using Evvovel.Arc.Updater.AvaloniaHost;
 using Evvovel.Arc.Updater.Playtesting;
@@ -29,12 +27,7 @@ public sealed class LoginWindowTests
     /// <summary>Runs the UI jobs until the condition holds, the stand-in answering on its own threads.</summary>
     private static async Task Until(Func<bool> condition)
     {
-        for (var round = 0; round < 500 && !condition(); round++)
-        {
-            Dispatcher.UIThread.RunJobs();
-            await Task.Delay(10);
-        }
-        Dispatcher.UIThread.RunJobs();
+        await UiJobs.RunUntil(condition);
         Assert.True(condition());
     }
 
@@ -90,15 +83,7 @@ public sealed class LoginWindowTests
         Assert.Contains(Uri.EscapeDataString(opened.Window.DeviceCodeBlock.Text!), opened.Browser[0].Query);
         // The first poll finds the code pending; then the user confirms it on the page.
         await Until(() => opened.Window.StatusBlock.Text == new UpdaterTextCatalog("en").Resolve("login.waiting"));
-        using (var http = new HttpClient())
-        {
-            var approve = await http.PostAsync(opened.Browser[0].GetLeftPart(UriPartial.Path), new FormUrlEncodedContent(new Dictionary<string, string>
-            {
-                ["user_code"] = opened.Window.DeviceCodeBlock.Text!,
-                ["action"] = "approve",
-            }));
-            approve.EnsureSuccessStatusCode();
-        }
+        await LauncherStandIn.Decide(opened.Browser[0], opened.Window.DeviceCodeBlock.Text!, "approve");
 
         await Until(opened.Authenticated);
         opened.Window.Close();

@@ -1,7 +1,6 @@
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using Avalonia.Interactivity;
-using Avalonia.Threading;
 using Evvovel.Arc.Updater;
 using Evvovel.Arc.Updater.AvaloniaHost;
 using Evvovel.Arc.Updater.Playtesting;
@@ -36,11 +35,7 @@ public sealed class PlaytestingUninstallWindowTests : IDisposable
         Assert.Equal("Installation folder: " + install, window.LocationBlock.Text);
 
         window.ConfirmButton.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
-        for (var round = 0; round < 300 && window.ConfirmButton.IsVisible; round++)
-        {
-            Dispatcher.UIThread.RunJobs();
-            await Task.Delay(10);
-        }
+        await UiJobs.RunUntil(() => !window.ConfirmButton.IsVisible, 300);
 
         Assert.Equal("Alpha Test was uninstalled", window.HeadingBlock.Text);
         Assert.Equal("The game was uninstalled. Your own files remain in this folder: " + install, window.BodyBlock.Text);

@@ -32,7 +32,7 @@ public sealed class TrailerCardTests
     [AvaloniaFact]
     public async Task The_card_loads_the_poster_from_the_media_origin_and_closing_it_ends_the_player()
     {
-        var poster = Path.Combine(SampleData(), "media", "site-assets", "image", "nightfall", "teaser.jpg");
+        var poster = Path.Combine(LauncherStandIn.FindSample("launcher-data"), "media", "site-assets", "image", "nightfall", "teaser.jpg");
         Uri? asked = null;
         UpdaterTrailerPlayback? handed = null;
         var playing = new TaskCompletionSource<CancellationToken>();
@@ -71,20 +71,6 @@ public sealed class TrailerCardTests
         Assert.False(card.IsVisible);
     }
 
-    private static string SampleData()
-    {
-        var directory = new DirectoryInfo(AppContext.BaseDirectory);
-        while (!Directory.Exists(Path.Combine(directory.FullName, "samples", "launcher-data"))) directory = directory.Parent!;
-        return Path.Combine(directory.FullName, "samples", "launcher-data");
-    }
-
-    private static async Task Settle(UpdaterWindow window, string slotId)
-    {
-        for (var round = 0; round < 500 && (window.ViewModel.IsBusy || window.ViewModel.SelectedId != slotId || round < 3); round++)
-        {
-            Dispatcher.UIThread.RunJobs();
-            await Task.Delay(10);
-        }
-        Dispatcher.UIThread.RunJobs();
-    }
+    private static Task Settle(UpdaterWindow window, string slotId) =>
+        UiJobs.RunUntil(() => !window.ViewModel.IsBusy && window.ViewModel.SelectedId == slotId, 500, 3);
 }

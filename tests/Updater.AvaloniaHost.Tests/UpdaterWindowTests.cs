@@ -1,6 +1,5 @@
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
-using Avalonia.Threading;
 using Evvovel.Arc.Updater;
 using Evvovel.Arc.Updater.AvaloniaHost;
 
@@ -22,16 +21,8 @@ public sealed class UpdaterWindowTests : IDisposable
     }
 
     /// <summary>Lets the posted refreshes and the coordinator's file reads finish.</summary>
-    private static async Task Settle(UpdaterWindow window)
-    {
-        for (var round = 0; round < 400; round++)
-        {
-            Dispatcher.UIThread.RunJobs();
-            if (!window.ViewModel.IsBusy && window.ViewModel.SlotIds.Count > 0 && round > 2) break;
-            await Task.Delay(10);
-        }
-        Dispatcher.UIThread.RunJobs();
-    }
+    private static Task Settle(UpdaterWindow window) =>
+        UiJobs.RunUntil(() => !window.ViewModel.IsBusy && window.ViewModel.SlotIds.Count > 0, 400, 4);
 
     [AvaloniaFact]
     public async Task Lists_the_slots_and_shows_the_manifest_refusal_of_the_first()

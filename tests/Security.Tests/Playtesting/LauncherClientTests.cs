@@ -21,7 +21,7 @@ public sealed class LauncherClientTests
         if (outcome == "deny")
         {
             Assert.True(PlaytestingLauncherClient.SafeBrowserUri(device.VerificationUriComplete, out var page));
-            await Decide(page, device.UserCode, "deny");
+            await LauncherStandIn.Decide(page, device.UserCode, "deny");
         }
 
         var error = await Assert.ThrowsAsync<PlaytestingLauncherException>(() =>
@@ -41,14 +41,5 @@ public sealed class LauncherClientTests
 
         // The stored licence does not verify (no pinned key), so there is no credential to use.
         Assert.Null(await resolver.FindAsync(profile.Product, profile.Channel, Ct));
-    }
-
-    /// <summary>What the user does in the browser: post the verification page's form.</summary>
-    private static async Task Decide(Uri page, string userCode, string action)
-    {
-        using var browser = new HttpClient();
-        using var answer = await browser.PostAsync(new Uri(page, "/device"), new FormUrlEncodedContent(
-            new Dictionary<string, string> { ["user_code"] = userCode, ["action"] = action }), Ct);
-        answer.EnsureSuccessStatusCode();
     }
 }

@@ -31,15 +31,7 @@ internal sealed class LauncherStandIn : IAsyncDisposable
     public static async Task<LauncherStandIn> StartAsync(string[]? authMethods = null, string? stateDirectory = null, params string[] extra)
     {
         var root = Directory.CreateTempSubdirectory("launcher-").FullName;
-        var directory = new DirectoryInfo(AppContext.BaseDirectory);
-        while (!Directory.Exists(Path.Combine(directory.FullName, "samples", "launcher-data"))) directory = directory.Parent!;
-        var sample = Path.Combine(directory.FullName, "samples", "launcher-data");
-        foreach (var file in Directory.GetFiles(sample, "*", SearchOption.AllDirectories))
-        {
-            var target = Path.Combine(root, "data", Path.GetRelativePath(sample, file));
-            Directory.CreateDirectory(Path.GetDirectoryName(target)!);
-            File.Copy(file, target);
-        }
+        CopyFolder(FindSample("launcher-data"), Path.Combine(root, "data"));
         var server = await LauncherServer.StartAsync([
             "--urls", "http://127.0.0.1:0", "--account", Account, "--password", Password,
             "--data", Path.Combine(root, "data"), "--device-interval", "1", "--Logging:LogLevel:Default", "Warning", .. extra]);
@@ -62,6 +54,34 @@ internal sealed class LauncherStandIn : IAsyncDisposable
             },
         }));
         return new LauncherStandIn(root, server, await PlaytestingUpdaterConfiguration.LoadAsync(configPath));
+    }
+
+    /// <summary>samples/name of this checkout, found by walking up from the build output.</summary>
+    internal static string FindSample(string name)
+    {
+        var directory = new DirectoryInfo(AppContext.BaseDirectory);
+        while (!Directory.Exists(Path.Combine(directory.FullName, "samples", name))) directory = directory.Parent!;
+        return Path.Combine(directory.FullName, "samples", name);
+    }
+
+    /// <summary>Copies every file under source to the same relative path under target.</summary>
+    internal static void CopyFolder(string source, string target)
+    {
+        foreach (var file in Directory.GetFiles(source, "*", SearchOption.AllDirectories))
+        {
+            var copy = Path.Combine(target, Path.GetRelativePath(source, file));
+            Directory.CreateDirectory(Path.GetDirectoryName(copy)!);
+            File.Copy(file, copy);
+        }
+    }
+
+    /// <summary>What the user does in the browser: post the verification page's form.</summary>
+    internal static async Task Decide(Uri page, string userCode, string action)
+    {
+        using var browser = new HttpClient();
+        using var answer = await browser.PostAsync(new Uri(page, "/device"), new FormUrlEncodedContent(
+            new Dictionary<string, string> { ["user_code"] = userCode, ["action"] = action }), TestContext.Current.CancellationToken);
+        answer.EnsureSuccessStatusCode();
     }
 
     /// <summary>Client, sessions and resolver over this state, as the updater builds them at start.</summary>
