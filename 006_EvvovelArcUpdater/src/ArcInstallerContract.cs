@@ -18,10 +18,10 @@ public sealed record ArcUpdatePlan(
 	/// </summary>
 	public IReadOnlyList<ArcUpdatePathRename> PathRenames { get; init; } = [];
 	/// <summary>
-	/// FreezeSubtree only counts as a conflict when no earlier build is recorded (Build &lt;= 0).
+	/// A frozen subtree counts as a conflict like a modified file, whether or not an earlier build
+	/// is recorded.
 	/// </summary>
-	public bool HasConflicts => Items.Any(item => item.Action == ArcUpdateAction.PreserveModified)
-		|| (PreviousState.Build <= 0 && Items.Any(item => item.Action == ArcUpdateAction.FreezeSubtree));
+	public bool HasConflicts => Items.Any(item => item.Action is ArcUpdateAction.PreserveModified or ArcUpdateAction.FreezeSubtree);
 	/// <summary>
 	/// With a recorded earlier build, neither action blocks; they only mark a conflict.
 	/// </summary>

@@ -103,7 +103,7 @@ public sealed class ArcUpdateEngineTests : IDisposable
     [InlineData(ArcUpdatePolicyMode.Preserve, ArcUpdateAction.Preserve, "mine", "ready")]
     [InlineData(ArcUpdatePolicyMode.ReplaceIfUnmodified, ArcUpdateAction.PreserveModified, "mine", "needs_attention")]
     [InlineData(ArcUpdatePolicyMode.AlwaysReplaceWithBackup, ArcUpdateAction.Update, "cfg 2", "ready")]
-    [InlineData(ArcUpdatePolicyMode.FreezeSubtreeOnAnyModification, ArcUpdateAction.FreezeSubtree, "mine", "ready")]
+    [InlineData(ArcUpdatePolicyMode.FreezeSubtreeOnAnyModification, ArcUpdateAction.FreezeSubtree, "mine", "needs_attention")]
     public async Task ModifiedFileFollowsItsPolicyOnUpdate(ArcUpdatePolicyMode mode, ArcUpdateAction expected, string content, string status)
     {
         await slot.Deploy(slot.Build(1, Rule("config/**", mode), files: [("config/user.cfg", "cfg 1")]));
