@@ -377,12 +377,13 @@ public sealed class ArcUpdatePlanner
                         observedCustomizations[relative] = new ArcUpdateCustomization(relative, ArcUpdateCustomizationKind.Added, ArcUpdatePolicyMode.FreezeSubtreeOnAnyModification);
                     }
                 }
-                // The check covers customizations from earlier prefixes too, so overlapping
-                // prefixes such as "data/" and "data/sub/" freeze together.
-                if (observedCustomizations.Values.Any(item => item.Path.StartsWith(prefix, StringComparison.OrdinalIgnoreCase)))
-                {
-                    frozenPrefixes.Add(prefix);
-                }
+            }
+            // The check covers customizations from earlier prefixes too, so overlapping prefixes
+            // such as "data/" and "data/sub/" freeze together; a deleted prefix folder freezes
+            // through its missing baseline files.
+            if (observedCustomizations.Values.Any(item => item.Path.StartsWith(prefix, StringComparison.OrdinalIgnoreCase)))
+            {
+                frozenPrefixes.Add(prefix);
             }
         }
         return new FrozenDetection(frozenPrefixes, observedCustomizations.Values.ToArray());

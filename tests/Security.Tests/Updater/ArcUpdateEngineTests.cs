@@ -137,6 +137,19 @@ public sealed class ArcUpdateEngineTests : IDisposable
         Assert.False(slot.Plan(manifest).HasPreservedCustomizations);
     }
 
+    [Fact]
+    public async Task KeepsAFrozenSubtreeDeletedAsAWholeFolderDeleted()
+    {
+        var manifest = slot.Build(1, Rule("mods/**", ArcUpdatePolicyMode.FreezeSubtreeOnAnyModification), files: [("mods/a.txt", "a"), ("mods/b.txt", "b")]);
+        await slot.Deploy(manifest);
+        Directory.Delete(Path.Combine(slot.Install, "mods"), true);
+
+        var plan = slot.Plan(manifest);
+        Assert.All(plan.Items.Where(item => item.Path != "game.bin"), item => Assert.Equal(ArcUpdateAction.FreezeSubtree, item.Action));
+        await slot.Apply(plan);
+        Assert.Equal(["game.bin"], slot.Listing());
+    }
+
     [Theory]
     [InlineData(4, 0, false, "ARC_ERR_ROLLBACK_NOT_ALLOWED")]
     [InlineData(2, 0, true, "ARC_ERR_SECURITY_FLOOR")]
