@@ -40,7 +40,7 @@ public static class ArcUpdateStateStore
                 Platform = parsed.Platform ?? "",
                 Slot = parsed.Slot ?? "",
                 ReleaseTrack = parsed.ReleaseTrack ?? "",
-                Version = parsed.Version.Length > 0 ? parsed.Version : LegacyString(root, "Version"),
+                Version = parsed.Version?.Length > 0 ? parsed.Version : LegacyString(root, "Version"),
                 Build = parsed.Build > 0 ? parsed.Build : LegacyInt(root, "Build"),
                 SecurityFloor = parsed.SecurityFloor > 0 ? parsed.SecurityFloor : LegacyInt(root, "SecurityFloor"),
                 EntryPoint = parsed.EntryPoint ?? "",
