@@ -47,7 +47,7 @@ public static class ArcSignedUpdateManifest
             && rollbackElement.ValueKind == JsonValueKind.True;
         // save_schema is optional. A missing or non-Int32 value becomes 0 rather than an error.
         var saveSchema = payloadElement.TryGetProperty("save_schema", out var saveElement)
-            && saveElement.TryGetInt32(out var save) ? save : 0;
+            && saveElement.ValueKind == JsonValueKind.Number && saveElement.TryGetInt32(out var save) ? save : 0;
         if (!payloadElement.TryGetProperty("files", out var filesElement) || filesElement.ValueKind != JsonValueKind.Array)
             throw new ArcUpdateException("ARC_ERR_MANIFEST_INVALID", "Das Manifest enthält keine Dateiliste.");
 
@@ -61,7 +61,7 @@ public static class ArcSignedUpdateManifest
             if (!seenPaths.Add(relativePath)) throw new ArcUpdateException("ARC_ERR_MANIFEST_CASE_COLLISION", "Das Manifest enthält kollidierende Dateipfade: " + relativePath);
             // A missing or non-integer size becomes -1, so the check below rejects it together
             // with negative sizes.
-            var size = item.TryGetProperty("size", out var sizeElement) && sizeElement.TryGetInt64(out var parsedSize) ? parsedSize : -1;
+            var size = item.TryGetProperty("size", out var sizeElement) && sizeElement.ValueKind == JsonValueKind.Number && sizeElement.TryGetInt64(out var parsedSize) ? parsedSize : -1;
             // The hash is lowercased so it is stored in one form. Uppercase hex is therefore
             // accepted, but exactly 64 hex digits are required.
             var sha = RequiredString(item, "sha256").ToLowerInvariant();
@@ -164,7 +164,7 @@ public static class ArcSignedUpdateManifest
     /// </summary>
     private static int RequiredInt(JsonElement element, string name)
     {
-        if (!element.TryGetProperty(name, out var value) || !value.TryGetInt32(out var result) || result < 0)
+        if (!element.TryGetProperty(name, out var value) || value.ValueKind != JsonValueKind.Number || !value.TryGetInt32(out var result) || result < 0)
             throw new ArcUpdateException("ARC_ERR_MANIFEST_INVALID", "Manifestfeld fehlt oder ist ungültig: " + name);
         return result;
     }
