@@ -182,11 +182,11 @@ public sealed class PlaytestingLauncherSessionManager
         }
         else
         {
-            // Any kind other than account is refreshed as a platform sign-in, using the configured
-            // product and the default channel rather than the stored ones.
+            // Any kind other than account is refreshed as a platform sign-in, with the licence of
+            // the product and channel the session was signed in for.
             var credential = await arcCredential(
-                configuration.EffectiveProductId,
-                PlaytestingUpdaterConfiguration.DefaultChannel,
+                current.ArcProduct,
+                current.ArcChannel,
                 cancellationToken);
             refreshed = await client.RefreshArcAsync(current.Session, credential.License, credential.Machine, cancellationToken);
         }

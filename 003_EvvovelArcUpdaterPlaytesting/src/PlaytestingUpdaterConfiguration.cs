@@ -24,7 +24,7 @@ public sealed class PlaytestingUpdaterConfiguration
 {
     public const string SchemaName = "evvovel.playtesting.updater-runtime/1";
 
-    /// <summary>The channel an ARC session is refreshed on when nothing else names one.</summary>
+    /// <summary>The default ARC channel name.</summary>
     public const string DefaultChannel = "playtest";
 
     private const int MaxFileBytes = 256 * 1024;
@@ -45,7 +45,7 @@ public sealed class PlaytestingUpdaterConfiguration
         ArcProfiles = arcProfiles;
         Language = language;
         EffectiveDeviceName = string.IsNullOrWhiteSpace(deviceName) ? DefaultDeviceName() : deviceName.Trim();
-        // Without an explicit product the first ARC profile's product is the one refreshed.
+        // Without an explicit product the first ARC profile's product is the effective one.
         EffectiveProductId = !string.IsNullOrWhiteSpace(productId) ? productId.Trim()
             : arcProfiles.Count > 0 ? arcProfiles[0].Product : "";
         Platform = PlaytestingDesktopPlatform.Current;
