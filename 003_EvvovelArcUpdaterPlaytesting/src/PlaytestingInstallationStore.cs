@@ -29,7 +29,7 @@ public sealed class PlaytestingInstallationStore(string path)
             // Files over 1 MiB or more than 500 entries are rejected before use.
             if (bytes.Length > 1024 * 1024) throw new InvalidDataException();
             var stored = JsonSerializer.Deserialize<StoredInstallations>(bytes, JsonOptions);
-            if (stored?.Schema != SchemaName || stored.Directories.Count > 500)
+            if (stored?.Schema != SchemaName || stored.Directories is null || stored.Directories.Count > 500)
                 throw new InvalidDataException();
             // Built into a separate dictionary and swapped in only after every entry passes, so a
             // bad file leaves the current bindings untouched.
