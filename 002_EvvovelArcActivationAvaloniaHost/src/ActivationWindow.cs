@@ -106,7 +106,15 @@ public sealed class ActivationWindow : Window
             Opened += async (_, _) =>
             {
                 Refresh();
-                await viewModel.InitializeAsync(lifetime.Token);
+                // This handler is async void, like the buttons' Click. A cancellation caused by
+                // closing the window during initialization is swallowed here.
+                try
+                {
+                    await viewModel.InitializeAsync(lifetime.Token);
+                }
+                catch (OperationCanceledException)
+                {
+                }
             };
         }
 

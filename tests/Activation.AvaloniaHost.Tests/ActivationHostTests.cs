@@ -10,6 +10,8 @@ using Avalonia.Input;
 using Avalonia.Input.Platform;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
+using Evvovel.Arc;
+using Evvovel.Arc.Activation;
 using Evvovel.Arc.Activation.AvaloniaHost;
 using Microsoft.AspNetCore.Builder;
 
@@ -99,6 +101,28 @@ public sealed class ActivationHostTests : IAsyncDisposable
         window.KeyPress(Key.V, RawInputModifiers.Control, PhysicalKey.V, "v");
         await Until(() => window.CodeTextBox.Text == "ABCDE-FHKLM-NPRST-UVWXY-Z345A");
         Assert.Contains("This product key is not valid for Evvovel Sample. Check it for typing errors.", Texts(window));
+    }
+
+    [AvaloniaFact]
+    public async Task ClosingWhileStoredLicencesAreReadLeavesTheProgramRunning()
+    {
+        // Unreadable licence files, each read under the window's token, so the close lands mid-read.
+        var licences = Directory.CreateDirectory(Path.Combine(root, "licenses")).FullName;
+        for (var index = 0; index < 20; index++) File.WriteAllText(Path.Combine(licences, $"{index}.arclic"), new string('x', 200_000));
+        using var flow = new ArcActivationFlow(
+            new ArcActivationFlowOptions("evvovel-sample", "stable", "1.0.0", "", "0.2.0", new ArcMachineBinding("test", "test"), []),
+            new ArcClientActivationTransport(new ArcClient(baseUrl: "http://127.0.0.1:1/")),
+            new ArcActivationDirectoryArtifactStore(licences, Path.Combine(root, "content-keys")));
+        // Shown as the updater shows it: closing it ends the window, not the program.
+        var window = new ActivationWindow(new ActivationViewModel(flow, new ArcActivationTextCatalog(true), "en-US", false, true));
+        window.Opened += (_, _) => window.Close();
+        window.Show();
+        for (var attempt = 0; attempt < 25; attempt++)
+        {
+            Dispatcher.UIThread.RunJobs();
+            await Task.Delay(20);
+        }
+        Assert.Equal(ArcActivationState.Cancelled, flow.Presentation.State);
     }
 
     [AvaloniaFact]
