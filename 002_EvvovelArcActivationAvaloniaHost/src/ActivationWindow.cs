@@ -462,6 +462,12 @@ public sealed class ActivationWindow : Window
         switch (viewModel.Presentation.FocusTarget)
         {
             case ArcActivationFocusTarget.ProductKey:
+                // A key box that already has focus is left alone, so the refresh after each edit
+                // does not move the caret to the end.
+                if (CodeTextBox.IsFocused)
+                {
+                    break;
+                }
                 CodeTextBox.Focus();
                 // Places the caret after any text already entered rather than at the start.
                 CodeTextBox.CaretIndex = CodeTextBox.Text?.Length ?? 0;
@@ -487,8 +493,14 @@ public sealed class ActivationWindow : Window
             return;
         }
 
+        // Counted before formatting, so the caret stays after the same key characters when dashes
+        // are added, dropped or moved, instead of jumping to the end.
+        var keyCharacters = (CodeTextBox.Text ?? string.Empty)[..CodeTextBox.CaretIndex]
+            .Count(character => ArcActivationCode.Alphabet.Contains(char.ToUpperInvariant(character)));
         viewModel.SetCodeInput(CodeTextBox.Text);
         SetCodeText(viewModel.CodeText);
+        // Formatted text has a dash after every fifth character.
+        CodeTextBox.CaretIndex = Math.Min(CodeTextBox.Text?.Length ?? 0, keyCharacters + (keyCharacters - 1) / 5);
     }
 
     private async void OnCodeKeyDown(object? sender, KeyEventArgs eventArgs)

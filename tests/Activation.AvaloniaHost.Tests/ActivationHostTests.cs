@@ -104,6 +104,20 @@ public sealed class ActivationHostTests : IAsyncDisposable
     }
 
     [AvaloniaFact]
+    public async Task TypingInTheMiddleOfTheKeyKeepsTheCaretThere()
+    {
+        var window = await StartAsync();
+        window.KeyTextInput("abcdefhklm");
+        window.CodeTextBox.CaretIndex = 2;
+        window.KeyTextInput("n");
+        Dispatcher.UIThread.RunJobs();
+        window.KeyTextInput("p");
+        Dispatcher.UIThread.RunJobs();
+        Assert.Equal("ABNPC-DEFHK-LM", window.CodeTextBox.Text);
+        Assert.Equal(4, window.CodeTextBox.CaretIndex);
+    }
+
+    [AvaloniaFact]
     public async Task ClosingWhileStoredLicencesAreReadLeavesTheProgramRunning()
     {
         // Unreadable licence files, each read under the window's token, so the close lands mid-read.
