@@ -513,6 +513,9 @@ public sealed class ActivationWindow : Window
         // Ctrl+V sends clipboard text through SetCodeInput in one step.
         if (eventArgs.Key == Key.V && eventArgs.KeyModifiers.HasFlag(KeyModifiers.Control))
         {
+            // Set before the first await, because the key event finishes its route as soon as this
+            // handler awaits.
+            eventArgs.Handled = true;
             var clipboard = TopLevel.GetTopLevel(this)?.Clipboard;
             // A null clipboard yields null text, so the block below runs only with a clipboard,
             // which makes the null-forgiving use valid.
@@ -530,7 +533,6 @@ public sealed class ActivationWindow : Window
                 catch
                 {
                 }
-                eventArgs.Handled = true;
             }
         }
     }
