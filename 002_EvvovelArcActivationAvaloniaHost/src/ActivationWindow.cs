@@ -106,7 +106,15 @@ public sealed class ActivationWindow : Window
             Opened += async (_, _) =>
             {
                 Refresh();
-                await viewModel.InitializeAsync(lifetime.Token);
+                // This handler is async void, like the buttons' Click. A cancellation caused by
+                // closing the window during initialization is swallowed here.
+                try
+                {
+                    await viewModel.InitializeAsync(lifetime.Token);
+                }
+                catch (OperationCanceledException)
+                {
+                }
             };
         }
 
@@ -454,6 +462,12 @@ public sealed class ActivationWindow : Window
         switch (viewModel.Presentation.FocusTarget)
         {
             case ArcActivationFocusTarget.ProductKey:
+                // A key box that already has focus is left alone, so the refresh after each edit
+                // does not move the caret to the end.
+                if (CodeTextBox.IsFocused)
+                {
+                    break;
+                }
                 CodeTextBox.Focus();
                 // Places the caret after any text already entered rather than at the start.
                 CodeTextBox.CaretIndex = CodeTextBox.Text?.Length ?? 0;
@@ -479,8 +493,14 @@ public sealed class ActivationWindow : Window
             return;
         }
 
+        // Counted before formatting, so the caret stays after the same key characters when dashes
+        // are added, dropped or moved, instead of jumping to the end.
+        var keyCharacters = (CodeTextBox.Text ?? string.Empty)[..CodeTextBox.CaretIndex]
+            .Count(character => ArcActivationCode.Alphabet.Contains(char.ToUpperInvariant(character)));
         viewModel.SetCodeInput(CodeTextBox.Text);
         SetCodeText(viewModel.CodeText);
+        // Formatted text has a dash after every fifth character.
+        CodeTextBox.CaretIndex = Math.Min(CodeTextBox.Text?.Length ?? 0, keyCharacters + (keyCharacters - 1) / 5);
     }
 
     private async void OnCodeKeyDown(object? sender, KeyEventArgs eventArgs)
@@ -493,6 +513,9 @@ public sealed class ActivationWindow : Window
         // Ctrl+V sends clipboard text through SetCodeInput in one step.
         if (eventArgs.Key == Key.V && eventArgs.KeyModifiers.HasFlag(KeyModifiers.Control))
         {
+            // Set before the first await, because the key event finishes its route as soon as this
+            // handler awaits.
+            eventArgs.Handled = true;
             var clipboard = TopLevel.GetTopLevel(this)?.Clipboard;
             // A null clipboard yields null text, so the block below runs only with a clipboard,
             // which makes the null-forgiving use valid.
@@ -510,7 +533,6 @@ public sealed class ActivationWindow : Window
                 catch
                 {
                 }
-                eventArgs.Handled = true;
             }
         }
     }
