@@ -409,8 +409,11 @@ public sealed class ArcClient
             }
             var bytes = await ReadLimitedAsync(await response.Content.ReadAsStreamAsync(cancellationToken), cancellationToken);
             return new ArcHttpPayload(response.IsSuccessStatusCode, status, bytes, headerRequestId, null);
-        } catch (OperationCanceledException) {
+        } catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested) {
             throw;
+        } catch (OperationCanceledException exception) {
+            // The caller did not cancel, so HttpClient.Timeout elapsed: a retryable network error.
+            return new ArcHttpPayload(false, null, Array.Empty<byte>(), "", new ArcError("ARC_ERR_NETWORK", SafeDiagnostic(exception.Message), "", true));
         } catch (ResponseTooLargeException) {
             return new ArcHttpPayload(false, null, Array.Empty<byte>(), "",
                 new ArcError("ARC_ERR_RESPONSE_TOO_LARGE", "Server response exceeded the configured size limit."));

@@ -57,14 +57,27 @@ public sealed class ArcClientTests
         Assert.Empty(server.Requests);
     }
 
-    /// <summary>Answers every request with one status, body and X-Request-ID, and records what was sent.</summary>
-    private sealed class Server(HttpStatusCode status, string body, string requestId) : HttpMessageHandler
+    [Fact]
+    public async Task AnHttpClientTimeoutBecomesARetryableNetworkError()
+    {
+        var server = new Server(HttpStatusCode.OK, "{}", "", Timeout.InfiniteTimeSpan);
+        var result = await new ArcClient(new HttpClient(server) { Timeout = TimeSpan.FromMilliseconds(200) }, "http://127.0.0.1:9").ActivateAsync(Activation);
+
+        Assert.Equal(("ARC_ERR_NETWORK", true, null), (result.Error?.Code, result.Error?.Retryable, result.HttpStatus));
+    }
+
+    /// <summary>
+    /// Answers every request with one status, body and X-Request-ID, after an optional delay, and
+    /// records what was sent.
+    /// </summary>
+    private sealed class Server(HttpStatusCode status, string body, string requestId, TimeSpan delay = default) : HttpMessageHandler
     {
         public List<(string Url, string Body)> Requests { get; } = [];
 
         protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
         {
             Requests.Add((request.RequestUri!.ToString(), await request.Content!.ReadAsStringAsync(cancellationToken)));
+            await Task.Delay(delay, cancellationToken);
             var response = new HttpResponseMessage(status) { Content = new StringContent(body, Encoding.UTF8, "application/json") };
             response.Headers.Add("X-Request-ID", requestId);
             return response;
