@@ -137,13 +137,14 @@ public sealed class ArcClient
             return new ArcResult<ArcLicensedResponse>(null, platformResult.Error);
         }
         platform = platformResult.Value!;
-        // Unlike the activation path, the product version is not checked for canonical form here;
-        // it only has to be non-blank.
+        // Unlike the activation path, the product version is optional here, as the overloads
+        // without it pass null, and is not checked for canonical form; a given one only has to be
+        // non-blank.
         if (string.IsNullOrWhiteSpace(product) || string.IsNullOrWhiteSpace(licenseId) || string.IsNullOrWhiteSpace(activationId)
-            || string.IsNullOrWhiteSpace(platform) || string.IsNullOrWhiteSpace(clientVersion) || string.IsNullOrWhiteSpace(productVersion)) {
+            || string.IsNullOrWhiteSpace(platform) || string.IsNullOrWhiteSpace(clientVersion) || (productVersion is not null && string.IsNullOrWhiteSpace(productVersion))) {
             return new ArcResult<ArcLicensedResponse>(null, new ArcError(
                 "ARC_ERR_CLIENT_CONFIGURATION_INVALID",
-                "Product, license, activation, platform, client version and product version are required."));
+                "Product, license, activation, platform and client version are required, and a given product version must not be blank."));
         }
         var body = new {
             product,

@@ -58,6 +58,19 @@ public sealed class ArcClientTests
     }
 
     [Fact]
+    public async Task RefreshWithoutAProductVersionIsSent()
+    {
+        var server = new Server(HttpStatusCode.Forbidden, """
+            {"error":{"code":"ARC_ERR_LICENSE_NOT_FOUND","message_user":"No licence to refresh.","retryable":false,"support_required":true}}
+            """, "arq-0123456789abcdefghij");
+
+        var result = await new ArcClient(new HttpClient(server), "http://127.0.0.1:9").RefreshAsync("demo", "lic-1", "act-1", "linux-x64", "0.7.15");
+
+        Assert.Equal(("ARC_ERR_LICENSE_NOT_FOUND", 403), (result.Error?.Code, result.HttpStatus));
+        Assert.Equal("http://127.0.0.1:9/api/v1/license/refresh", server.Requests.Single().Url);
+    }
+
+    [Fact]
     public async Task AnHttpClientTimeoutBecomesARetryableNetworkError()
     {
         var server = new Server(HttpStatusCode.OK, "{}", "", Timeout.InfiniteTimeSpan);
