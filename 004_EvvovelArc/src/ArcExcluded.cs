@@ -86,7 +86,7 @@ public sealed class ArcContentKeyStore
                         store.Add(key);
                 }
             }
-            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or JsonException or InvalidOperationException or FormatException or CryptographicException)
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or JsonException or InvalidOperationException or FormatException or CryptographicException or KeyNotFoundException)
             {
                 // Key files are discovered opportunistically; one malformed or unreadable file should not
                 // prevent other licenses or local development keys from being considered.
