@@ -26,8 +26,8 @@ public sealed record ArcPublicContentKey(
 }
 
 /// <summary>
-/// Holds content keys in memory. A key is looked up by package, content and key id together, but it
-/// is replaced by package and key id alone.
+/// Holds content keys in memory. A key is looked up and replaced by package, content and key id
+/// together.
 /// </summary>
 public sealed class ArcContentKeyStore
 {
@@ -39,10 +39,10 @@ public sealed class ArcContentKeyStore
         // Every stored key is 32 bytes. The loader catches this exception, so keys already added
         // from the same file stay and the rest of that file is skipped.
         if (key.Key.Length != 32) throw new InvalidOperationException("ARC content keys must be 32 bytes.");
-        // The last key added for a package and key id wins, even if its content id differs from
-        // the one it replaces. Across files, the winner depends on the order the directory lists
-        // them in.
+        // The last key added for a package, content and key id wins. Across files, the winner
+        // depends on the order the directory lists them in.
         keys.RemoveAll(existing => string.Equals(existing.PackageId, key.PackageId, StringComparison.Ordinal) &&
+                                   string.Equals(existing.ContentId, key.ContentId, StringComparison.Ordinal) &&
                                    string.Equals(existing.KeyId, key.KeyId, StringComparison.Ordinal));
         keys.Add(key);
     }

@@ -19,6 +19,7 @@ public sealed class ArcPublicContentKeyStore
             string.Equals(existing.Product, key.Product, StringComparison.Ordinal) &&
             string.Equals(existing.Channel, key.Channel, StringComparison.Ordinal) &&
             string.Equals(existing.PackageId, key.PackageId, StringComparison.Ordinal) &&
+            string.Equals(existing.ContentId, key.ContentId, StringComparison.Ordinal) &&
             string.Equals(existing.KeyId, key.KeyId, StringComparison.Ordinal));
         keys.Add(key);
     }
