@@ -137,13 +137,14 @@ public sealed class ArcClient
             return new ArcResult<ArcLicensedResponse>(null, platformResult.Error);
         }
         platform = platformResult.Value!;
-        // Unlike the activation path, the product version is not checked for canonical form here;
-        // it only has to be non-blank.
+        // Unlike the activation path, the product version is optional here, as the overloads
+        // without it pass null, and is not checked for canonical form; a given one only has to be
+        // non-blank.
         if (string.IsNullOrWhiteSpace(product) || string.IsNullOrWhiteSpace(licenseId) || string.IsNullOrWhiteSpace(activationId)
-            || string.IsNullOrWhiteSpace(platform) || string.IsNullOrWhiteSpace(clientVersion) || string.IsNullOrWhiteSpace(productVersion)) {
+            || string.IsNullOrWhiteSpace(platform) || string.IsNullOrWhiteSpace(clientVersion) || (productVersion is not null && string.IsNullOrWhiteSpace(productVersion))) {
             return new ArcResult<ArcLicensedResponse>(null, new ArcError(
                 "ARC_ERR_CLIENT_CONFIGURATION_INVALID",
-                "Product, license, activation, platform, client version and product version are required."));
+                "Product, license, activation, platform and client version are required, and a given product version must not be blank."));
         }
         var body = new {
             product,
@@ -409,8 +410,11 @@ public sealed class ArcClient
             }
             var bytes = await ReadLimitedAsync(await response.Content.ReadAsStreamAsync(cancellationToken), cancellationToken);
             return new ArcHttpPayload(response.IsSuccessStatusCode, status, bytes, headerRequestId, null);
-        } catch (OperationCanceledException) {
+        } catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested) {
             throw;
+        } catch (OperationCanceledException exception) {
+            // The caller did not cancel, so HttpClient.Timeout elapsed: a retryable network error.
+            return new ArcHttpPayload(false, null, Array.Empty<byte>(), "", new ArcError("ARC_ERR_NETWORK", SafeDiagnostic(exception.Message), "", true));
         } catch (ResponseTooLargeException) {
             return new ArcHttpPayload(false, null, Array.Empty<byte>(), "",
                 new ArcError("ARC_ERR_RESPONSE_TOO_LARGE", "Server response exceeded the configured size limit."));
