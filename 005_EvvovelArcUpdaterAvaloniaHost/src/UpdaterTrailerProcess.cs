@@ -110,8 +110,9 @@ public static class UpdaterTrailerProcess
                 var output = DrainAsync(process.StandardOutput);
                 await process.WaitForExitAsync(token);
                 // Pipe draining gets at most 2 seconds after exit, bounding the wait if a
-                // grandchild keeps the pipes open.
-                await Task.WhenAll(stderr, output).WaitAsync(TimeSpan.FromSeconds(2), token);
+                // grandchild keeps the pipes open; running out of it does not change the result.
+                try { await Task.WhenAll(stderr, output).WaitAsync(TimeSpan.FromSeconds(2), token); }
+                catch (TimeoutException) { }
                 Emit("exit-" + process.ExitCode);
                 // Only exit code 0 counts as a completed playback.
                 return process.ExitCode == 0;

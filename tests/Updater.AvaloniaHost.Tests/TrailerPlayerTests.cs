@@ -49,6 +49,15 @@ public sealed class TrailerPlayerTests : IDisposable
         Assert.Contains("trailer-start parent-disconnected", trace);
     }
 
+    [Fact]
+    public async Task A_player_that_exits_0_has_played_though_a_process_it_started_still_holds_its_output()
+    {
+        var request = new UpdaterTrailerPlayback { Origin = "https://media.testportal.example/", Trailers = [TrailerRuleTests.Trailer(11)] };
+        var start = new ProcessStartInfo("sh") { ArgumentList = { "-c", "echo PLAYTESTING_TRAILER_READY; sleep 5 & exit 0" } };
+
+        Assert.True(await UpdaterTrailerProcess.RunAsync(request, (_, _) => start, TimeSpan.FromSeconds(60), TestContext.Current.CancellationToken));
+    }
+
     [Theory]
     [InlineData("arguments")]
     [InlineData("outside")]
