@@ -505,6 +505,7 @@ public sealed class PlaytestingLoginWindow : UpdaterWindowBase
             return;
         }
         SetBusy(true, T("login.checking"));
+        lastAttempt = "arc";
         try
         {
             var stored = await arcCredentials.FindAsync(profile.Product, profile.Channel, lifetime.Token);
