@@ -769,7 +769,7 @@ public sealed class PlaytestingLoginWindow : UpdaterWindowBase
         // The button is disabled during the in-progress states so that no second check or apply
         // can start.
         updateAction.IsEnabled = appUpdate.State is PlaytestingAppUpdateState.Idle or PlaytestingAppUpdateState.Available
-            or PlaytestingAppUpdateState.Ready or PlaytestingAppUpdateState.Failed;
+            or PlaytestingAppUpdateState.Ready or PlaytestingAppUpdateState.Failed or PlaytestingAppUpdateState.UpToDate;
     }
 
     private static void ConfigureButton(Button button, string label, bool primary)
