@@ -112,7 +112,7 @@ public sealed class ArcLocalUpdaterCoordinator : IArcUpdaterCoordinator
         string workingDirectory = context.Slot.InstallDirectory;
         if (context.Manifest.Launcher.WorkingDirectory != ".")
             workingDirectory = Path.GetDirectoryName(ArcUpdatePaths.Resolve(context.Slot.InstallDirectory, context.Manifest.Launcher.WorkingDirectory + "/.arc-working-directory-probe")) ?? context.Slot.InstallDirectory;
-        var process = Process.Start(new ProcessStartInfo { FileName = snapshot.EntryPointPath, WorkingDirectory = workingDirectory, UseShellExecute = false });
+        using var process = Process.Start(new ProcessStartInfo { FileName = snapshot.EntryPointPath, WorkingDirectory = workingDirectory, UseShellExecute = false });
         if (process is null) throw new ArcUpdateException("ARC_ERR_START_FAILED", "Das Hauptprogramm konnte nicht gestartet werden.");
     }
     public Task LogoutAsync(CancellationToken cancellationToken = default)

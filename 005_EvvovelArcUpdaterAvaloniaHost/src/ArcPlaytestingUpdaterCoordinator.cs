@@ -165,7 +165,7 @@ public sealed class ArcPlaytestingUpdaterCoordinator : IArcUpdaterCoordinator
         string workingDirectory = state.WorkingDirectory == "."
             ? snapshot.InstallDirectory
             : Path.GetDirectoryName(ArcUpdatePaths.Resolve(snapshot.InstallDirectory, state.WorkingDirectory + "/.arc-working-directory-probe")) ?? snapshot.InstallDirectory;
-        var process = Process.Start(new ProcessStartInfo { FileName = snapshot.EntryPointPath, WorkingDirectory = workingDirectory, UseShellExecute = false });
+        using var process = Process.Start(new ProcessStartInfo { FileName = snapshot.EntryPointPath, WorkingDirectory = workingDirectory, UseShellExecute = false });
         if (process is null) throw new ArcUpdateException("ARC_ERR_START_FAILED", "Das Hauptprogramm konnte nicht gestartet werden.");
     }
 
