@@ -505,6 +505,7 @@ public sealed class PlaytestingLoginWindow : UpdaterWindowBase
             return;
         }
         SetBusy(true, T("login.checking"));
+        lastAttempt = "arc";
         try
         {
             var stored = await arcCredentials.FindAsync(profile.Product, profile.Channel, lifetime.Token);
@@ -768,7 +769,7 @@ public sealed class PlaytestingLoginWindow : UpdaterWindowBase
         // The button is disabled during the in-progress states so that no second check or apply
         // can start.
         updateAction.IsEnabled = appUpdate.State is PlaytestingAppUpdateState.Idle or PlaytestingAppUpdateState.Available
-            or PlaytestingAppUpdateState.Ready or PlaytestingAppUpdateState.Failed;
+            or PlaytestingAppUpdateState.Ready or PlaytestingAppUpdateState.Failed or PlaytestingAppUpdateState.UpToDate;
     }
 
     private static void ConfigureButton(Button button, string label, bool primary)
