@@ -76,12 +76,13 @@ public static class PlaytestingRecoveryHostProcess
             string hostPath = Path.GetFullPath(configuration.ManagedHostExecutablePath);
             if (!File.Exists(hostPath)) { return false; }
             // Started without a handshake; success here only means a process object was created.
-            return Process.Start(new ProcessStartInfo
+            using var process = Process.Start(new ProcessStartInfo
             {
                 FileName = hostPath,
                 WorkingDirectory = Path.GetDirectoryName(hostPath),
                 UseShellExecute = false
-            }) is not null;
+            });
+            return process is not null;
         }
         catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or InvalidOperationException or Win32Exception)
         {
