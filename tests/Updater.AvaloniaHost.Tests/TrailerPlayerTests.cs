@@ -25,6 +25,10 @@ public sealed class TrailerPlayerTests : IDisposable
         start.ArgumentList.Add("--trailer-player");
         foreach (var arg in args) start.ArgumentList.Add(arg);
         start.Environment["XDG_DATA_HOME"] = data;
+        // Test machines have no D-Bus session bus. Without an address libdbus forks dbus-launch from
+        // Avalonia's UI thread, which can hang there while WebKit starts; an address with no bus
+        // behind it fails at once.
+        start.Environment["DBUS_SESSION_BUS_ADDRESS"] = "unix:path=" + Path.Combine(data, "no-session-bus");
         return start;
     }
 
