@@ -493,14 +493,13 @@ public sealed class ActivationWindow : Window
             return;
         }
 
-        // Counted before formatting, so the caret stays after the same key characters when dashes
-        // are added, dropped or moved, instead of jumping to the end.
-        var keyCharacters = (CodeTextBox.Text ?? string.Empty)[..CodeTextBox.CaretIndex]
-            .Count(character => ArcActivationCode.Alphabet.Contains(char.ToUpperInvariant(character)));
+        // The text before the caret, formatted on its own, ends where the same key characters end in
+        // the formatted whole, so the caret stays there when dashes are added, dropped or moved,
+        // instead of jumping to the end.
+        var caret = ArcActivationCode.ParseInput("", (CodeTextBox.Text ?? string.Empty)[..CodeTextBox.CaretIndex]).Display.Length;
         viewModel.SetCodeInput(CodeTextBox.Text);
         SetCodeText(viewModel.CodeText);
-        // Formatted text has a dash after every fifth character.
-        CodeTextBox.CaretIndex = Math.Min(CodeTextBox.Text?.Length ?? 0, keyCharacters + (keyCharacters - 1) / 5);
+        CodeTextBox.CaretIndex = Math.Min(CodeTextBox.Text?.Length ?? 0, caret);
     }
 
     private async void OnCodeKeyDown(object? sender, KeyEventArgs eventArgs)
