@@ -412,13 +412,12 @@ public sealed class ArcClient
             return new ArcHttpPayload(response.IsSuccessStatusCode, status, bytes, headerRequestId, null);
         } catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested) {
             throw;
-        } catch (OperationCanceledException exception) {
-            // The caller did not cancel, so HttpClient.Timeout elapsed: a retryable network error.
-            return new ArcHttpPayload(false, null, Array.Empty<byte>(), "", new ArcError("ARC_ERR_NETWORK", SafeDiagnostic(exception.Message), "", true));
         } catch (ResponseTooLargeException) {
             return new ArcHttpPayload(false, null, Array.Empty<byte>(), "",
                 new ArcError("ARC_ERR_RESPONSE_TOO_LARGE", "Server response exceeded the configured size limit."));
-        } catch (HttpRequestException exception) {
+        } catch (Exception exception) when (exception is HttpRequestException or OperationCanceledException) {
+            // A cancellation the caller did not ask for is HttpClient.Timeout elapsing: a retryable
+            // network error like a failed request.
             return new ArcHttpPayload(false, null, Array.Empty<byte>(), "", new ArcError("ARC_ERR_NETWORK", SafeDiagnostic(exception.Message), "", true));
         } catch (IOException exception) {
             return new ArcHttpPayload(false, null, Array.Empty<byte>(), "", new ArcError("ARC_ERR_NETWORK_RECEIVE", SafeDiagnostic(exception.Message), "", true));
