@@ -25,7 +25,7 @@ public sealed record ArcUpdatePlan(
 	/// <summary>
 	/// With a recorded earlier build, neither action blocks; they only mark a conflict.
 	/// </summary>
-	public bool HasBlockingConflicts => PreviousState.Build <= 0 && Items.Any(item => item.Action is ArcUpdateAction.PreserveModified or ArcUpdateAction.FreezeSubtree);
+	public bool HasBlockingConflicts => PreviousState.Build <= 0 && HasConflicts;
 	public bool HasPreservedCustomizations => Customizations.Count > 0;
 	/// <summary>
 	/// Only installed or updated items are downloaded; an item without TargetFile counts as 0
