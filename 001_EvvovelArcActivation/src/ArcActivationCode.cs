@@ -56,8 +56,8 @@ public static class ArcActivationCode
     public static string MaskedSuffix(string normalized)
     {
         var text = (normalized ?? "").Trim().ToUpperInvariant();
-        var lastThree = text.Length > 5 ? text[^5..] : text;
-        return lastThree.Length == 0 ? "" : "•••••-•••••-•••••-•••••-" + lastThree;
+        var lastGroup = text.Length > 5 ? text[^5..] : text;
+        return lastGroup.Length == 0 ? "" : "•••••-•••••-•••••-•••••-" + lastGroup;
     }
 
     public static char CheckDigit(string product, string body)
