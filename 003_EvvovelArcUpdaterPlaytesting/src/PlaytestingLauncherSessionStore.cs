@@ -67,23 +67,23 @@ public sealed class PlaytestingLauncherSessionStore
                 }
                 finally { CryptographicOperations.ZeroMemory(ciphertext); }
             }
-            var stored_session = JsonSerializer.Deserialize<StoredSession>(stored, JsonOptions);
+            var storedSession = JsonSerializer.Deserialize<StoredSession>(stored, JsonOptions);
             CryptographicOperations.ZeroMemory(stored);
             // Only scheme, host and port of the origin count, compared case-insensitively. The
             // platform must match exactly.
-            if (stored_session is null || stored_session.Schema != StoredSession.SchemaName ||
-                !string.Equals(stored_session.BaseUrl, expectedOrigin.GetLeftPart(UriPartial.Authority),
+            if (storedSession is null || storedSession.Schema != StoredSession.SchemaName ||
+                !string.Equals(storedSession.BaseUrl, expectedOrigin.GetLeftPart(UriPartial.Authority),
                     StringComparison.OrdinalIgnoreCase) ||
-                !string.Equals(stored_session.Platform, expectedPlatform, StringComparison.Ordinal)) return null;
-            stored_session.Session.Validate();
+                !string.Equals(storedSession.Platform, expectedPlatform, StringComparison.Ordinal)) return null;
+            storedSession.Session.Validate();
             // Permissions are tightened again on each accepted load.
             SetPrivatePermissions(path, directory: false);
             // An "arc" session without product and channel is treated as absent.
-            if (stored_session.Session.AuthType == "arc" &&
-                (string.IsNullOrWhiteSpace(stored_session.ArcProduct) ||
-                 string.IsNullOrWhiteSpace(stored_session.ArcChannel))) return null;
+            if (storedSession.Session.AuthType == "arc" &&
+                (string.IsNullOrWhiteSpace(storedSession.ArcProduct) ||
+                 string.IsNullOrWhiteSpace(storedSession.ArcChannel))) return null;
             var result = new PlaytestingStoredSession(
-                stored_session.Session, stored_session.ArcProduct, stored_session.ArcChannel);
+                storedSession.Session, storedSession.ArcProduct, storedSession.ArcChannel);
             // A plaintext file is rewritten encrypted. If this fails, the session is still
             // returned and the plaintext file stays.
             if (protection is not null && !encrypted && !encryptedV3) {
