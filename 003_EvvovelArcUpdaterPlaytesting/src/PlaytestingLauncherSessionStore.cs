@@ -50,9 +50,9 @@ public sealed class PlaytestingLauncherSessionStore
             byte[] stored = await File.ReadAllBytesAsync(path, cancellationToken);
             // Oversized files count as no session rather than being parsed.
             if (stored.Length > MaxFileBytes) return null;
-            bool encrypted = stored.AsSpan().StartsWith("PTSESSION2\n"u8);
+            bool encryptedV2 = stored.AsSpan().StartsWith("PTSESSION2\n"u8);
             bool encryptedV3 = stored.AsSpan().StartsWith("PTSESSION3\n"u8);
-            if (encrypted || encryptedV3) {
+            if (encryptedV2 || encryptedV3) {
                 string expectedHeader = encryptedV3 ? "PTSESSION3\n" : "PTSESSION2\n";
                 // A file whose header belongs to another protection version is dropped, not
                 // decrypted.
@@ -86,7 +86,7 @@ public sealed class PlaytestingLauncherSessionStore
                 storedSession.Session, storedSession.ArcProduct, storedSession.ArcChannel);
             // A plaintext file is rewritten encrypted. If this fails, the session is still
             // returned and the plaintext file stays.
-            if (protection is not null && !encrypted && !encryptedV3) {
+            if (protection is not null && !encryptedV2 && !encryptedV3) {
                 try { await SaveAsync(result, cancellationToken); }
                 catch (Exception migrate) when (migrate is IOException or UnauthorizedAccessException
                     or CryptographicException) { }
