@@ -296,7 +296,7 @@ public static partial class PlaytestingDesktopPackage
             File.WriteAllText(temporary, contents, new System.Text.UTF8Encoding(false));
             File.SetUnixFileMode(
                 temporary,
-                UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.GroupRead | UnixFileMode.OtherRead);
+                ReadMode);
             // Writing to a temporary file first means the target never holds partial contents.
             // With overwrite false, a shortcut created in the meantime makes Move throw, and
             // finally removes the temporary file.

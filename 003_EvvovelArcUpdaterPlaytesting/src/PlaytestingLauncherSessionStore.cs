@@ -170,7 +170,7 @@ public sealed class PlaytestingLauncherSessionStore
             };
             // On Unix the file is owner-only from creation, before any bytes are written.
             if (!OperatingSystem.IsWindows()) options.UnixCreateMode =
-                UnixFileMode.UserRead | UnixFileMode.UserWrite;
+                PrivateFilePermissions;
             try {
                 await using (var output = new FileStream(temporaryPath, options)) {
                     await output.WriteAsync(data, cancellationToken);
