@@ -50,9 +50,9 @@ public sealed class PlaytestingLauncherSessionStore
             byte[] stored = await File.ReadAllBytesAsync(path, cancellationToken);
             // Oversized files count as no session rather than being parsed.
             if (stored.Length > MaxFileBytes) return null;
-            bool encrypted = stored.AsSpan().StartsWith("PTSESSION2\n"u8);
+            bool encryptedV2 = stored.AsSpan().StartsWith("PTSESSION2\n"u8);
             bool encryptedV3 = stored.AsSpan().StartsWith("PTSESSION3\n"u8);
-            if (encrypted || encryptedV3) {
+            if (encryptedV2 || encryptedV3) {
                 string expectedHeader = encryptedV3 ? "PTSESSION3\n" : "PTSESSION2\n";
                 // A file whose header belongs to another protection version is dropped, not
                 // decrypted.
@@ -67,26 +67,26 @@ public sealed class PlaytestingLauncherSessionStore
                 }
                 finally { CryptographicOperations.ZeroMemory(ciphertext); }
             }
-            var stored_session = JsonSerializer.Deserialize<StoredSession>(stored, JsonOptions);
+            var storedSession = JsonSerializer.Deserialize<StoredSession>(stored, JsonOptions);
             CryptographicOperations.ZeroMemory(stored);
             // Only scheme, host and port of the origin count, compared case-insensitively. The
             // platform must match exactly.
-            if (stored_session is null || stored_session.Schema != StoredSession.SchemaName ||
-                !string.Equals(stored_session.BaseUrl, expectedOrigin.GetLeftPart(UriPartial.Authority),
+            if (storedSession is null || storedSession.Schema != StoredSession.SchemaName ||
+                !string.Equals(storedSession.BaseUrl, expectedOrigin.GetLeftPart(UriPartial.Authority),
                     StringComparison.OrdinalIgnoreCase) ||
-                !string.Equals(stored_session.Platform, expectedPlatform, StringComparison.Ordinal)) return null;
-            stored_session.Session.Validate();
+                !string.Equals(storedSession.Platform, expectedPlatform, StringComparison.Ordinal)) return null;
+            storedSession.Session.Validate();
             // Permissions are tightened again on each accepted load.
             SetPrivatePermissions(path, directory: false);
             // An "arc" session without product and channel is treated as absent.
-            if (stored_session.Session.AuthType == "arc" &&
-                (string.IsNullOrWhiteSpace(stored_session.ArcProduct) ||
-                 string.IsNullOrWhiteSpace(stored_session.ArcChannel))) return null;
+            if (storedSession.Session.AuthType == "arc" &&
+                (string.IsNullOrWhiteSpace(storedSession.ArcProduct) ||
+                 string.IsNullOrWhiteSpace(storedSession.ArcChannel))) return null;
             var result = new PlaytestingStoredSession(
-                stored_session.Session, stored_session.ArcProduct, stored_session.ArcChannel);
+                storedSession.Session, storedSession.ArcProduct, storedSession.ArcChannel);
             // A plaintext file is rewritten encrypted. If this fails, the session is still
             // returned and the plaintext file stays.
-            if (protection is not null && !encrypted && !encryptedV3) {
+            if (protection is not null && !encryptedV2 && !encryptedV3) {
                 try { await SaveAsync(result, cancellationToken); }
                 catch (Exception migrate) when (migrate is IOException or UnauthorizedAccessException
                     or CryptographicException) { }
@@ -170,7 +170,7 @@ public sealed class PlaytestingLauncherSessionStore
             };
             // On Unix the file is owner-only from creation, before any bytes are written.
             if (!OperatingSystem.IsWindows()) options.UnixCreateMode =
-                UnixFileMode.UserRead | UnixFileMode.UserWrite;
+                PrivateFilePermissions;
             try {
                 await using (var output = new FileStream(temporaryPath, options)) {
                     await output.WriteAsync(data, cancellationToken);
