@@ -186,8 +186,8 @@ public sealed class ArcPublicContentKeyStore
                 wrapped.ValueKind == JsonValueKind.Object &&
                 wrapped.TryGetProperty("mode", out var modeElement) &&
                 string.Equals(modeElement.GetString(), expectedMode, StringComparison.Ordinal) &&
-                wrapped.TryGetProperty("key_b64", out var keyElement2) &&
-                keyElement2.ValueKind == JsonValueKind.String)
+                wrapped.TryGetProperty("key_b64", out var keyB64Element) &&
+                keyB64Element.ValueKind == JsonValueKind.String)
             {
                 result.Add(new ArcPublicContentKey(
                     product,
@@ -196,7 +196,7 @@ public sealed class ArcPublicContentKeyStore
                     contentId,
                     keyId,
                     alg,
-                    ArcBase64.Decode(keyElement2.GetString() ?? ""),
+                    ArcBase64.Decode(keyB64Element.GetString() ?? ""),
                     bundleAccessMode));
             }
         }
