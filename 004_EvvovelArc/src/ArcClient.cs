@@ -566,14 +566,14 @@ public sealed class ArcClient
             return false;
         }
         string? schema = RequiredString(source, "schema");
-        string? algorithm = RequiredString(source, "alg");
-        string? key = RequiredString(source, "kid");
+        string? alg = RequiredString(source, "alg");
+        string? kid = RequiredString(source, "kid");
         string? payload = RequiredString(source, "payload");
         string? signature = RequiredString(source, "sig");
-        if (schema is null || algorithm is null || key is null || payload is null || signature is null) {
+        if (schema is null || alg is null || kid is null || payload is null || signature is null) {
             return false;
         }
-        container = new ArcManifestContainer(schema, algorithm, key, payload, signature);
+        container = new ArcManifestContainer(schema, alg, kid, payload, signature);
         return true;
     }
 
