@@ -10,15 +10,15 @@ internal static class ArcUpdatePathRepairs
     // Nur der geänderte Pfadsuffix wird umbenannt. Gleichnamige Segmente im unveränderten Pfad bleiben außerhalb der Änderung.
     public static void Add(IDictionary<string, ArcUpdatePathRename> renames, string existing, string expected)
     {
-        var itemsE = existing.Split('/');
-        var itemsX = expected.Split('/');
-        for (var i = 0; i<itemsE.Length; i++)
+        var existingSegments = existing.Split('/');
+        var expectedSegments = expected.Split('/');
+        for (var i = 0; i<existingSegments.Length; i++)
         {
-            if (!itemsE[i].Equals(itemsX[i], StringComparison.Ordinal))
+            if (!existingSegments[i].Equals(expectedSegments[i], StringComparison.Ordinal))
             {
-                var prefix = i == 0 ? "" : string.Join('/', itemsX.Take(i)) + "/";
+                var prefix = i == 0 ? "" : string.Join('/', expectedSegments.Take(i)) + "/";
                 // Every segment but the last is a folder.
-                var rename = new ArcUpdatePathRename(prefix + itemsE[i], prefix + itemsX[i], i<itemsE.Length-1);
+                var rename = new ArcUpdatePathRename(prefix + existingSegments[i], prefix + expectedSegments[i], i<existingSegments.Length-1);
                 renames[rename.Target] = rename;
             }
         }
