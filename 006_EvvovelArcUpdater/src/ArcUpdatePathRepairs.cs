@@ -33,10 +33,10 @@ internal static class ArcUpdatePathRepairs
     {
         var source = ArcUpdatePaths.Resolve(root, reverse ? rename.Target : rename.Source);
         var target = ArcUpdatePaths.Resolve(root, reverse ? rename.Source : rename.Target);
-        var exact = Directory.EnumerateFileSystemEntries(Path.GetDirectoryName(source)!).Where(path => ArcUpdatePaths.CollisionComparer.Equals(Path.GetFileName(path), Path.GetFileName(source))).ToArray();
+        var matches = Directory.EnumerateFileSystemEntries(Path.GetDirectoryName(source)!).Where(path => ArcUpdatePaths.CollisionComparer.Equals(Path.GetFileName(path), Path.GetFileName(source))).ToArray();
         // Exactly one entry must match under CollisionComparer, and its name must equal the source
         // name ordinally; otherwise the path changed or collides since planning.
-        if (exact.Length!=1 || !Path.GetFileName(exact[0]).Equals(Path.GetFileName(source), StringComparison.Ordinal) || Directory.Exists(source)!=rename.IsDirectory) throw new ArcUpdateException("ARC_ERR_LOCAL_CASE_COLLISION", "Der Dateipfad hat sich während der Reparatur geändert.");
+        if (matches.Length!=1 || !Path.GetFileName(matches[0]).Equals(Path.GetFileName(source), StringComparison.Ordinal) || Directory.Exists(source)!=rename.IsDirectory) throw new ArcUpdateException("ARC_ERR_LOCAL_CASE_COLLISION", "Der Dateipfad hat sich während der Reparatur geändert.");
         ArcUpdatePaths.EnsureNoReparsePoint(root, source);
         Directory.CreateDirectory(Path.GetDirectoryName(temporary)!);
         ArcUpdatePaths.EnsureNoReparsePoint(root, temporary);
