@@ -10,15 +10,15 @@ internal static class ArcUpdatePathRepairs
     // Nur der geänderte Pfadsuffix wird umbenannt. Gleichnamige Segmente im unveränderten Pfad bleiben außerhalb der Änderung.
     public static void Add(IDictionary<string, ArcUpdatePathRename> renames, string existing, string expected)
     {
-        var itemsE = existing.Split('/');
-        var itemsX = expected.Split('/');
-        for (var i = 0; i<itemsE.Length; i++)
+        var existingSegments = existing.Split('/');
+        var expectedSegments = expected.Split('/');
+        for (var i = 0; i<existingSegments.Length; i++)
         {
-            if (!itemsE[i].Equals(itemsX[i], StringComparison.Ordinal))
+            if (!existingSegments[i].Equals(expectedSegments[i], StringComparison.Ordinal))
             {
-                var prefix = i == 0 ? "" : string.Join('/', itemsX.Take(i)) + "/";
+                var prefix = i == 0 ? "" : string.Join('/', expectedSegments.Take(i)) + "/";
                 // Every segment but the last is a folder.
-                var rename = new ArcUpdatePathRename(prefix + itemsE[i], prefix + itemsX[i], i<itemsE.Length-1);
+                var rename = new ArcUpdatePathRename(prefix + existingSegments[i], prefix + expectedSegments[i], i<existingSegments.Length-1);
                 renames[rename.Target] = rename;
             }
         }
@@ -33,10 +33,10 @@ internal static class ArcUpdatePathRepairs
     {
         var source = ArcUpdatePaths.Resolve(root, reverse ? rename.Target : rename.Source);
         var target = ArcUpdatePaths.Resolve(root, reverse ? rename.Source : rename.Target);
-        var exact = Directory.EnumerateFileSystemEntries(Path.GetDirectoryName(source)!).Where(path => ArcUpdatePaths.CollisionComparer.Equals(Path.GetFileName(path), Path.GetFileName(source))).ToArray();
+        var matches = Directory.EnumerateFileSystemEntries(Path.GetDirectoryName(source)!).Where(path => ArcUpdatePaths.CollisionComparer.Equals(Path.GetFileName(path), Path.GetFileName(source))).ToArray();
         // Exactly one entry must match under CollisionComparer, and its name must equal the source
         // name ordinally; otherwise the path changed or collides since planning.
-        if (exact.Length!=1 || !Path.GetFileName(exact[0]).Equals(Path.GetFileName(source), StringComparison.Ordinal) || Directory.Exists(source)!=rename.IsDirectory) throw new ArcUpdateException("ARC_ERR_LOCAL_CASE_COLLISION", "Der Dateipfad hat sich während der Reparatur geändert.");
+        if (matches.Length!=1 || !Path.GetFileName(matches[0]).Equals(Path.GetFileName(source), StringComparison.Ordinal) || Directory.Exists(source)!=rename.IsDirectory) throw new ArcUpdateException("ARC_ERR_LOCAL_CASE_COLLISION", "Der Dateipfad hat sich während der Reparatur geändert.");
         ArcUpdatePaths.EnsureNoReparsePoint(root, source);
         Directory.CreateDirectory(Path.GetDirectoryName(temporary)!);
         ArcUpdatePaths.EnsureNoReparsePoint(root, temporary);
