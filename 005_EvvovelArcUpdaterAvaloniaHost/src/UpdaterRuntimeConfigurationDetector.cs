@@ -1,6 +1,7 @@
 namespace Evvovel.Arc.Updater.AvaloniaHost;
 
 using System.Text.Json;
+using Evvovel.Arc.Updater.Playtesting;
 
 /// <summary>
 /// Picks local fixture data or the playtesting service from the settings file's schema string.
@@ -19,8 +20,8 @@ public static class UpdaterRuntimeConfigurationDetector
 
         return schema switch
         {
-            "evvovel.arc.updater-runtime/1" => UpdaterRuntimeConfigurationKind.LocalFixture,
-            "evvovel.playtesting.updater-runtime/1" => UpdaterRuntimeConfigurationKind.Playtesting,
+            ArcUpdaterRuntimeConfiguration.SchemaName => UpdaterRuntimeConfigurationKind.LocalFixture,
+            PlaytestingUpdaterConfiguration.SchemaName => UpdaterRuntimeConfigurationKind.Playtesting,
             _ => throw new InvalidDataException("ARC_ERR_UPDATER_CONFIG_SCHEMA")
         };
     }

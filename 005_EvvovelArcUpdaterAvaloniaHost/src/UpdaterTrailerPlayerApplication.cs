@@ -158,7 +158,7 @@ public sealed class UpdaterTrailerPlayerApplication : Application
                 // Readiness can arrive two ways, this DOM-ready message or the probe after
                 // NavigationCompleted; StartPlaybackAsync guards with the ready flag so only the
                 // first one takes effect.
-                if (e.Body == "playtesting-trailer-dom-ready-v1") { Trace("document-dom-ready"); Dispatcher.UIThread.Post(() => _ = StartPlaybackAsync(desktop)); }
+                if (e.Body == UpdaterTrailerDocument.ReadyMessage) { Trace("document-dom-ready"); Dispatcher.UIThread.Post(() => _ = StartPlaybackAsync(desktop)); }
             };
             view.NavigationCompleted += async (_, e) =>
             {
