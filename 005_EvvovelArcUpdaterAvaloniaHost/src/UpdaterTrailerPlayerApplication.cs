@@ -65,8 +65,7 @@ public sealed class UpdaterTrailerPlayerApplication : Application
     }
     public override void OnFrameworkInitializationCompleted()
     {
-        var lifetime = ApplicationLifetime;
-        if (lifetime is not IClassicDesktopStyleApplicationLifetime desktop || request is null) throw new InvalidOperationException("Player lifetime unavailable.");
+        if (ApplicationLifetime is not IClassicDesktopStyleApplicationLifetime desktop || request is null) throw new InvalidOperationException("Player lifetime unavailable.");
         // Native browser errors surfacing on the UI thread are marked handled and turned into a
         // recorded failure and exit code 65 instead of a crash.
         Dispatcher.UIThread.UnhandledException += (_, e) => { e.Handled = true; Fail(desktop, "trailer-native", e.Exception); };
