@@ -28,7 +28,7 @@ public sealed class PlaytestingSelfUpdateWindow : UpdaterWindowBase
     {
         this.configuration = configuration;
         this.texts = texts;
-        Title = texts.Resolve("self_update.window_title", Array.Empty<object>());
+        Title = texts.Resolve("self_update.window_title");
         Width = 580; Height = 300; CanResize = true;
         WindowStartupLocation = WindowStartupLocation.CenterScreen;
         Background = new SolidColorBrush(Color.Parse("#07121D"));
@@ -58,10 +58,10 @@ public sealed class PlaytestingSelfUpdateWindow : UpdaterWindowBase
         });
         stack.Children.Add(new TextBlock
         {
-            Text = texts.Resolve("self_update.window_title", Array.Empty<object>()),
+            Text = texts.Resolve("self_update.window_title"),
             FontSize = 27, FontWeight = FontWeight.Bold, TextWrapping = TextWrapping.Wrap, Foreground = Brushes.White
         });
-        status.Text = texts.Resolve("self_update.checking", Array.Empty<object>());
+        status.Text = texts.Resolve("self_update.checking");
         status.FontSize = 14;
         status.Foreground = new SolidColorBrush(Color.Parse("#C8D5E3"));
         stack.Children.Add(status);
@@ -87,9 +87,9 @@ public sealed class PlaytestingSelfUpdateWindow : UpdaterWindowBase
             {
                 status.Text = value.Kind switch
                 {
-                    PlaytestingSelfUpdateProgressKind.Downloading => texts.Resolve("self_update.downloading", Array.Empty<object>()),
-                    PlaytestingSelfUpdateProgressKind.Verifying => texts.Resolve("self_update.verifying", Array.Empty<object>()),
-                    _ => texts.Resolve("self_update.checking", Array.Empty<object>())
+                    PlaytestingSelfUpdateProgressKind.Downloading => texts.Resolve("self_update.downloading"),
+                    PlaytestingSelfUpdateProgressKind.Verifying => texts.Resolve("self_update.verifying"),
+                    _ => texts.Resolve("self_update.checking")
                 };
                 // A determinate bar is shown only while downloading with a known positive total; a
                 // TotalBytes of zero or less keeps it indeterminate, which avoids setting Maximum
@@ -106,7 +106,7 @@ public sealed class PlaytestingSelfUpdateWindow : UpdaterWindowBase
             // A null candidate means there is nothing to install, so control passes straight to
             // the normal launch.
             if (candidate is null) { ContinueRequested?.Invoke(); return; }
-            status.Text = texts.Resolve("self_update.starting", Array.Empty<object>());
+            status.Text = texts.Resolve("self_update.starting");
             progress.IsIndeterminate = true;
             // The update is reported as activated only after the new process has acknowledged and
             // the service has activated it; otherwise execution falls through to the fallback
@@ -122,7 +122,7 @@ public sealed class PlaytestingSelfUpdateWindow : UpdaterWindowBase
         }
         // Every failure lands here, shows the fallback message briefly and then continues with the
         // current version.
-        status.Text = texts.Resolve("self_update.fallback", Array.Empty<object>());
+        status.Text = texts.Resolve("self_update.fallback");
         progress.IsVisible = false;
         // The 350 ms pause keeps the fallback message readable; if the window closes during it,
         // ContinueRequested is not raised.
