@@ -635,12 +635,12 @@ public sealed class PlaytestingLoginWindow : UpdaterWindowBase
         lastErrorCode = code;
         PlaytestingDiagnostics.Record(configuration, "login", code,
             (exception as PlaytestingLauncherException)?.RequestId);
-        var message = code.ToUpperInvariant();
-        var networkFailure = message.Contains("NETWORK", StringComparison.Ordinal)
-            || message.Contains("HTTP", StringComparison.Ordinal)
-            || message.Contains("TIMEOUT", StringComparison.Ordinal);
+        var upperCode = code.ToUpperInvariant();
+        var networkFailure = upperCode.Contains("NETWORK", StringComparison.Ordinal)
+            || upperCode.Contains("HTTP", StringComparison.Ordinal)
+            || upperCode.Contains("TIMEOUT", StringComparison.Ordinal);
         var text = networkFailure ? T("error.network")
-            : message.Contains("SESSION", StringComparison.Ordinal) || message.Contains("AUTH", StringComparison.Ordinal)
+            : upperCode.Contains("SESSION", StringComparison.Ordinal) || upperCode.Contains("AUTH", StringComparison.Ordinal)
                 ? T("error.session") : T("login.unexpected");
         // Known codes replace the category text. For rate_limited the retry delay is given in
         // whole minutes, rounded up with a minimum of one. For example, 61 seconds shows as 2
