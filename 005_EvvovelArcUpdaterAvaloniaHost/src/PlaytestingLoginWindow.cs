@@ -752,7 +752,7 @@ public sealed class PlaytestingLoginWindow : UpdaterWindowBase
     internal static void ShowAppUpdate(IPlaytestingAppUpdateController appUpdate, UpdaterTextCatalog texts,
         TextBlock updateStatus, Button updateAction)
     {
-        var linkKey = appUpdate.State switch
+        var stateKey = appUpdate.State switch
         {
             PlaytestingAppUpdateState.Checking => "app_update.checking",
             PlaytestingAppUpdateState.Downloading => "app_update.downloading",
@@ -764,7 +764,7 @@ public sealed class PlaytestingLoginWindow : UpdaterWindowBase
             _ => "app_update.check"
         };
         updateStatus.Text = texts.Resolve("app_update.version", appUpdate.CurrentVersion)
-            + " · " + texts.Resolve(linkKey, appUpdate.AvailableVersion);
+            + " · " + texts.Resolve(stateKey, appUpdate.AvailableVersion);
         updateAction.Content = texts.Resolve(appUpdate.State == PlaytestingAppUpdateState.Ready ? "app_update.apply" : "app_update.check");
         // The button is disabled during the in-progress states so that no second check or apply
         // can start.
