@@ -232,11 +232,11 @@ public sealed class PlaytestingLoginWindow : UpdaterWindowBase
         };
         openBrowser.IsVisible = false;
         actions.Children.Add(openBrowser);
-        foreach (var selected in configuration.ArcProfiles)
+        foreach (var profile in configuration.ArcProfiles)
         {
             var button = new Button { Tag = "arc" };
-            ConfigureButton(button, T("login.arc", selected.DisplayName).ToUpperInvariant(), false);
-            button.Click += async (_, _) => await BeginArcAsync(selected);
+            ConfigureButton(button, T("login.arc", profile.DisplayName).ToUpperInvariant(), false);
+            button.Click += async (_, _) => await BeginArcAsync(profile);
             actions.Children.Add(button);
         }
         ConfigureButton(retry, T("login.retry").ToUpperInvariant(), false);
