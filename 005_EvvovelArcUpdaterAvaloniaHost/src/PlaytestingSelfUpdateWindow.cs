@@ -279,7 +279,7 @@ public static class PlaytestingSelfUpdateHandshake
             {
                 System.Diagnostics.Trace.TraceWarning("Playtesting managed host refresh deferred: {0}", exception.GetType().Name);
                 PlaytestingDiagnostics.Record(configuration, "host-migration",
-                    exception is PlaytestingLauncherException recovery ? recovery.Code : exception.GetType().Name);
+                    exception is PlaytestingLauncherException launcher ? launcher.Code : exception.GetType().Name);
             }
         });
     }
