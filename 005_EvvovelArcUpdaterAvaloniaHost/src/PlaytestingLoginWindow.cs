@@ -232,11 +232,11 @@ public sealed class PlaytestingLoginWindow : UpdaterWindowBase
         };
         openBrowser.IsVisible = false;
         actions.Children.Add(openBrowser);
-        foreach (var selected in configuration.ArcProfiles)
+        foreach (var profile in configuration.ArcProfiles)
         {
             var button = new Button { Tag = "arc" };
-            ConfigureButton(button, T("login.arc", selected.DisplayName).ToUpperInvariant(), false);
-            button.Click += async (_, _) => await BeginArcAsync(selected);
+            ConfigureButton(button, T("login.arc", profile.DisplayName).ToUpperInvariant(), false);
+            button.Click += async (_, _) => await BeginArcAsync(profile);
             actions.Children.Add(button);
         }
         ConfigureButton(retry, T("login.retry").ToUpperInvariant(), false);
@@ -635,12 +635,12 @@ public sealed class PlaytestingLoginWindow : UpdaterWindowBase
         lastErrorCode = code;
         PlaytestingDiagnostics.Record(configuration, "login", code,
             (exception as PlaytestingLauncherException)?.RequestId);
-        var message = code.ToUpperInvariant();
-        var networkFailure = message.Contains("NETWORK", StringComparison.Ordinal)
-            || message.Contains("HTTP", StringComparison.Ordinal)
-            || message.Contains("TIMEOUT", StringComparison.Ordinal);
+        var upperCode = code.ToUpperInvariant();
+        var networkFailure = upperCode.Contains("NETWORK", StringComparison.Ordinal)
+            || upperCode.Contains("HTTP", StringComparison.Ordinal)
+            || upperCode.Contains("TIMEOUT", StringComparison.Ordinal);
         var text = networkFailure ? T("error.network")
-            : message.Contains("SESSION", StringComparison.Ordinal) || message.Contains("AUTH", StringComparison.Ordinal)
+            : upperCode.Contains("SESSION", StringComparison.Ordinal) || upperCode.Contains("AUTH", StringComparison.Ordinal)
                 ? T("error.session") : T("login.unexpected");
         // Known codes replace the category text. For rate_limited the retry delay is given in
         // whole minutes, rounded up with a minimum of one. For example, 61 seconds shows as 2
@@ -752,7 +752,7 @@ public sealed class PlaytestingLoginWindow : UpdaterWindowBase
     internal static void ShowAppUpdate(IPlaytestingAppUpdateController appUpdate, UpdaterTextCatalog texts,
         TextBlock updateStatus, Button updateAction)
     {
-        var linkKey = appUpdate.State switch
+        var stateKey = appUpdate.State switch
         {
             PlaytestingAppUpdateState.Checking => "app_update.checking",
             PlaytestingAppUpdateState.Downloading => "app_update.downloading",
@@ -764,7 +764,7 @@ public sealed class PlaytestingLoginWindow : UpdaterWindowBase
             _ => "app_update.check"
         };
         updateStatus.Text = texts.Resolve("app_update.version", appUpdate.CurrentVersion)
-            + " · " + texts.Resolve(linkKey, appUpdate.AvailableVersion);
+            + " · " + texts.Resolve(stateKey, appUpdate.AvailableVersion);
         updateAction.Content = texts.Resolve(appUpdate.State == PlaytestingAppUpdateState.Ready ? "app_update.apply" : "app_update.check");
         // The button is disabled during the in-progress states so that no second check or apply
         // can start.

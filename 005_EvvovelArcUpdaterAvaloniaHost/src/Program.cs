@@ -1,168 +1,284 @@
-using Avalonia;
-using System;
-using System.ComponentModel;
-using System.Diagnostics;
-using System.Globalization;
-using System.IO;
-using System.Net.Http;
-using System.Threading;
-using System.Threading.Tasks;
+using System.Runtime.InteropServices;
 using Evvovel.Arc.Updater.Playtesting;
+using Avalonia;
+using Avalonia.Controls;
 
 namespace Evvovel.Arc.Updater.AvaloniaHost;
 
-public static class PlaytestingRecoveryHostProcess
+internal static class Program
 {
-    public static async Task<bool> TryStartActivatedAsync(
-        PlaytestingUpdaterConfiguration configuration,
-        string executingVersion,
-        CancellationToken cancellationToken = default)
+    [STAThread]
+    public static int Main(string[] args)
     {
-        using var service = new PlaytestingSelfUpdateService(configuration, null, null, true);
-        return await TryStartActivatedAsync(configuration, executingVersion, service, (candidate, token) =>
-            LaunchAndWaitForWindowAsync(configuration, candidate.ExecutablePath, candidate.Release.Version, token), cancellationToken);
-    }
-
-    public static async Task<bool> TryStartActivatedAsync(
-        PlaytestingUpdaterConfiguration configuration,
-        string executingVersion,
-        PlaytestingSelfUpdateService service,
-        Func<PlaytestingSelfUpdateCandidate, CancellationToken, Task<bool>> launch,
-        CancellationToken cancellationToken = default)
-    {
-        // Returns false without launching when no activated candidate exists for this version; a
-        // candidate whose launch fails is rejected so the next start does not try it again.
-        PlaytestingSelfUpdateCandidate? active = await service.LoadActivatedCandidateAsync(executingVersion, cancellationToken);
-        if (active is null) { return false; }
-        if (await launch(active, cancellationToken)) { return true; }
-        PlaytestingDiagnostics.Record(configuration, "startup", "activated_candidate_failed");
-        await service.RejectActivatedCandidateAsync(active, cancellationToken);
-        return false;
-    }
-
-    public static async Task<int> DispatchAsync(
-        PlaytestingUpdaterConfiguration configuration,
-        CancellationToken cancellationToken = default)
-    {
-        // Exit code 69 means recovery cannot run here at all; 70 means every launch attempt
-        // failed.
-        if (!OperatingSystem.IsWindows() || string.IsNullOrWhiteSpace(Environment.ProcessPath)) { return 69; }
-        string hostPath = Path.GetFullPath(Environment.ProcessPath);
-        string hostVersion = PlaytestingRecoveryHost.HostVersion(configuration);
-        if (hostVersion.Length == 0) { return 69; }
-        using var service = new PlaytestingSelfUpdateService(configuration, null, null, true);
-        PlaytestingSelfUpdateCandidate? active = await service.LoadActivatedCandidateAsync(hostVersion, cancellationToken);
-        if (active is not null)
+        // The trailer player mode is checked before option parsing and the fatal handler, so its
+        // arguments are never validated by Parse.
+        if (args.Length > 0 && string.Equals(args[0], "--trailer-player", StringComparison.Ordinal))
         {
-            if (await LaunchAndWaitForWindowAsync(configuration, active.ExecutablePath, active.Release.Version, cancellationToken)) { return 0; }
-            // A failed rejection is only traced, so the installed host still gets its turn to
-            // start.
-            try { await service.RejectActivatedCandidateAsync(active, cancellationToken); }
-            catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or InvalidOperationException or PlaytestingLauncherException)
-            { Trace.TraceWarning("Playtesting recovery quarantine deferred: {0}", exception.GetType().Name); }
+            return UpdaterTrailerPlayerApplication.Run(args);
         }
-        // The running host is the last fallback and must pass the same handshake as the activated
-        // candidate.
-        return await LaunchAndWaitForWindowAsync(configuration, hostPath, hostVersion, cancellationToken)
-            ? 0
-            : 70;
-    }
 
-    public static bool StartInstalledHost(PlaytestingUpdaterConfiguration configuration)
-    {
-        if (!OperatingSystem.IsWindows()) { return false; }
         try
         {
-            string hostPath = Path.GetFullPath(configuration.ManagedHostExecutablePath);
-            if (!File.Exists(hostPath)) { return false; }
-            // Started without a handshake; success here only means a process object was created.
-            using var process = Process.Start(new ProcessStartInfo
+            var options = UpdaterHostLaunchOptions.Parse(args);
+            // Quiet uninstall exits with 0 without creating any UI; its exceptions fall through to
+            // the fatal handler below.
+            if (options.IsUninstall && options.QuietUninstall)
             {
-                FileName = hostPath,
-                WorkingDirectory = Path.GetDirectoryName(hostPath),
-                UseShellExecute = false
-            });
-            return process is not null;
-        }
-        catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or InvalidOperationException or Win32Exception)
-        {
-            Trace.TraceWarning("Playtesting recovery host start deferred: {0}", exception.GetType().Name);
-            return false;
-        }
-    }
-
-    public static async Task<bool> LaunchAndWaitForWindowAsync(
-        PlaytestingUpdaterConfiguration configuration,
-        string executablePath,
-        string expectedVersion,
-        CancellationToken cancellationToken)
-    {
-        PlaytestingSelfUpdateHandshake.EnsureDirectory(configuration);
-        // The file name carries a fresh 32-hex-digit GUID, the only form TryAcknowledge accepts,
-        // so each launch waits on its own file and a leftover from an earlier attempt cannot
-        // satisfy it.
-        string acknowledgement = Path.Combine(configuration.SelfUpdateHandshakeDirectory,
-            "ready." + Guid.NewGuid().ToString("N") + ".ack");
-        Process? child = null;
-        bool acknowledged = false;
-        try
-        {
-            string fullPath = Path.GetFullPath(executablePath);
-            var start = new ProcessStartInfo
+                var manager = PlaytestingManagedAppManager.CreatePlatformDefault(
+                    options.UninstallStateDirectory);
+                manager.UninstallAsync(
+                    options.UninstallSlotId!,
+                    CancellationToken.None).GetAwaiter().GetResult();
+                return 0;
+            }
+            if (options.ValidateOnly)
             {
-                FileName = fullPath,
-                WorkingDirectory = Path.GetDirectoryName(fullPath),
-                UseShellExecute = false
-            };
-            start.ArgumentList.Add("--bootstrap-ack");
-            start.ArgumentList.Add(acknowledgement);
-            start.ArgumentList.Add("--bootstrap-parent");
-            start.ArgumentList.Add(Environment.ProcessId.ToString(CultureInfo.InvariantCulture));
-            child = Process.Start(start);
-            if (child is null) { return false; }
-            // The child gets 20 seconds to write the acknowledgement, polled every 100 ms; an exit
-            // before then also ends the wait with false.
-            DateTimeOffset deadline = DateTimeOffset.UtcNow.AddSeconds(20);
-            while (DateTimeOffset.UtcNow < deadline && !child.HasExited)
-            {
-                if (File.Exists(acknowledgement))
+                // Validation only constructs the configuration so that loading errors surface; the
+                // created objects are discarded.
+                if (options.UseEmbeddedPlaytestingDefault)
                 {
-                    string observed = (await File.ReadAllTextAsync(acknowledgement, cancellationToken)).Trim();
-                    // The child must echo exactly the version the caller expects, compared
-                    // ordinally after trimming, so a different build answering on this path counts
-                    // as a failure.
-                    if (!observed.Equals(expectedVersion, StringComparison.Ordinal))
-                    { return false; }
-                    // A 400 ms grace period follows the acknowledgement, so a process that writes
-                    // the file and then crashes at once is still treated as failed.
-                    await Task.Delay(400, cancellationToken);
-                    if (child.HasExited) { return false; }
-                    acknowledged = true;
-                    return true;
+                    _ = PlaytestingUpdaterConfiguration.ProductionDefault();
                 }
-                await Task.Delay(100, cancellationToken);
+                else if (UpdaterRuntimeConfigurationDetector.Detect(options.ConfigPath) ==
+                    UpdaterRuntimeConfigurationKind.LocalFixture)
+                {
+                    _ = new ArcLocalUpdaterCoordinator(
+                        ArcUpdaterRuntimeConfiguration.Load(options.ConfigPath));
+                }
+                else
+                {
+                    _ = PlaytestingUpdaterConfiguration.LoadAsync(
+                        options.ConfigPath,
+                        CancellationToken.None).GetAwaiter().GetResult();
+                }
+                Console.WriteLine("ARC updater runtime configuration ok");
+                return 0;
             }
-            return false;
-        }
-        catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or InvalidOperationException
-            or Win32Exception or PlaytestingLauncherException)
-        {
-            Trace.TraceWarning("Playtesting recovery payload failed: {0}", exception.GetType().Name);
-            return false;
-        }
-        finally
-        {
-            // Any child not acknowledged is killed with its whole process tree, so a failed
-            // attempt never leaves a half-started copy running beside the fallback.
-            if (child is not null && !child.HasExited && !acknowledged)
+
+            // Hand-off to an activated recovery process is attempted only for a plain launch on
+            // the embedded default, never for uninstall or child roles.
+            if (options.UseEmbeddedPlaytestingDefault &&
+                !options.IsUninstall &&
+                !options.IsSelfUpdateChild &&
+                !options.IsBootstrapChild)
             {
-                try { child.Kill(true); }
-                catch (Exception exception) when (exception is InvalidOperationException or Win32Exception) { }
+                var configuration = PlaytestingUpdaterConfiguration.ProductionDefault();
+                try
+                {
+                    // A true result means another process took over, so this one exits without
+                    // showing a window.
+                    if (PlaytestingRecoveryHostProcess.TryStartActivatedAsync(
+                        configuration,
+                        "0.7.15").GetAwaiter().GetResult())
+                    {
+                        return 0;
+                    }
+                }
+                catch (Exception error)
+                {
+                    PlaytestingDiagnostics.Record(
+                        configuration,
+                        "startup-fallback",
+                        error.GetType().Name);
+                }
             }
-            child?.Dispose();
-            // The acknowledgement file is removed on every path so the handshake directory does
-            // not accumulate files; a delete that fails with an IO error is ignored.
-            if (File.Exists(acknowledgement)) { try { File.Delete(acknowledgement); } catch (IOException) { } }
+
+            // Options are passed through a static property because the desktop lifetime receives
+            // an empty argument list.
+            UpdaterHostBootstrap.LaunchOptions = options;
+            return BuildAvaloniaApp()
+                .StartWithClassicDesktopLifetime(Array.Empty<string>(), ShutdownMode.OnMainWindowClose);
+        }
+        catch (Exception error)
+        {
+            PlaytestingDiagnostics.RecordUnexpected(
+                PlaytestingUpdaterConfiguration.ProductionDefault(),
+                "updater-fatal",
+                error);
+            // The short code is an ArcUpdateException code, or else the message text before the
+            // first colon; e.g. "ARC_ERR_X: detail" yields "ARC_ERR_X".
+            var userCode = error is ArcUpdateException arcError
+                ? arcError.Code
+                : (error.Message ?? string.Empty).Split(
+                    new[] { ':' },
+                    StringSplitOptions.TrimEntries)[0];
+            // Anything not shaped like an ARC_ERR_ code, including parse failures, is reported as
+            // the generic arguments error.
+            Console.Error.WriteLine(
+                userCode.StartsWith("ARC_ERR_", StringComparison.Ordinal)
+                    ? userCode
+                    : "ARC_ERR_UPDATER_ARGUMENTS_INVALID");
+            if (OperatingSystem.IsWindows())
+            {
+                var quickText = new UpdaterTextCatalog(
+                    System.Globalization.CultureInfo.CurrentUICulture.Name);
+                // 0x10 is MB_ICONERROR with a single OK button.
+                MessageBoxW(
+                    System.IntPtr.Zero,
+                    quickText.Resolve("startup.body"),
+                    quickText.Resolve("app.window_title"),
+                    0x00000010);
+            }
+            // Every fatal startup failure returns 64.
+            return 64;
         }
     }
+
+    [DllImport("user32.dll", CharSet = CharSet.Unicode)]
+    private static extern int MessageBoxW(
+        nint owner,
+        string text,
+        string caption,
+        uint type);
+
+    public static AppBuilder BuildAvaloniaApp()
+    {
+        return AppBuilder.Configure<App>()
+            .UsePlatformDetect()
+            .WithInterFont();
+    }
+}
+
+public sealed record UpdaterHostLaunchOptions(
+    string ConfigPath,
+    bool ValidateOnly,
+    bool UseEmbeddedPlaytestingDefault,
+    string UninstallSlotId,
+    string UninstallStateDirectory,
+    bool QuietUninstall,
+    string SelfUpdateAcknowledgementPath,
+    int SelfUpdateParentProcessId,
+    string BootstrapAcknowledgementPath,
+    int BootstrapParentProcessId)
+{
+    public bool IsUninstall => UninstallSlotId.Length > 0;
+    public bool IsSelfUpdateChild =>
+        SelfUpdateAcknowledgementPath.Length > 0;
+    public bool IsBootstrapChild =>
+        BootstrapAcknowledgementPath.Length > 0;
+
+    /// <summary>
+    /// Each argument must be one known flag; unknown flags, or value flags at the end without a
+    /// value, throw. A repeated flag overwrites the earlier value.
+    /// </summary>
+    public static UpdaterHostLaunchOptions Parse(IReadOnlyList<string> args)
+    {
+        var configPath = Path.Combine(AppContext.BaseDirectory, "arc_updater_runtime.json");
+        var selected = false;
+        var validateOnly = false;
+        var uninstallSlot = "";
+        var uninstallState = "";
+        var quiet = false;
+        var acknowledgementPath = "";
+        // A process id of 0 means absent; a parent id must parse as a positive integer, otherwise
+        // that argument falls to the default case and throws.
+        var parentProcessId = 0;
+        var bootstrapAcknowledgementPath = "";
+        var bootstrapParentProcessId = 0;
+        for (var index = 0; index < args.Count; index++)
+        {
+            switch (args[index])
+            {
+                case "--config" when index + 1 < args.Count:
+                    configPath = Path.GetFullPath(args[++index]);
+                    selected = true;
+                    break;
+                case "--validate-config":
+                    validateOnly = true;
+                    break;
+                case "--uninstall-slot" when index + 1 < args.Count:
+                    uninstallSlot = args[++index];
+                    break;
+                case "--uninstall-state" when index + 1 < args.Count:
+                    uninstallState = Path.GetFullPath(args[++index]);
+                    break;
+                case "--quiet":
+                    quiet = true;
+                    break;
+                case "--self-update-ack" when index + 1 < args.Count:
+                    acknowledgementPath = Path.GetFullPath(args[++index]);
+                    break;
+                case "--self-update-parent"
+                    when index + 1 < args.Count &&
+                    int.TryParse(args[index + 1], out var parsedParent) &&
+                    parsedParent > 0:
+                    parentProcessId = parsedParent;
+                    index++;
+                    break;
+                case "--bootstrap-ack" when index + 1 < args.Count:
+                    bootstrapAcknowledgementPath = Path.GetFullPath(args[++index]);
+                    break;
+                case "--bootstrap-parent"
+                    when index + 1 < args.Count &&
+                    int.TryParse(args[index + 1], out var parsedBootstrapParent) &&
+                    parsedBootstrapParent > 0:
+                    bootstrapParentProcessId = parsedBootstrapParent;
+                    index++;
+                    break;
+                default:
+                    throw new ArgumentException("ARC_ERR_UPDATER_ARGUMENTS_INVALID");
+            }
+        }
+        // Giving either uninstall flag counts as uninstall mode, so a missing partner flag is
+        // caught by the check below instead of being silently ignored.
+        var uninstall = uninstallSlot.Length > 0 || uninstallState.Length > 0;
+        var selfUpdate = acknowledgementPath.Length > 0 || parentProcessId > 0;
+        var bootstrap = bootstrapAcknowledgementPath.Length > 0 ||
+            bootstrapParentProcessId > 0;
+        // Uninstall excludes every other mode and needs both a state directory and a slot id that
+        // starts with a lowercase letter or digit, is at most 160 characters long, and contains
+        // only lowercase letters, digits, '.', '_' and '-'.
+        if (uninstall &&
+            (selected ||
+             validateOnly ||
+             selfUpdate ||
+             bootstrap ||
+             uninstallSlot.Length == 0 ||
+             uninstallState.Length == 0 ||
+             !System.Text.RegularExpressions.Regex.IsMatch(
+                uninstallSlot,
+                "^[a-z0-9][a-z0-9._-]{0,159}$",
+                System.Text.RegularExpressions.RegexOptions.CultureInvariant)))
+        {
+            throw new ArgumentException("ARC_ERR_UPDATER_ARGUMENTS_INVALID");
+        }
+        if (quiet && !uninstall)
+        {
+            throw new ArgumentException("ARC_ERR_UPDATER_ARGUMENTS_INVALID");
+        }
+        // Self-update and bootstrap children each need both an acknowledgement path and a parent
+        // id and cannot be combined with other modes or with each other.
+        if (selfUpdate &&
+            (selected || validateOnly || uninstall || quiet || acknowledgementPath.Length == 0 ||
+             parentProcessId <= 0 || bootstrap))
+        {
+            throw new ArgumentException("ARC_ERR_UPDATER_ARGUMENTS_INVALID");
+        }
+        if (bootstrap &&
+            (selected || validateOnly || uninstall || quiet ||
+             bootstrapAcknowledgementPath.Length == 0 || bootstrapParentProcessId <= 0 ||
+             selfUpdate))
+        {
+            throw new ArgumentException("ARC_ERR_UPDATER_ARGUMENTS_INVALID");
+        }
+        return new(
+            configPath,
+            validateOnly,
+            !selected && !File.Exists(configPath) && !uninstall,
+            uninstallSlot,
+            uninstallState,
+            quiet,
+            acknowledgementPath,
+            parentProcessId,
+            bootstrapAcknowledgementPath,
+            bootstrapParentProcessId);
+    }
+}
+
+public static class UpdaterHostBootstrap
+{
+    /// <summary>
+    /// Null until Main sets it just before the Avalonia app starts.
+    /// </summary>
+    public static UpdaterHostLaunchOptions? LaunchOptions { get; set; }
 }
