@@ -37,8 +37,11 @@ public sealed class PlaytestingSelfUpdateService : IDisposable
         this.disposeClient = disposeClient || client is null;
     }
 
-    /// <summary>The folder that holds the handshake folder: STATE/self-update.</summary>
-    private string Root => Path.Combine(configuration.StateDirectory, "self-update");
+    /// <summary>
+    /// The folder that holds the handshake folder, taken from the configuration that names both, so
+    /// the two cannot drift apart. The handshake folder is a full path below the state folder.
+    /// </summary>
+    private string Root => Path.GetDirectoryName(configuration.SelfUpdateHandshakeDirectory)!;
 
     private string ActivationPath => Path.Combine(Root, "activated.json");
 
